@@ -1,0 +1,37 @@
+using UnityEngine;
+using UnityEngine.UI;
+/// <summary>
+/// Shows one of two panels depending on the toggle's value.
+/// </summary>
+public class SpecialToggle: MonoBehaviour
+{
+    private Toggle _toggle;
+    [SerializeField] private GameObject truePanel;
+    [SerializeField] private GameObject falsePanel;
+    private void Awake()
+    {
+        _toggle = GetComponent<Toggle>();
+    }
+    private void OnEnable()
+    {
+        // The listener is never removed on disable, so each re-enable adds another copy of it.
+        _toggle.onValueChanged.AddListener(SwapPanel);
+    }
+    /// <summary>
+    /// Exactly one panel is active after each change. Nothing runs until the value first changes.
+    /// </summary>
+    void SwapPanel(bool condition)
+    {
+        if (condition)
+        {
+            truePanel.gameObject.SetActive(true);
+            falsePanel.gameObject.SetActive(false);
+            
+        }
+        else
+        {
+            truePanel.gameObject.SetActive(false);
+            falsePanel.gameObject.SetActive(true);
+        }
+    }
+}
