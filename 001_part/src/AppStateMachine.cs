@@ -61,6 +61,7 @@ public enum ScreenState
     AddImageScreen,
     HowToMakeScentScreen,
     WelcomeScreen,
+    MyScenes,
 }
 
 public enum TransitionState

@@ -15,8 +15,8 @@ public class MfgFrequency_UI : MonoBehaviour
     {
 
         // Fills the row from the cached data for channel i.
-        scentName.text = DeviceStatus.instance.tubeData[i].name;
-        valueTF.text = DeviceStatus.instance.tubeData[i].frequency.ToString();
+        scentName.text = DeviceStatus.instance.channelData[i].name;
+        valueTF.text = DeviceStatus.instance.channelData[i].frequency.ToString();
 
         tube = i;
 

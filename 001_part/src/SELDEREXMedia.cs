@@ -22,7 +22,7 @@ public class SELDEREXMedia
     [SerializeField] bool publishToLibrary;
     public float mediaDuration;
 
-    public Sprite GetThumbnail() => CurrentMediaType == SELDEREX.MediaType.video ? videoThumbnail : audioThumbnail;
+    public Sprite GetThumbnail() => CurrentMediaType == SELDEREX.MediaType.Video ? videoThumbnail : audioThumbnail;
 
     /// <summary>
     /// Order matters: a video clip wins only for video media, then any audio clip, then the stored
@@ -30,7 +30,7 @@ public class SELDEREXMedia
     /// </summary>
     public float GetDuration()
     {
-        if (CurrentMediaType == SELDEREX.MediaType.video && videoClip != null)
+        if (CurrentMediaType == SELDEREX.MediaType.Video && videoClip != null)
             return (float)videoClip.length;
 
         if (audioClip != null)
@@ -39,12 +39,12 @@ public class SELDEREXMedia
         return mediaDuration; // Fall back to user-defined duration if null
     }
 
-    public string GetTitle() => CurrentMediaType == SELDEREX.MediaType.video ? mediaTitle : mediaTitle;
+    public string GetTitle() => CurrentMediaType == SELDEREX.MediaType.Video ? mediaTitle : mediaTitle;
 
     /// <summary>
     /// Throws if the clip for the current type is not assigned; there is no fallback here.
     /// </summary>
-    public string GetMediaName() => CurrentMediaType == SELDEREX.MediaType.video ? videoClip.name : audioClip.name;
+    public string GetMediaName() => CurrentMediaType == SELDEREX.MediaType.Video ? videoClip.name : audioClip.name;
 
     public AudioClip GetAudioClip() => audioClip;
 
@@ -59,7 +59,7 @@ public class SELDEREXMedia
     /// </summary>
     public void SetThumbnail(Sprite thumbnail)
     {
-        if(CurrentMediaType == SELDEREX.MediaType.video)
+        if(CurrentMediaType == SELDEREX.MediaType.Video)
         {
             videoThumbnail = thumbnail;
             return;

@@ -1,0 +1,6 @@
+/// <summary>
+/// Event ids for EventManager.
+/// </summary>
+public enum AppEvent
+{
+}

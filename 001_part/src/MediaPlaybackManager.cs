@@ -1,0 +1,45 @@
+using UnityEngine;
+using UnityEngine.Video;
+
+/// <summary>
+/// The app's shared video player and audio source, and which of the two is in use.
+/// </summary>
+public class MediaPlaybackManager : Singleton<MediaPlaybackManager>
+{
+    public enum MediaType
+    {
+        Video,
+        Audio,
+    }
+
+    [SerializeField] VideoPlayer videoPlayer;
+    [SerializeField] AudioSource audioSource;
+
+    public MediaType CurrentMediaType { get; private set; }
+
+    public VideoPlayer GetVideoPlayer()
+    {
+        return videoPlayer;
+    }
+
+    public AudioSource GetAudioSource()
+    {
+        return audioSource;
+    }
+
+    public void PlayVideo(VideoClip clip)
+    {
+        audioSource.Stop();
+        videoPlayer.clip = clip;
+        videoPlayer.Play();
+        CurrentMediaType = MediaType.Video;
+    }
+
+    public void PlayAudio(AudioClip clip)
+    {
+        videoPlayer.Stop();
+        audioSource.clip = clip;
+        audioSource.Play();
+        CurrentMediaType = MediaType.Audio;
+    }
+}

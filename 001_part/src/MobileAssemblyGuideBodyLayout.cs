@@ -1,0 +1,7 @@
+/// <summary>Which body block an assembly-guide slide shows below its media.</summary>
+public enum MobileAssemblyGuideBodyLayout
+{
+    StandardText,
+    OrderedList,
+    RecommendationList
+}

@@ -1,0 +1,6 @@
+/// <summary>Font weight of the text the mobile onboarding builds in code.</summary>
+public enum MobileTypographyWeight
+{
+    Regular,
+    Medium
+}

@@ -1,0 +1,10 @@
+namespace SELDEREX.API
+{
+    public enum BLEConnectionStyle
+    {
+        SCAN,
+        OS,
+        InApp,
+        ONECONNECTION
+    }
+}

@@ -1,0 +1,8 @@
+namespace SELDEREX.Data
+{
+    public enum CategoryType
+    {
+        none,
+        MetaMemory
+    }
+}

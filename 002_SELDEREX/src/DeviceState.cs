@@ -1,0 +1,10 @@
+namespace SELDEREX.API
+{
+    public enum DeviceState : byte
+    {
+        UNKNOWN = 0,
+        BLE_STATE = 1,
+        CONNECTING = 2,
+        SERIAL_STATE = 3
+    }
+}

@@ -1,0 +1,8 @@
+namespace SELDEREX
+{
+    public enum MediaType
+    {
+        Video,
+        Audio
+    }
+}

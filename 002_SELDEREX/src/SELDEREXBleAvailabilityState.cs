@@ -1,0 +1,12 @@
+namespace SELDEREX
+{
+    public enum SELDEREXBleAvailabilityState
+    {
+        Unknown,
+        Available,
+        Unsupported,
+        Unauthorized,
+        PoweredOff,
+        Resetting
+    }
+}

@@ -1,0 +1,10 @@
+namespace SELDEREX
+{
+    public enum SELDEREXConnectionTransportMode
+    {
+        None,
+        NativeBle,
+        Serial,
+        CompanionWebSocket
+    }
+}
