@@ -85,10 +85,17 @@ public class AppManager : Singleton<AppManager>
 		RefreshDevModeGameObjectListStates();
     }
 
+    private bool buttonsWired;
+
     private void OnBLEInit()
     {
-        // Listeners are added each time BLE init fires; a second init would make each button run
-        // its action twice.
+        // BLE init fires on every search; the buttons are wired on the first one only.
+        if (buttonsWired)
+        {
+            return;
+        }
+
+        buttonsWired = true;
         noConnectionUI.GetComponent<Button>().onClick.AddListener(() => GoToSettings());
         connectBtn.GetComponent<Button>().onClick.AddListener(() =>
         {

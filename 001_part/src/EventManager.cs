@@ -7,10 +7,10 @@ public class EventManager : Singleton<EventManager>
     Dictionary<AppEvent, Action<EventParameter>> eventDictionary;
 
     /// <summary>
-    /// The dictionary exists only after Init runs; the static methods below dereference it
+    /// The dictionary exists only after Awake runs; the static methods below dereference it
     /// directly.
     /// </summary>
-    void Init()
+    void Awake()
     {
         if (eventDictionary == null)
         {

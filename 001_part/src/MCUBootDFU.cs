@@ -208,7 +208,7 @@ public class MCUBootDFU : MonoBehaviour
                 totalSize,
                 _fullImageSha256,
                 imageNum: 1,
-                isFirstChunk: verboseDfuLogging
+                isFirstChunk: chunkCount == 0
             );
 
 
@@ -1165,7 +1165,7 @@ public class MCUBootDFU : MonoBehaviour
     /// </summary>
     private byte[] ComputeMCUBootImageHash(byte[] fileBytes)
     {
-        int imageSize = GetImageSize(fileBytes);  // Extract actual image size
+        int imageSize = GetImageSize(fileBytes) + BitConverter.ToUInt16(fileBytes, 8) + BitConverter.ToUInt16(fileBytes, 10);  // header + image + protected TLVs, the range MCUboot hashes
 
         // A size of zero or less, or one beyond the file, is rejected, so ComputeHash never reads
         // outside the array.

@@ -8,6 +8,6 @@ public class MyScreen_Ble : MyScreen
         // Old device buttons are cleared before Init so repeated showings don't accumulate stale
         // entries.
         ConnectionManager.instance.CleanIonButtons();
-        ConnectionManager.instance.Init(DeviceState.CONNECTING, BLEConnectionStyle.ONECONNECTION);
+        ConnectionManager.instance.Init(DeviceState.BLE_STATE, BLEConnectionStyle.SCAN);
     }
 }

@@ -46,9 +46,7 @@ public class TwoToggleElementController : MonoBehaviour
         toggleOneText.color = activeColor;
         
         toggleOneText.fontStyle = FontStyles.Bold;
-        // This assignment replaces Bold, so the end style is UpperCase only. The earlier write is
-        // there only to force a change.
-        toggleOneText.fontStyle = FontStyles.UpperCase;//set dirty flag and force a change
+        toggleOneText.fontStyle = FontStyles.Bold | FontStyles.UpperCase;//set dirty flag and force a change
         
         toggleTwoText.color = disabledColor;
         
@@ -77,7 +75,7 @@ public class TwoToggleElementController : MonoBehaviour
         toggleTwoText.color = activeColor;
         
         toggleTwoText.fontStyle = FontStyles.Bold;
-        toggleTwoText.fontStyle = FontStyles.UpperCase;//set dirty flag and force a change
+        toggleTwoText.fontStyle = FontStyles.Bold | FontStyles.UpperCase;//set dirty flag and force a change
         
         toggleOneText.color = disabledColor;
         

@@ -4,7 +4,6 @@ namespace SELDEREX.API
     {
         SCAN,
         OS,
-        InApp,
-        ONECONNECTION
+        InApp
     }
 }

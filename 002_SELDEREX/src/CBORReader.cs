@@ -98,7 +98,8 @@ namespace SELDEREX
                 return "SMP error " + map["err"].ToString();
             }
 
-            return null;
+            int rc = ReadReturnCode(map);
+            return rc != 0 ? "SMP error rc=" + rc : null;
         }
     }
 }

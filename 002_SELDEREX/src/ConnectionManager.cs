@@ -820,6 +820,7 @@ namespace SELDEREX
                     {
                         SELDEREXLog.Info(SELDEREXLogCategory.BLE, "BLE is supported and powered on. Starting scan.", this);
                         manager.StartScan();
+                        ONBLEStartScan.Invoke();
                     }
                     else
                     {
@@ -909,6 +910,7 @@ namespace SELDEREX
             if (startScanIfPoweredOn && isBLEEnabled)
             {
                 manager.StartScan();
+                ONBLEStartScan.Invoke();
             }
         }
 
@@ -3849,7 +3851,7 @@ namespace SELDEREX
                 return;
             }
 
-            if (!_appleEssentialNotificationsConfirmed && !allowUnconfirmedAppleNotifications)
+            if (!_appleEssentialNotificationsConfirmed && !allowUnconfirmedAppleNotifications && !IsUsingCompanionBridge())
             {
                 SELDEREXLog.Info(SELDEREXLogCategory.BLE, "Ignoring " + source + " readiness until required Apple notifications are confirmed.", this);
                 return;

@@ -4,7 +4,6 @@ namespace SELDEREX.API
     {
         UNKNOWN = 0,
         BLE_STATE = 1,
-        CONNECTING = 2,
         SERIAL_STATE = 3
     }
 }

@@ -1,0 +1,77 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using IonSimulator;
+using SELDEREX;
+using SELDEREXTechnology.CoreBluetooth;
+using TMPro;
+using UnityEngine;
+using Xunit;
+
+public class FirmwareTests : SceneTest
+{
+    private readonly SimulatedIon _ion = new SimulatedIon();
+    private readonly byte[] _image = SmpServer.MakeImage(2, 5, 0, Enumerable.Range(0, 1000).Select(i => (byte)i).ToArray());
+
+    private TMP_Text Status => Find("FirmwareStatus").GetComponent<TMP_Text>();
+
+    /// <summary>Opens the settings, connects the ION if asked, chooses the image file and starts the update; returns the status texts shown.</summary>
+    private HashSet<string> Update(bool connect)
+    {
+        CoreBluetoothManager.SimulatedPeripherals.Clear();
+        CoreBluetoothManager.SimulatedPeripherals.Add(_ion);
+        Run("tap SettingsButton");
+        Run("wait 1");
+        if (connect)
+        {
+            Run("tap ConnectButton");
+            Run("wait 2");
+            Run("tap DeviceListItem(Clone)");
+            Run("wait 3");
+            Assert.True(ConnectionManager.instance.isConnected);
+        }
+
+        string path = Path.Combine(DataPath, "ion-2.5.0.bin");
+        File.WriteAllBytes(path, _image);
+        ConsoleHost.QueueAnswer(path);
+        Run("tap ChooseFirmwareFile");
+        Run("tap StartFirmwareUpdate");
+        HashSet<string> shown = new HashSet<string>();
+        Player.RunUntil(() =>
+        {
+            shown.Add(Status.text);
+            return Status.text.StartsWith("Firmware Update");
+        }, 20f);
+        return shown;
+    }
+
+    [Fact]
+    public void UpdateUploadsTheImageMarksItForTestAndResetsTheDevice()
+    {
+        HashSet<string> shown = Update(true);
+        Assert.Contains("Uploading Firmware: 6.8%", shown);
+        Assert.Contains("Firmware Update Complete", Run("show"));
+        Assert.Equal(_image, _ion.Smp.Slot1);
+        Assert.True(_ion.Smp.Slot1Pending && !_ion.Smp.Slot1Permanent);
+        Assert.Equal(1, _ion.Smp.Resets);
+        Assert.False(_ion.IsConnected);
+    }
+
+    [Fact]
+    public void SameFirmwareIsSkippedAndReportedAsSuccess()
+    {
+        _ion.Smp.Slot0 = _image;
+        HashSet<string> shown = Update(true);
+        Assert.Equal("Firmware Update Complete", Status.text);
+        Assert.DoesNotContain(shown, t => t.StartsWith("Uploading"));
+        Assert.Null(_ion.Smp.Slot1);
+        Assert.Equal(0, _ion.Smp.Resets);
+    }
+
+    [Fact]
+    public void StartingWithoutADeviceShowsTheFailure()
+    {
+        Update(false);
+        Assert.Equal("Firmware Update Failed: BLE not connected or SMP characteristic not ready.", Status.text);
+    }
+}

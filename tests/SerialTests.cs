@@ -1,0 +1,154 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using System.Threading;
+using IonSimulator;
+using SELDEREX;
+using SELDEREX.API;
+using SELDEREX.Data;
+using UnityEngine;
+using UnityEngine.Events;
+using Xunit;
+
+// The app against the serial stand-in on a pseudo-terminal.
+public class SerialTests : TestHost, IDisposable
+{
+    private readonly SerialIon _ion = new SerialIon(new IonDeviceModel { OdorPlaySeconds = 0.1f });
+
+    void IDisposable.Dispose()
+    {
+        base.Dispose();
+        _ion.Dispose();
+        Environment.SetEnvironmentVariable(SerialManager.ExtraPortsSetting, null);
+    }
+
+    /// <summary>Frames with a little real time each, so the port moves, until the condition holds.</summary>
+    private static bool Until(Func<bool> condition, float maxSeconds = 30f)
+    {
+        Stopwatch real = Stopwatch.StartNew();
+        double end = Time.time + maxSeconds;
+        while (!condition())
+        {
+            if (Time.time >= end || real.Elapsed.TotalSeconds > 5)
+            {
+                return false;
+            }
+
+            Player.Frame();
+            Thread.Sleep(1);
+        }
+
+        return true;
+    }
+
+    private ConnectionManager ConnectByPort()
+    {
+        ConnectionManager cm = new GameObject("ConnectionManager").AddComponent<ConnectionManager>();
+        Player.Frame();
+        cm.SetPreferredTransport(DeviceState.SERIAL_STATE, autoConnectSerial: false);
+        cm.Connect(_ion.PortName);
+        Assert.True(cm.isConnected);
+        return cm;
+    }
+
+    [Fact]
+    public void ConnectByPortCarriesNamesBatteryOdorAndStatus()
+    {
+        int connected = 0;
+        ConnectionManager cm = new GameObject("ConnectionManager").AddComponent<ConnectionManager>();
+        cm.OnBLEConnected.AddListener(() => connected++);
+        Player.Frame();
+        cm.SetPreferredTransport(DeviceState.SERIAL_STATE, autoConnectSerial: false);
+        cm.Connect(_ion.PortName);
+        Assert.Equal((true, 1, SELDEREXConnectionTransportMode.Serial), (cm.isConnected, connected, cm.ActiveTransportMode));
+        Assert.Equal(_ion.PortName, cm.GetDeviceName());
+
+        List<string> names = new List<string>();
+        UnityAction<string, int> onName = (name, channel) => names.Add(name);
+        SELDEREXMessage.OnScentNameReceived.AddListener(onName);
+        try
+        {
+            for (int channel = 0; channel < ConnectionManager.ScentChannelCount; channel++)
+            {
+                cm.SendData(MessageTypes.CARTRIDGE_SCENT_NAME_REQUEST, channel);
+            }
+
+            cm.RequestBatteryLevel();
+            Assert.True(Until(() => cm.LastBatteryPercent == 87));
+            Assert.Equal(_ion.Model.ChannelNames, names);
+        }
+        finally
+        {
+            SELDEREXMessage.OnScentNameReceived.RemoveListener(onName);
+        }
+
+        // The device's busy and ready frames gate the next odor command.
+        Assert.True(cm.PlayOdorByte(new OdorAsset { odorName = "Pine" }, 200));
+        Assert.True(Until(() => !cm.bIsDeviceReady));
+        Assert.True(Until(() => cm.CanAcceptNextOdorCommand));
+        Assert.Equal(("Pine", (byte)200), _ion.Model.PlayedOdors.Single());
+
+        _ion.SetErrors(IonDeviceModel.SleepError);
+        Assert.True(Until(() => cm.IsDeviceSleeping));
+        Assert.Equal(new[] { IonDeviceModel.SleepError }, cm.LatestErrorStatusBytes);
+    }
+
+    [Fact]
+    public void AutoConnectFindsTheListedPortOrFailsWithTheReason()
+    {
+        Environment.SetEnvironmentVariable(SerialManager.ExtraPortsSetting, _ion.PortName);
+        ConnectionManager cm = new GameObject("ConnectionManager").AddComponent<ConnectionManager>();
+        Player.Frame();
+        Assert.Contains(_ion.PortName, cm.GetAvailableSupportedSerialPorts());
+        cm.GlobalAutoConnect(allowBleFallback: false);
+        Assert.True(Until(() => cm.isConnected));
+        Assert.Equal((SELDEREXConnectionTransportMode.Serial, _ion.PortName), (cm.ActiveTransportMode, cm.GetDeviceName()));
+        cm.Disconnect();
+
+        Environment.SetEnvironmentVariable(SerialManager.ExtraPortsSetting, null);
+        string expected = cm.GetAvailableSerialPorts().Length == 0
+            ? ConnectionManager.SerialFailureNoPortsFound
+            : ConnectionManager.SerialFailureNoSupportedAdapter;
+        List<string> failures = new List<string>();
+        int bleFallbacks = 0;
+        cm.OnSerialAutoConnectFailed.AddListener(failures.Add);
+        cm.HandleBLEOnGlobalConnect.AddListener(() => bleFallbacks++);
+        cm.GlobalAutoConnect(allowBleFallback: false);
+        Assert.True(Until(() => failures.Count == 1));
+        Assert.Equal(expected, failures[0]);
+
+        cm.GlobalAutoConnect(allowBleFallback: true);
+        Assert.True(Until(() => bleFallbacks == 1));
+        Assert.Equal((1, DeviceState.BLE_STATE, expected), (failures.Count, cm.deviceState, cm.LastSerialAutoConnectFailureReason));
+    }
+
+    [Fact]
+    public void SilentDeviceEndsTheSession()
+    {
+        ConnectionManager cm = ConnectByPort();
+        int disconnected = 0;
+        cm.OnBLEDisconnected.AddListener(() => disconnected++);
+        cm.SerialNoDataGraceMs = 0;
+        cm.SerialProbeTimeoutMs = 250;
+        Player.Frame();
+
+        _ion.Answering = false;
+        cm.RequestBatteryLevel();
+        Assert.True(Until(() => !cm.isConnected));
+        Assert.Equal(1, disconnected);
+        Assert.StartsWith("Serial", cm.LastDisconnectReason);
+        Assert.True(Until(() => !_ion.PortOpen));
+    }
+
+    [Fact]
+    public void DisconnectClosesThePort()
+    {
+        ConnectionManager cm = ConnectByPort();
+        Assert.True(Until(() => _ion.PortOpen));
+        cm.Disconnect();
+        Assert.Equal((false, SELDEREXConnectionTransportMode.None), (cm.isConnected, cm.ActiveTransportMode));
+        Assert.True(Until(() => !_ion.PortOpen));
+        Assert.Equal(new byte[] { 0 }, _ion.Model.Received.Last().Skip(4).Take(1));
+    }
+}
