@@ -30,7 +30,7 @@ public class BleTests : SceneTest, IDisposable
 
     private IEnumerable<MessageTypes> Received => _ion.Model.Received.Select(f => (MessageTypes)f[1]);
 
-    /// <summary>Settings, Connect, then the ION's row, until the device is ready.</summary>
+    /// <summary>Settings, Connect, then the ION's row; returns once the device is ready and the requests made on connect are answered.</summary>
     private void ConnectFromList()
     {
         Run("tap SettingsButton");
@@ -38,6 +38,7 @@ public class BleTests : SceneTest, IDisposable
         Run("wait 0.5");
         Run("tap DeviceListItem(Clone)");
         Assert.True(Player.RunUntil(() => Cm.CanAcceptNextOdorCommand, 5f));
+        Run("wait 2");
     }
 
     [Fact]
@@ -74,8 +75,6 @@ public class BleTests : SceneTest, IDisposable
         Assert.False(Shown("NoConnectionBanner"));
         Assert.Contains("ConnectedDevice \"Connected to ION-0001\"", Run("show"));
         Assert.Equal("ION-0001", PlayerPrefs.GetString("LastIon"));
-
-        Run("wait 2");
         Assert.Equal(16, Received.Count(t => t == MessageTypes.CARTRIDGE_SCENT_NAME_REQUEST));
         Assert.Equal(_ion.Model.ChannelNames, DeviceStatus.instance.channelData.Select(c => c.name));
         Assert.False(Shown("DeviceSearch"));
@@ -215,7 +214,6 @@ public class BleTests : SceneTest, IDisposable
     public void QueueSendsOneFrameAtATimeAndMovesOnAfterASecondWithoutReply()
     {
         ConnectFromList();
-        Run("wait 2");
         _ion.Model.Errors.Add(IonDeviceModel.SleepError);
         int before = _ion.Model.Received.Count;
         DeviceStatus.instance.GetCartridgeSerial();

@@ -75,7 +75,7 @@ public class SerialTests : TestHost, IDisposable
             }
 
             cm.RequestBatteryLevel();
-            Assert.True(Until(() => cm.LastBatteryPercent == 87));
+            Assert.True(Until(() => cm.LastBatteryPercent == 87 && cm.CanAcceptNextOdorCommand));
             Assert.Equal(_ion.Model.ChannelNames, names);
         }
         finally
@@ -149,6 +149,7 @@ public class SerialTests : TestHost, IDisposable
         cm.Disconnect();
         Assert.Equal((false, SELDEREXConnectionTransportMode.None), (cm.isConnected, cm.ActiveTransportMode));
         Assert.True(Until(() => !_ion.PortOpen));
-        Assert.Equal(new byte[] { 0 }, _ion.Model.Received.Last().Skip(4).Take(1));
+        byte[] last = _ion.Model.Received.Last();
+        Assert.Equal((MessageTypes.DEVICE_SET_STATE, (byte)0), ((MessageTypes)last[1], last[4]));
     }
 }

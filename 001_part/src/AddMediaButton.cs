@@ -73,6 +73,10 @@ public class AddMediaButton : MonoBehaviour {
         newMedia.FilePath = path;
         //Add the filename parameter
         newMedia.SetMediaTitle(GetFileName(results[0]));
+        if (GetFileExtension(path) == ".mp3") {
+            FinishCreatingMedia(ref newMedia, results[0]);
+            return;
+        }
         // These handlers are added on every import and never removed, so each earlier import's
         // handlers also run on the shared player.
         MediaPlaybackManager.Instance.GetVideoPlayer().errorReceived += delegate (VideoPlayer source, string message) {
@@ -95,8 +99,6 @@ public class AddMediaButton : MonoBehaviour {
         };
         MediaPlaybackManager.Instance.GetVideoPlayer().frameReady += onFrameReady;
         string fileExtension = GetFileExtension(path);
-        // Only mp4 sets a URL and prepares; an mp3 never reaches frameReady here, so
-        // FinishCreatingMedia's audio branch is not reached from this path.
         if (fileExtension == ".mp4") {
             
             // The VideoPlayer needs a file URI for a local path.

@@ -55,9 +55,9 @@ using UnityEngine.UI;
         [UsedImplicitly]
         public void ShareJson()
         {
-            // Both sides of the condition test MyScenes. An empty scene list stops here before the
+            // With no scenes and no scents there is nothing to reset: this stops here before the
             // PIN is checked.
-            if (Singleton<SavedDataManager>.Instance.MyScenes.Count == 0 && Singleton<SavedDataManager>.Instance.MyScenes.Count == 0)
+            if (Singleton<SavedDataManager>.Instance.MyScenes.Count == 0 && Singleton<SavedDataManager>.Instance.UserScents.Count == 0)
             {
                 Debug.Log("User tried resetting application without content to send. Ignoring.");
                 inputField.transform.DOShakePosition(.25f, 10f);

@@ -56,8 +56,8 @@ public class ImportCSV : MonoBehaviour
             Debug.Log("Import File: NO valid File Path");
             return;
         }
-        // The shared formula is cleared first because every loader appends to its list.
-        _importedFormula.formulaDataList.Clear();
+        // Each import fills a new formula, so earlier library entries keep theirs.
+        _importedFormula = new SavedFormula();
         Debug.Log("Import Success");
 
         string extension = GetExension(path);
@@ -187,7 +187,7 @@ public class ImportCSV : MonoBehaviour
         for (int i = 0; i < firstLine.Count; i += 3) {
             odors.Add(firstLine[i].Trim(' '));
             intensities.Add(firstLine[i + 1].Trim(' '));
-            notes.Add(firstLine[i + 2]);
+            notes.Add(firstLine[i + 2].Trim(' '));
         }
         if (odors.Count != intensities.Count) {
             return false;
@@ -251,9 +251,8 @@ public class ImportCSV : MonoBehaviour
             writer.WriteLine(odorAsset.mixCount);
             writer.WriteLine(odorAsset.odorName);
             foreach (FormulaData data in odorAsset.formulasData) {
-                // Write, not WriteLine, joins every formula onto one line with no separator
-                // between them.
-                writer.Write(string.Format("{0}, {1}, {2}", data.odor, data.intensity, data.notes));
+                // Every odor, intensity pair goes on line four, each followed by a separator.
+                writer.Write(string.Format("{0}, {1}, ", data.odor, data.intensity));
             }
         }
     }

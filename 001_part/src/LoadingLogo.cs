@@ -118,7 +118,7 @@ public class LoadingLogo : MonoBehaviour
 
 
 
-        if (System.Enum.GetName(typeof(MessageTypes), response[1]) == "CARTRIDGE_SCENT_NAME_RESPONSE")
+        if (System.Enum.GetName(typeof(MessageTypes), response[1]) == "CARTRIDGE_SCENT_NAME_RESPONSE" && ScentDataResponseCount >= 0)
         {
            ScentDataResponseCount++;
             Debug.Log(ScentDataResponseCount);
@@ -127,8 +127,8 @@ public class LoadingLogo : MonoBehaviour
             if (ScentDataResponseCount > 15)
             {
                 StartCoroutine(DelayedKillLoading());
-                // Reset so later scent-name responses start a fresh count instead of firing again.
-                ScentDataResponseCount = 0;
+                // -1 stops the count until the next connection, so the MFG frequency screen's name requests do not fire it.
+                ScentDataResponseCount = -1;
             }
 
                 

@@ -35,9 +35,6 @@ public class MFG_Menu : MonoBehaviour
             case "ToggleDefault":
                 MfgFrequency.instance.ToggleDefault();
                 break;
-            case "Back":
-                ShowPanel(null);
-                break;
             default:
                 Debug.LogWarning("MFG_Menu: unknown action " + actionKey + " from " + sender.name);
                 break;

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using MPUIKIT;
+using SELDEREX;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -18,6 +19,7 @@ public partial class MainMobileFlowController : MonoBehaviour
     private const string PermissionsDontAllowButtonName = "PermissionsDontAllowButton";
     private const string NotificationAllowButtonName = "NotificationAllowButton";
     private const string NotificationDontAllowButtonName = "NotificationDontAllowButton";
+    private const string OnboardingSeenKey = "HasSeenOnboarding";
 
     private const float AssemblyGuideSwipeThresholdPixels = 64f;
     private const float AssemblyGuideHeaderHeight = 84f;
@@ -117,9 +119,26 @@ public partial class MainMobileFlowController : MonoBehaviour
     private Button notificationAllowBtn;
     private Button notificationDontAllowBtn;
 
+    /// <summary>The firmware image the app offers the device; null when it has none.</summary>
+    [SerializeField] private byte[] firmwareImage;
+    private Transform firmwareContent;
+    private TMP_Text firmwareProgressText;
+
     private void Start()
     {
+        // As with the intro: shown on every start until the user has once reached its end.
+        if (PlayerPrefs.GetInt(OnboardingSeenKey, 0) == 1)
+        {
+            gameObject.SetActive(false);
+            return;
+        }
+
         ShowWelcomePage();
+    }
+
+    private void OnDestroy()
+    {
+        StopFirmwareUpdateEvents();
     }
 
     /// <summary>Replaces the page on screen; the previous page and its dialogs are destroyed.</summary>
@@ -230,6 +249,160 @@ public partial class MainMobileFlowController : MonoBehaviour
         {
             AddOnboardingScrim(page);
             BuildNearbyDevicesPrompt(page);
+            permissionsAllowBtn.onClick.AddListener(StartDeviceSearch);
+            // Without the permission there is no search, so the page stays for another try.
+            permissionsDontAllowBtn.onClick.AddListener(ShowPermissionsPage);
+        });
+        ShowPage(page);
+    }
+
+    /// <summary>The app's device search (as the settings' Connect button) takes over until a device connects.</summary>
+    private void StartDeviceSearch()
+    {
+        ShowPage(null);
+        if (ConnectionManager.instance.isConnected)
+        {
+            ShowConnectedPage();
+            return;
+        }
+
+        ConnectionManager.instance.OnBLEConnected.AddListener(ShowConnectedPage);
+        AppManager.Instance.OnConnectBtnPressed.Invoke();
+    }
+
+    private void ShowConnectedPage()
+    {
+        ConnectionManager.instance.OnBLEConnected.RemoveListener(ShowConnectedPage);
+        RectTransform page = CreateOnboardingPageRoot("Page Connected", transform);
+        RectTransform content = CreateOnboardingMainContent(page, 58f, 112f);
+        ConfigureVerticalLayout(content, 32f, 0, 0, 0, 0, true);
+        BuildConnectedProgressBar(content);
+        BuildConnectedCard(content);
+        BuildConnectedDeviceImage(content);
+        content.Find("Card Omara Connected/Text/Text Header").GetComponent<TMP_Text>().text = ConnectionManager.instance.GetDeviceName() + " connected!";
+        CreateOnboardingPrimaryButton(page, "ConnectedContinueButton", "Continue").onClick.AddListener(ShowNotificationPage);
+        ShowPage(page);
+    }
+
+    private void ShowNotificationPage()
+    {
+        RectTransform page = CreateOnboardingPageRoot("Page Notifications", transform);
+        BuildNotificationPermissionContent(page);
+        CreateOnboardingPrimaryButton(page, "NotificationContinueButton", "Continue").onClick.AddListener(() =>
+        {
+            AddOnboardingScrim(page);
+            BuildAndroidNotificationPrompt(page);
+            notificationAllowBtn.onClick.AddListener(ShowFirmwareCheckPage);
+            notificationDontAllowBtn.onClick.AddListener(ShowFirmwareCheckPage);
+        });
+        ShowPage(page);
+    }
+
+    /// <summary>MCUBootDFU compares the app's image with the device's slot 0 and updates when they differ.</summary>
+    private void ShowFirmwareCheckPage()
+    {
+        RectTransform page = CreateFirmwareCheckBasePage("Page Firmware Check", transform);
+        ShowPage(page);
+        firmwareContent = page.Find("Main Content/Content");
+        firmwareProgressText = null;
+        if (firmwareImage == null)
+        {
+            HandleFirmwareFailed("This app has no firmware image to compare with the device's.");
+            return;
+        }
+
+        MCUBootDFU.OnDfuProgress += HandleFirmwareProgress;
+        MCUBootDFU.OnDfuFinished += HandleFirmwareFinished;
+        MCUBootDFU.OnDfuFailed += HandleFirmwareFailed;
+        MCUBootDFU.Instance.SubscribeForFirmwareUpdate();
+        MCUBootDFU.Instance.StartCoroutine(MCUBootDFU.Instance.PerformDFU(firmwareImage));
+    }
+
+    private void HandleFirmwareProgress(float progress)
+    {
+        if (firmwareProgressText == null)
+        {
+            firmwareProgressText = ReplaceFirmwareCard(BuildUpdatingCard).Find("Loading Bar/Text Progress").GetComponent<TMP_Text>();
+        }
+
+        firmwareProgressText.text = Mathf.RoundToInt(progress * 100f) + "%";
+    }
+
+    private void HandleFirmwareFinished(bool success)
+    {
+        // A failure has already been shown by HandleFirmwareFailed.
+        if (!success)
+        {
+            return;
+        }
+
+        StopFirmwareUpdateEvents();
+        if (firmwareProgressText != null)
+        {
+            firmwareProgressText.text = "Done";
+        }
+        else
+        {
+            // Finished without uploading: the device already runs the app's image.
+            firmwareContent.Find("Card Checking Updates/Text/Text Header").GetComponent<TMP_Text>().text = "Your firmware is up to date";
+        }
+
+        AddFirmwareContinueButton();
+    }
+
+    private void HandleFirmwareFailed(string error)
+    {
+        StopFirmwareUpdateEvents();
+        ReplaceFirmwareCard(card => BuildOnboardingErrorCard(card, "Something went wrong", error, 160f));
+        AddFirmwareContinueButton();
+    }
+
+    private void StopFirmwareUpdateEvents()
+    {
+        MCUBootDFU.OnDfuProgress -= HandleFirmwareProgress;
+        MCUBootDFU.OnDfuFinished -= HandleFirmwareFinished;
+        MCUBootDFU.OnDfuFailed -= HandleFirmwareFailed;
+    }
+
+    /// <summary>Builds a card in place of the firmware page's first card and returns it.</summary>
+    private Transform ReplaceFirmwareCard(System.Action<Transform> build)
+    {
+        Transform previous = firmwareContent.GetChild(0);
+        build(firmwareContent);
+        Transform card = firmwareContent.GetChild(firmwareContent.childCount - 1);
+        card.SetAsFirstSibling();
+        DestroyUnityObject(previous.gameObject);
+        return card;
+    }
+
+    private void AddFirmwareContinueButton()
+    {
+        CreateOnboardingPrimaryButton(currentPage, "FirmwareContinueButton", "Continue").onClick.AddListener(ShowAlmostTherePage);
+    }
+
+    private void ShowAlmostTherePage()
+    {
+        RectTransform page = CreateOnboardingPageRoot("Page Almost There", transform);
+        RectTransform content = CreateOnboardingMainContent(page, 58f, 112f);
+        ConfigureVerticalLayout(content, 16f, 0, 0, 0, 0, true);
+        BuildOliverFigure(content);
+        BuildAlmostThereSpeechBubble(content);
+        CreateOnboardingPrimaryButton(page, "AlmostThereContinueButton", "Continue").onClick.AddListener(ShowAllDonePage);
+        ShowPage(page);
+    }
+
+    private void ShowAllDonePage()
+    {
+        RectTransform page = CreateOnboardingPageRoot("Page All Done", transform);
+        RectTransform content = CreateOnboardingMainContent(page, 58f, 112f);
+        ConfigureVerticalLayout(content, 24f, 0, 0, 0, 0, true);
+        BuildOnboardingTextBlock(content, "All done!", "Your Omara is set up and ready.", 28f, 24f);
+        BuildAllDoneCheckVisual(content);
+        BuildAllDoneTipCard(content);
+        CreateOnboardingPrimaryButton(page, "AllDoneButton", "Let's go").onClick.AddListener(() =>
+        {
+            PlayerPrefs.SetInt(OnboardingSeenKey, 1);
+            gameObject.SetActive(false);
         });
         ShowPage(page);
     }

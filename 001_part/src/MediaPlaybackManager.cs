@@ -27,6 +27,25 @@ public class MediaPlaybackManager : Singleton<MediaPlaybackManager>
         return audioSource;
     }
 
+    /// <summary>
+    /// Puts a media item's clip on the player its type needs, for the scene being made.
+    /// </summary>
+    public void SelectMedia(SELDEREXMedia media)
+    {
+        if (media.CurrentMediaType == SELDEREX.MediaType.Video)
+        {
+            audioSource.Stop();
+            videoPlayer.clip = media.GetVideoClip();
+            CurrentMediaType = MediaType.Video;
+        }
+        else
+        {
+            videoPlayer.Stop();
+            audioSource.clip = media.GetAudioClip();
+            CurrentMediaType = MediaType.Audio;
+        }
+    }
+
     public void PlayVideo(VideoClip clip)
     {
         audioSource.Stop();

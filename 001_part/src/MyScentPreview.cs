@@ -20,8 +20,7 @@ public class MyScentPreview : MonoBehaviour
     bool isPlaying;
 
     /// <summary>
-    /// Listeners are added on every enable; the share lambda is never removed, so each re-enable
-    /// adds another export call.
+    /// Listeners are added on every enable and removed on disable.
     /// </summary>
     private void OnEnable()
     {
@@ -38,6 +37,7 @@ public class MyScentPreview : MonoBehaviour
     {
         openScentButton.onClick.RemoveListener(EditCurrentScent);
         previewScentButton.onClick.RemoveListener(PreviewScent);
+        shareButton.onClick.RemoveAllListeners();
     }
 
     /// <summary>

@@ -1,7 +1,7 @@
 using UnityEngine;
 
 /// <summary>
-/// Holds whether the app is laid out in portrait; read by the screens that swap layouts.
+/// Follows the screen's shape and lays the main menu out in its portrait or landscape copy.
 /// </summary>
 public class Orientation : MonoBehaviour
 {
@@ -9,8 +9,28 @@ public class Orientation : MonoBehaviour
 
     public bool isPortrait = true;
 
+    [SerializeField] MainMenu mainMenu;
+
+    bool applied;
+
     private void Awake()
     {
         instance = this;
+    }
+
+    private void Update()
+    {
+        bool portrait = Screen.height >= Screen.width;
+        if (applied && portrait == isPortrait)
+        {
+            return;
+        }
+
+        applied = true;
+        isPortrait = portrait;
+        if (mainMenu != null)
+        {
+            mainMenu.ChangeOrientation();
+        }
     }
 }

@@ -199,7 +199,7 @@ public class SavedDataManager : Singleton<SavedDataManager>, ISaveable
         string translation = JsonUtility.ToJson(query);
 
         //save to file manager
-        FileManager.ExportOMDFile(filename, translation);
+        FileManager.ExportScentFile(filename, translation);
         Debug.Log(translation);
     }
 

@@ -27,10 +27,10 @@ public class ScentPercentagePreview : MonoBehaviour
     }
 
     /// <summary>
-    /// Assigns only the local parameter; percentText is never updated.
+    /// Shows the slider's (snapped) value as a whole percentage.
     /// </summary>
     public void UpdatePercentage(float value)
     {
-        value = _slider.value;
+        percentText.text = Mathf.RoundToInt(_slider.value) + "%";
     }
 }

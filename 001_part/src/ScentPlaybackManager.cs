@@ -98,17 +98,25 @@ public class ScentPlaybackManager : Singleton<ScentPlaybackManager>
         }
     }
 
+    /// <summary>
+    /// Each send interval, plays the formula's odors on the device one after another, each at its
+    /// intensity (0-255) once the device is ready, until the duration has passed.
+    /// </summary>
     IEnumerator PlayBursts(SavedFormula formula, float duration)
     {
-        OdorAsset mix = new OdorAsset { odorName = formula.name, formulasData = formula.formulaDataList };
-        float elapsed = 0f;
+        ConnectionManager device = ConnectionManager.instance;
+        float end = Time.time + duration;
         do
         {
-            ConnectionManager.instance.PlayOdorNormalized(mix, 1f);
-            yield return new WaitForSeconds(BurstUpdateInterval);
-            elapsed += BurstUpdateInterval;
+            float next = Time.time + BurstUpdateInterval;
+            foreach (FormulaData data in formula.formulaDataList.Where(d => d.intensity > 0))
+            {
+                yield return new WaitUntil(() => device.CanAcceptNextOdorCommand || !device.isConnected);
+                device.PlayOdorByte(new OdorAsset { odorName = data.odor }, (byte)Mathf.Min(data.intensity, 255));
+            }
+            yield return new WaitForSeconds(next - Time.time);
         }
-        while (BurstUpdateInterval > 0 && elapsed < duration);
+        while (BurstUpdateInterval > 0 && Time.time < end);
     }
 
     public void StopSmellPlayback()

@@ -47,8 +47,8 @@ public class ScentSliderElement : MonoBehaviour
     }
 
     /// <summary>
-    /// Both branches enable the preview button; only an existing scent with a nonzero value
-    /// refreshes the percentage.
+    /// Only an existing scent with a nonzero value enables the preview button and refreshes the
+    /// percentage.
     /// </summary>
     void CheckInitialValue()
     {
@@ -59,12 +59,13 @@ public class ScentSliderElement : MonoBehaviour
         }
         else
         {
-            playPreviewButton.interactable = true;
+            playPreviewButton.interactable = false;
         }
     }
 
     /// <summary>
-    /// Only rewrites the field, never the slider; e.g. "150" becomes "100" and "42.7" becomes "42".
+    /// Moves the slider to the typed value and shows the slider's value; e.g. "150" gives 100 and
+    /// "42.7" gives 40 (snapped).
     /// </summary>
     void UpdateSliderOnInputChanged(string input)
     {
@@ -78,8 +79,9 @@ public class ScentSliderElement : MonoBehaviour
             if (inputValue > 100f) { inputValue = 100f; }
             if (inputValue < 0f) { inputValue = 0f; }
 
-            // .text => floor it again, so the field remains an integer
-            IntensityInput.text = Mathf.FloorToInt(inputValue).ToString();
+            // floor it, so the slider snaps from an integer; the field shows where it landed
+            _slider.value = Mathf.FloorToInt(inputValue);
+            IntensityInput.text = _slider.value.ToString();
         }
         else
         {

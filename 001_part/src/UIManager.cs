@@ -28,12 +28,14 @@ public class UIManager : Singleton<UIManager>
     [SerializeField] Transform libraryScentsContent;
     [SerializeField] Transform presetScentsContent;
     [SerializeField] Transform mediaQueueContent;
+    [SerializeField] MainPanelTransitioner sceneEditorPanel;
 
     [SerializeField] GameObject deleteSceneModal;
     [SerializeField] GameObject discardScentModal;
     [SerializeField] GameObject overwritePopUp;
     [SerializeField] GameObject saveScenePopUp;
     [SerializeField] GameObject fullscreenMediaPopUp;
+    [SerializeField] TMP_Text fullscreenTitle;
     [SerializeField] TMP_InputField saveSceneNameInput;
     [SerializeField] TMP_Dropdown saveSceneCategoryDropdown;
 
@@ -45,19 +47,45 @@ public class UIManager : Singleton<UIManager>
     private void Start()
     {
         ClearUserContent();
-        ReinitalizeExplore();
         foreach (SavedFormula formula in Singleton<PresetLibraryManager>.Instance.GetBuiltInScents())
         {
             SelderexLibraryScentPreivew row = Instantiate(presetScentTemplate, presetScentsContent);
             row.InitializeUserScentPreview(formula.name, formula);
+            NameRowButtons(row, formula.name);
             row.gameObject.SetActive(true);
         }
     }
 
     #region Lists
 
-    public void AddNewSceneToSceneLibrary() => ReinitalizeUserScenes();
-    public void UpdateEditedScene(int index) => ReinitalizeUserScenes();
+    public void AddNewSceneToSceneLibrary() => OnSceneSaved();
+    public void UpdateEditedScene(int index) => OnSceneSaved();
+
+    /// <summary>
+    /// A saved scene leaves the editor empty, with nothing to discard.
+    /// </summary>
+    void OnSceneSaved()
+    {
+        ScentPlaybackManager.Instance.scentTimeline.Clear();
+        ReinitalizeUserScenes();
+    }
+
+    /// <summary>
+    /// A My Scenes card's Edit: opens the scene editor on the scene; its save then overwrites it.
+    /// </summary>
+    public void EditScene(OMD omd)
+    {
+        Singleton<TimelineManager>.Instance.isEditingScene = true;
+        Singleton<TimelineManager>.Instance.indexToEdit = Singleton<SavedDataManager>.Instance.GetOMDIndexByName(omd.OMDSceneName);
+        ScentPlaybackManager.Instance.scentTimeline.Load(omd);
+        MainPanelTransitioner current = Singleton<AppManager>.Instance.appStateMachine.currentHomePanel;
+        if (current != sceneEditorPanel)
+        {
+            current.AnimateForward();
+            sceneEditorPanel.gameObject.SetActive(true);
+        }
+    }
+
     public void AddNewBookmark() => ReinitalizeBookmarks();
     public void RemoveBookmarkAtIndex(int index) => ReinitalizeBookmarks();
     public void AddNewUserScent() => ReinitializeFormulas();
@@ -96,7 +124,7 @@ public class UIManager : Singleton<UIManager>
         {
             if (omd.IsPublished)
             {
-                AddExploreCard(omd);
+                AddSceneCard(exploreContent, omd, false);
             }
         }
     }
@@ -109,11 +137,26 @@ public class UIManager : Singleton<UIManager>
         {
             MyScentPreview myScent = Instantiate(myScentTemplate, myScentsContent);
             myScent.InitializeUserPreviewScent(formula.name, formula);
+            // The template's Add button calls AddOdor from the inspector, which a copy here does not keep.
+            myScent.transform.Find("Add").GetComponent<Button>().onClick.AddListener(myScent.AddOdor);
+            NameRowButtons(myScent, formula.name);
             myScent.gameObject.SetActive(true);
 
             UserScentLibraryPreview libraryScent = Instantiate(libraryScentTemplate, libraryScentsContent);
             libraryScent.InitializeUserScentPreview(formula.name, formula);
+            NameRowButtons(libraryScent, formula.name);
             libraryScent.gameObject.SetActive(true);
+        }
+    }
+
+    /// <summary>
+    /// A scent row's buttons take the scent's name ("Edit Rose"), so each row can be tapped by name.
+    /// </summary>
+    static void NameRowButtons(Component row, string scentName)
+    {
+        foreach (Button button in row.GetComponentsInChildren<Button>(true))
+        {
+            button.name += " " + scentName;
         }
     }
 
@@ -121,6 +164,7 @@ public class UIManager : Singleton<UIManager>
     {
         ReinitalizeUserScenes();
         ReinitalizeBookmarks();
+        ReinitalizeExplore();
         ReinitializeFormulas();
     }
 
@@ -128,14 +172,17 @@ public class UIManager : Singleton<UIManager>
     public void AddAudioPreviewElement(SELDEREXMedia media) => AddMediaCard(media);
 
     /// <summary>
-    /// A media queue card shows the title in its text and the thumbnail in its "Thumbnail" child.
+    /// A media queue card, named and titled after the media, shows its thumbnail and kind; a tap puts it on the timeline.
     /// </summary>
     void AddMediaCard(SELDEREXMedia media)
     {
         GameObject card = Instantiate(mediaPreviewTemplate, mediaQueueContent);
+        card.name = media.GetTitle();
         card.SetActive(true);
-        card.GetComponentInChildren<TMP_Text>().text = media.GetTitle();
+        card.GetComponentInChildren<TMP_Text>(true).text = media.GetTitle();
         card.transform.Find("Thumbnail").GetComponent<Image>().sprite = media.GetThumbnail();
+        card.transform.Find("MediaKind").GetComponent<TMP_Text>().text = media.CurrentMediaType.ToString();
+        card.GetComponent<Button>().onClick.AddListener(() => ScentPlaybackManager.Instance.scentTimeline.SetMedia(media));
     }
 
     void AddSceneCard(Transform content, OMD omd, bool isUserScene)
@@ -144,6 +191,12 @@ public class UIManager : Singleton<UIManager>
         ScenePreview card = Instantiate(scenePreviewTemplate, content);
         card.SetupVisuals(omd, omd.OMDSceneName, omd.CategoryType.ToString(), FormatDuration(media),
             omd.CreationDate, media?.GetThumbnail(), omd.userAvatar, omd.username, isUserScene);
+        if (isUserScene)
+        {
+            // The template's Edit button calls EditScene from the inspector, which a copy here does not keep.
+            card.transform.Find("MySceneOptions/EditScene").GetComponent<Button>().onClick.AddListener(() => EditScene(omd));
+        }
+        NameRowButtons(card, omd.OMDSceneName);
         card.gameObject.SetActive(true);
     }
 
@@ -153,14 +206,7 @@ public class UIManager : Singleton<UIManager>
         ExploreScenePreview card = Instantiate(explorePreviewTemplate, exploreContent);
         card.InitializeExploreSceneVisuals(omd, omd.OMDSceneName, omd.CategoryType.ToString(), FormatDuration(media),
             omd.CreationDate, media?.GetThumbnail());
-        if (Singleton<SavedDataManager>.Instance.BookmarkedScenes.Exists(x => x.OMDSceneName == omd.OMDSceneName))
-        {
-            card.SetBookMarkActive();
-        }
-        else
-        {
-            card.SetBookmarkInactive();
-        }
+        NameRowButtons(card, omd.OMDSceneName);
         card.gameObject.SetActive(true);
         return card;
     }
@@ -211,12 +257,14 @@ public class UIManager : Singleton<UIManager>
 
     public void ShowFullscreenVideoScentPreview(VideoClip clip, OMD omd)
     {
+        fullscreenTitle.text = omd.OMDSceneName;
         MediaPlaybackManager.Instance.PlayVideo(clip);
         ScentPlaybackManager.Instance.PlaySceneScents(omd);
     }
 
     public void ShowFullscreenVideoScentPreview(AudioClip clip, OMD omd)
     {
+        fullscreenTitle.text = omd.OMDSceneName;
         MediaPlaybackManager.Instance.PlayAudio(clip);
         ScentPlaybackManager.Instance.PlaySceneScents(omd);
     }

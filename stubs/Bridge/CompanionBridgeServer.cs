@@ -58,11 +58,26 @@ namespace IonSimulator
         /// <summary>The BLE identifier the Companion reports (as the BLE stand-in makes it from the name).</summary>
         public string DeviceId => new Guid(MD5.HashData(Encoding.UTF8.GetBytes(Device.Name))).ToString().ToUpperInvariant();
 
-        /// <summary>Starts a bridge to a new device on the port in SELDEREX_COMPANION_BRIDGE_PORT; null when unset.</summary>
+        /// <summary>
+        /// Starts a bridge to a new device on the port in SELDEREX_COMPANION_BRIDGE_PORT (null when unset). Its socket
+        /// runs in real time, so from then on each frame of the player also lasts its FrameTime in real time.
+        /// </summary>
         public static CompanionBridgeServer StartFromSetting()
         {
             string port = Environment.GetEnvironmentVariable(PortSetting);
-            return string.IsNullOrEmpty(port) ? null : new CompanionBridgeServer(new IonDeviceModel(), int.Parse(port));
+            if (string.IsNullOrEmpty(port))
+            {
+                return null;
+            }
+
+            System.Diagnostics.Stopwatch frame = System.Diagnostics.Stopwatch.StartNew();
+            UnityEngine.StandInRunner.Current.Add(() =>
+            {
+                Thread.Sleep(Math.Max(0, (int)(UnityEngine.Player.FrameTime * 1000 - frame.ElapsedMilliseconds)));
+                frame.Restart();
+                return false;
+            });
+            return new CompanionBridgeServer(new IonDeviceModel(), int.Parse(port));
         }
 
         /// <summary>Changes the device and sends what it reports, e.g. Notify(d => d.SetBattery(40)).</summary>

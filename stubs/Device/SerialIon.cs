@@ -2,6 +2,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
 
@@ -61,11 +62,26 @@ namespace IonSimulator
         /// <summary>Whether the app holds the port open (the slave side has an open file).</summary>
         public bool PortOpen { get; private set; }
 
-        /// <summary>Starts a device whose port is linked at the path in SELDEREX_SERIAL_ION; null when unset.</summary>
+        /// <summary>
+        /// Starts a device whose port is linked at the path in SELDEREX_SERIAL_ION (null when unset). Its port runs in
+        /// real time, so from then on each frame of the player also lasts its FrameTime in real time.
+        /// </summary>
         public static SerialIon StartFromSetting()
         {
             string path = Environment.GetEnvironmentVariable(PortSetting);
-            return string.IsNullOrEmpty(path) ? null : new SerialIon(new IonDeviceModel(), path);
+            if (string.IsNullOrEmpty(path))
+            {
+                return null;
+            }
+
+            Stopwatch frame = Stopwatch.StartNew();
+            UnityEngine.StandInRunner.Current.Add(() =>
+            {
+                Thread.Sleep(Math.Max(0, (int)(UnityEngine.Player.FrameTime * 1000 - frame.ElapsedMilliseconds)));
+                frame.Restart();
+                return false;
+            });
+            return new SerialIon(new IonDeviceModel(), path);
         }
 
         /// <summary>Sets the error codes and sends them, e.g. SetErrors(IonDeviceModel.SleepError).</summary>
@@ -110,7 +126,12 @@ namespace IonSimulator
                     {
                         byte[] data = new byte[n];
                         Array.Copy(buffer, data, n);
+                        int before = Model.PlayedOdors.Count;
                         Model.Receive(data).ForEach(Write);
+                        foreach (var (odor, intensity) in Model.PlayedOdors.Skip(before))
+                        {
+                            UnityEngine.Debug.Log($"[Serial {Model.Name}] plays {odor} at intensity {intensity}");
+                        }
                     }
 
                     Model.Advance((float)clock.Elapsed.TotalSeconds).ForEach(Write);

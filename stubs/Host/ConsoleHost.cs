@@ -1,10 +1,11 @@
-// Stand-in host console (not a Unity API): plays the stand-in player from typed commands (tap, type, set, wait, show, quit).
+// Stand-in host console (not a Unity API): plays the stand-in player from typed commands (tap, type, set, swipe, wait, show, quit).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Text;
 using TMPro;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
 namespace UnityEngine
@@ -64,6 +65,9 @@ namespace UnityEngine
                     }
 
                     break;
+                case "swipe":
+                    Swipe(SplitName(rest, out string direction), direction, output);
+                    break;
                 case "wait":
                     if (float.TryParse(rest, NumberStyles.Float, CultureInfo.InvariantCulture, out float seconds))
                     {
@@ -87,7 +91,7 @@ namespace UnityEngine
                     Player.Quit();
                     break;
                 default:
-                    output.AppendLine("unknown command: " + command + " (tap, type, set, wait, show, quit)");
+                    output.AppendLine("unknown command: " + command + " (tap, type, set, swipe, wait, show, quit)");
                     break;
             }
 
@@ -151,6 +155,29 @@ namespace UnityEngine
             }
         }
 
+        /// <summary>A quick drag a third of the screen wide, from its centre, over the named object's drag handlers.</summary>
+        private static void Swipe(string name, string direction, StringBuilder output)
+        {
+            int i = Array.IndexOf(new[] { "left", "right", "up", "down" }, direction);
+            if (i < 0)
+            {
+                output.AppendLine("swipe needs NAME and left, right, up or down");
+                return;
+            }
+
+            GameObject target = FindActive(name, go => go.GetComponent<IBeginDragHandler>() != null, output);
+            if (target == null)
+            {
+                return;
+            }
+
+            Vector2 start = new Vector2(Screen.width, Screen.height) / 2f;
+            Vector2 end = start + new[] { new Vector2(-1f, 0f), new Vector2(1f, 0f), new Vector2(0f, 1f), new Vector2(0f, -1f) }[i] * (Screen.width / 3f);
+            Array.ForEach(target.GetComponents<IBeginDragHandler>(), h => h.OnBeginDrag(new PointerEventData(null) { position = start }));
+            Array.ForEach(target.GetComponents<IDragHandler>(), h => h.OnDrag(new PointerEventData(null) { position = end }));
+            Array.ForEach(target.GetComponents<IEndDragHandler>(), h => h.OnEndDrag(new PointerEventData(null) { position = end }));
+        }
+
         private static void Type(string name, string text, StringBuilder output)
         {
             GameObject target = FindActive(name, go => go.GetComponent<TMP_InputField>() != null, output);
@@ -182,7 +209,12 @@ namespace UnityEngine
             Slider slider = target.GetComponent<Slider>();
             Toggle toggle = target.GetComponent<Toggle>();
             TMP_Dropdown dropdown = target.GetComponent<TMP_Dropdown>();
-            if (slider != null && float.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out float number))
+            Selectable selectable = target.GetComponent<Selectable>();
+            if (!selectable.enabled || !selectable.IsInteractable())
+            {
+                output.AppendLine(name + " is not interactable");
+            }
+            else if (slider != null && float.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out float number))
             {
                 slider.value = number;
             }

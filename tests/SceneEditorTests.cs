@@ -1,0 +1,125 @@
+using System;
+using System.IO;
+using System.Linq;
+using SELDEREX.Data;
+using TMPro;
+using UnityEngine;
+using Xunit;
+
+public class SceneEditorTests : SceneTest
+{
+    public SceneEditorTests()
+    {
+        PlayerPrefs.SetInt("isDevModeEnabled", 1);
+        Restart();
+        Run("tap Media");
+        Run("wait 1");
+    }
+
+    string Text(string name) => Find(name).GetComponent<TMP_Text>().text;
+
+    [Fact]
+    public void AddMediaQueuesAVideoCardAndAnAudioCard()
+    {
+        string video = Path.Combine(DataPath, "Beach.mp4"), audio = Path.Combine(DataPath, "Waves.mp3");
+        foreach (string file in new[] { video, audio })
+        {
+            File.WriteAllBytes(file, new byte[8]);
+            ConsoleHost.QueueAnswer(file);
+            Run("tap AddMediaButton");
+            Run("wait 0.1");
+        }
+
+        Assert.Contains("Beach \"Beach\" [button]", Run("show"));
+        Assert.Equal("Video", Find("Beach").transform.Find("MediaKind").GetComponent<TMP_Text>().text);
+        Assert.Equal("Audio", Find("Waves").transform.Find("MediaKind").GetComponent<TMP_Text>().text);
+    }
+
+    [Fact]
+    public void SceneWithTwoScentsIsSavedFirstInMyScenesAndInTheDataFile()
+    {
+        SavedDataManager.Instance.MyScenes.Add(new OMD { OMDSceneName = "Dawn", MediaFileName = "forest" });
+        Run("tap Ocean");
+        Run("tap Scents");
+        Run("wait 1");
+        Run("set MyScentsToggle false");
+        Run("tap \"Add Forest Walk\"");
+        Run("tap \"Add Sea Breeze\"");
+        Run("tap Media");
+        Run("wait 1");
+        Run("tap TimelineSaveButton");
+        Run("tap SaveButton");
+        Assert.True(Shown("SaveScenePopUp"));
+        Run("type SceneNameInput Dusk");
+        Run("set SceneCategory MetaMemory");
+        Run("tap SaveButton");
+        Assert.False(Shown("SaveScenePopUp"));
+        Assert.Contains("TimelineSaveButton \"Save\" [button, disabled]", Run("show"));
+
+        Run("tap Forest");
+        ScentPlaybackManager.Instance.AdjustScentWithFormula(new SavedFormula { name = "Pine" });
+        Run("tap TimelineSaveButton");
+        Run("type SceneNameInput Dawn");
+        Run("tap SaveButton");
+        Assert.True(Shown("SaveScenePopUp"));
+
+        Restart();
+        Assert.Contains("\"Dusk\"", File.ReadAllText(Path.Combine(DataPath, "UserScenes.dat")));
+        Assert.Equal(new[] { "Dusk", "Dawn" }, SavedDataManager.Instance.MyScenes.Select(x => x.OMDSceneName));
+        OMD scene = SavedDataManager.Instance.MyScenes[0];
+        Assert.Equal(("Dusk", "ocean", SELDEREX.MediaType.Video, CategoryType.MetaMemory, DateTime.Now.ToString("MM/dd/yyyy"), "Guest"),
+            (scene.OMDSceneName, scene.MediaFileName, scene.MediaType, scene.CategoryType, scene.CreationDate, scene.username));
+        Assert.Equal(new[] { ("Forest Walk", 0f), ("Sea Breeze", 1f) }, scene.TimedOdors.Select(o => (o.formula.name, o.startTime)));
+        Assert.Equal("Dusk", Find("MyScenesContent").transform.GetChild(0).Find("SceneTitle").GetComponent<TMP_Text>().text);
+    }
+
+    [Fact]
+    public void EditedSceneIsOverwrittenKeepingNameCategoryPublishStateAndAuthor()
+    {
+        TimedOdor[] odors = { new TimedOdor { formula = new SavedFormula { name = "Pine" }, duration = 1f } };
+        SavedDataManager.Instance.MyScenes.Add(new OMD("Dusk", odors.ToList(), SELDEREX.MediaType.Audio, CategoryType.MetaMemory,
+            "01/02/2025", "rain", ".mp3", "rain.mp3", false, "Ann", null, true));
+        UIManager.Instance.ReinitalizeUserScenes();
+        Run("tap Scenes");
+        Run("wait 1");
+        Run("tap \"SceneOptions Dusk\"");
+        Run("tap \"EditScene Dusk\"");
+        Run("wait 1");
+        Assert.True(Shown("MediaPanel") && !Shown("ScenesPanel"));
+        Assert.Equal("Rain", Text("TimelineMedia"));
+        Run("tap TimelineCancelButton");
+        Run("wait 1");
+        Assert.False(TimelineManager.Instance.isEditingScene || Shown("MediaPanel"));
+        Run("tap Scenes");
+        Run("wait 1");
+        Run("tap \"SceneOptions Dusk\"");
+        Run("tap \"EditScene Dusk\"");
+        ScentPlaybackManager.Instance.AdjustScentWithFormula(new SavedFormula { name = "Mint" });
+        Run("tap TimelineSaveButton");
+        Run("tap OverwriteButton");
+
+        OMD scene = Assert.Single(SavedDataManager.Instance.MyScenes);
+        Assert.Equal(("Dusk", CategoryType.MetaMemory, false, "Ann", SELDEREX.MediaType.Audio), (scene.OMDSceneName, scene.CategoryType, scene.IsPublished, scene.username, scene.MediaType));
+        Assert.Equal(new[] { "Pine", "Mint" }, scene.TimedOdors.Select(o => o.formula.name));
+        Assert.False(TimelineManager.Instance.isEditingScene || Shown("OverwritePopUp"));
+    }
+
+    [Fact]
+    public void CancelAsksToDiscardOnlyWhenThereAreChanges()
+    {
+        Run("tap TimelineCancelButton");
+        Run("wait 1");
+        Assert.True(Shown("HomePanel") && !Shown("MediaPanel"));
+        Run("tap Media");
+        Run("wait 1");
+        Run("tap Forest");
+        Assert.Equal("Forest", Text("TimelineMedia"));
+        Run("tap TimelineCancelButton");
+        Run("wait 1");
+        Assert.True(Shown("DiscardChangesPopUp") && Shown("MediaPanel"));
+        Run("tap DiscardChanges");
+        Run("wait 1");
+        Assert.True(Shown("HomePanel") && !Shown("MediaPanel"));
+        Assert.Equal("", Text("TimelineMedia"));
+    }
+}
