@@ -8,11 +8,5 @@ if (args.Length > 0 && args[0] == "admin") AdminAppScene.Build(); else MobileApp
 IonSimulator.CompanionBridgeServer bridge = IonSimulator.CompanionBridgeServer.StartFromSetting();
 if (bridge != null) SELDEREX.ConnectionManager.instance.CompanionBridgeUrl = bridge.Url;
 IonSimulator.SerialIon serialIon = IonSimulator.SerialIon.StartFromSetting();
-if (serialIon != null)
-{
-    // Once every Start has run, the app searches the ports it lists (SELDEREX_SERIAL_PORTS) for the serial ION.
-    Player.Frames(2);
-    SELDEREX.ConnectionManager.instance.GlobalAutoConnect(false);
-}
 
 ConsoleHost.Run(Console.In);

@@ -152,4 +152,16 @@ public class SerialTests : TestHost, IDisposable
         byte[] last = _ion.Model.Received.Last();
         Assert.Equal((MessageTypes.DEVICE_SET_STATE, (byte)0), ((MessageTypes)last[1], last[4]));
     }
+
+    [Fact]
+    public void AdminSerialButtonConnectsToTheListedPort()
+    {
+        Environment.SetEnvironmentVariable(SerialManager.ExtraPortsSetting, _ion.PortName);
+        AdminAppScene.Build();
+        Player.Frames(2);
+        ConsoleHost.Execute("tap Connect");
+        ConsoleHost.Execute("tap SerialButton");
+        Assert.True(Until(() => ConnectionManager.instance.isConnected));
+        Assert.Equal(SELDEREXConnectionTransportMode.Serial, ConnectionManager.instance.ActiveTransportMode);
+    }
 }

@@ -58,7 +58,9 @@ public static class AdminAppScene
         Button ble = MenuButton(connect.transform, "Ble");
         ble.onClick.AddListener(logo.ClearDeviceList);
         ble.onClick.AddListener(logo.StartScan);
-        Wire(connect, "serialButton", AddButton(connect.transform, "SerialButton", "SERIAL").gameObject);
+        Button serial = AddButton(connect.transform, "SerialButton", "SERIAL");
+        serial.onClick.AddListener(() => connection.GlobalAutoConnect(false));
+        Wire(connect, "serialButton", serial.gameObject);
 
         Label(status.transform, "ConnectedDevice", "").gameObject.AddComponent<UpdateIONName>();
         for (int i = 1; i <= ConnectionManager.ScentChannelCount; i++)

@@ -64,12 +64,12 @@ namespace SELDEREX
                 return Fail(ConnectionManager.SerialFailureEnumerationFailed, ex.Message);
             }
 
-            string[] candidates = probeAllPorts ? supported.Concat(all.Except(supported)).ToArray() : supported;
             if (all.Length == 0)
             {
                 return Fail(ConnectionManager.SerialFailureNoPortsFound, "no serial ports");
             }
 
+            string[] candidates = probeAllPorts ? supported.Concat(all.Except(supported)).ToArray() : supported;
             if (candidates.Length == 0)
             {
                 return Fail(ConnectionManager.SerialFailureNoSupportedAdapter, "ports: " + string.Join(", ", all));
