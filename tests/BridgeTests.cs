@@ -89,7 +89,7 @@ public class BridgeTests : TestHost, IDisposable
             }
 
             cm.SendData(MessageTypes.DEVICE_BATTERY_LEVEL_REQUEST);
-            Assert.True(Until(() => replies.Contains(MessageTypes.DEVICE_BATTERY_LEVEL_REQUEST)));
+            Assert.True(Until(() => replies.Contains(MessageTypes.DEVICE_BATTERY_LEVEL_REQUEST) && cm.CanAcceptNextOdorCommand));
             Assert.Equal(_bridge.Device.ChannelNames, names);
 
             Assert.True(cm.PlayOdorByte(new OdorAsset { odorName = "Pine" }, 200));
@@ -179,7 +179,9 @@ public class BridgeTests : TestHost, IDisposable
         int failures = 0;
         cm.OnCompanionBridgeUnavailable.AddListener(_ => failures++);
         _bridge.Dispose();
-        Assert.False(Until(() => failures > cm.CompanionBridgeMaxReconnectAttempts, 12f));
+        // Failures come from sockets in real time, frames run faster: wait for them, then no 4th attempt starts (4 s backoff).
+        Assert.True(Until(() => failures == cm.CompanionBridgeMaxReconnectAttempts));
+        Assert.False(Until(() => cm.IsCompanionBridgeConnecting() || failures > cm.CompanionBridgeMaxReconnectAttempts, 10f));
         Assert.Equal(cm.CompanionBridgeMaxReconnectAttempts, failures);
     }
 }
