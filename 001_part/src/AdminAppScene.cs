@@ -21,6 +21,7 @@ public static class AdminAppScene
 
         ConnectionManager connection = Child(root, "ConnectionManager").gameObject.AddComponent<ConnectionManager>();
         connection.OdorAssetsToUpload = new OdorAsset[0];
+        connection.CompanionBridgeUrl = System.Environment.GetEnvironmentVariable("SELDEREX_COMPANION_BRIDGE_URL");
         GameObject managers = Child(root, "Managers").gameObject;
         managers.AddComponent<DeviceStatus>().internalApp = true;
         managers.AddComponent<IntroAnimation>();
