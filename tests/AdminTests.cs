@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using IonSimulator;
 using SELDEREX;
@@ -36,22 +35,7 @@ public class AdminTests : TestHost, IDisposable
     }
 
     /// <summary>One console command; returns what it and the app printed.</summary>
-    private static string Run(string command)
-    {
-        TextWriter console = Console.Out;
-        StringWriter output = new StringWriter();
-        Console.SetOut(output);
-        try
-        {
-            ConsoleHost.Execute(command);
-        }
-        finally
-        {
-            Console.SetOut(console);
-        }
-
-        return output.ToString();
-    }
+    private static string Run(string command) => Capture(() => ConsoleHost.Execute(command));
 
     private GameObject Find(string name) => _root.GetComponentsInChildren<Transform>(true).First(t => t.name == name).gameObject;
 

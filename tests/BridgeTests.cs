@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Linq;
-using System.Threading;
 using IonSimulator;
 using SELDEREX;
 using SELDEREX.API;
@@ -31,25 +29,7 @@ public class BridgeTests : TestHost, IDisposable
         return cm;
     }
 
-    /// <summary>Frames with a little real time each, so the sockets move, until the condition holds
-    /// (false after maxSeconds of simulated time or 10 s of real time).</summary>
-    private static bool Until(Func<bool> condition, float maxSeconds = float.PositiveInfinity)
-    {
-        Stopwatch real = Stopwatch.StartNew();
-        double end = Time.time + maxSeconds;
-        while (!condition())
-        {
-            if (Time.time >= end || real.Elapsed.TotalSeconds > 10)
-            {
-                return false;
-            }
-
-            Player.Frame();
-            Thread.Sleep(1);
-        }
-
-        return true;
-    }
+    private static bool Until(Func<bool> condition, float maxSeconds = float.PositiveInfinity) => Until(condition, maxSeconds, 10);
 
     private static ConnectionManager Connect(ConnectionManager cm)
     {

@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using UnityEngine;
 
@@ -31,21 +30,4 @@ public abstract class SceneTest : TestHost
     protected GameObject Find(string name) => Root.GetComponentsInChildren<Transform>(true).First(t => t.name == name).gameObject;
 
     protected bool Shown(string name) => Find(name).activeInHierarchy;
-
-    private static string Capture(Action action)
-    {
-        TextWriter console = Console.Out;
-        StringWriter output = new StringWriter();
-        Console.SetOut(output);
-        try
-        {
-            action();
-        }
-        finally
-        {
-            Console.SetOut(console);
-        }
-
-        return output.ToString();
-    }
 }

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Linq;
-using System.Threading;
 using IonSimulator;
 using SELDEREX;
 using SELDEREX.API;
@@ -23,24 +21,7 @@ public class SerialTests : TestHost, IDisposable
         Environment.SetEnvironmentVariable(SerialManager.ExtraPortsSetting, null);
     }
 
-    /// <summary>Frames with a little real time each, so the port moves, until the condition holds.</summary>
-    private static bool Until(Func<bool> condition, float maxSeconds = 30f)
-    {
-        Stopwatch real = Stopwatch.StartNew();
-        double end = Time.time + maxSeconds;
-        while (!condition())
-        {
-            if (Time.time >= end || real.Elapsed.TotalSeconds > 5)
-            {
-                return false;
-            }
-
-            Player.Frame();
-            Thread.Sleep(1);
-        }
-
-        return true;
-    }
+    private static bool Until(Func<bool> condition, float maxSeconds = 30f) => Until(condition, maxSeconds, 5);
 
     private ConnectionManager ConnectByPort()
     {
