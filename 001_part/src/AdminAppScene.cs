@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using MPUIKIT;
 using SELDEREX;
 using SELDEREX.Data;
 using TMPro;
@@ -26,12 +25,6 @@ public static class AdminAppScene
         managers.AddComponent<DeviceStatus>().internalApp = true;
         managers.AddComponent<IntroAnimation>();
         Orientation orientation = managers.AddComponent<Orientation>();
-
-        RectTransform row = Child(null, "DeviceListItem");
-        row.gameObject.AddComponent<MPImageBasic>();
-        row.gameObject.AddComponent<Button>();
-        Label(row, "DeviceName", "");
-        Resources.Register("Prefabs/DeviceListItem", row.gameObject);
 
         MainMenu menu = Child(root, "MainMenu").gameObject.AddComponent<MainMenu>();
         Wire(orientation, "mainMenu", menu);

@@ -1,4 +1,3 @@
-using MPUIKIT;
 using SELDEREX;
 using SELDEREX.Data;
 using UnityEngine;
@@ -7,18 +6,12 @@ using UnityEngine.UI;
 public static partial class MobileAppScene
 {
     /// <summary>
-    /// The device list row LoadingLogo instantiates, the legacy screens (the BLE connect screen and the
+    /// The legacy screens (the BLE connect screen and the
     /// demo screen LoadingLogo opens once the device data is in), the connected device's name beside
     /// the disconnect button, and the connect button starting a new search.
     /// </summary>
     static partial void BuildDeviceParts(Transform root)
     {
-        RectTransform row = Child(null, "DeviceListItem");
-        row.gameObject.AddComponent<MPImageBasic>();
-        row.gameObject.AddComponent<Button>();
-        Label(row, "DeviceName", "");
-        Resources.Register("Prefabs/DeviceListItem", row.gameObject);
-
         ScreenManager screens = Child(root, "Screens").gameObject.AddComponent<ScreenManager>();
         MyScreen_Ble bleScreen = Child(screens.transform, "Screen_Ble").gameObject.AddComponent<MyScreen_Ble>();
         bleScreen.gameObject.SetActive(false);
