@@ -178,11 +178,12 @@ public class LibraryTests : SceneTest, IDisposable
     }
 
     [Fact]
-    public void ResetNeedsThePinAndContentThenEmptiesTheLibrary()
+    public void ResetNeedsThePinAndContentThenEmptiesTheLibraryBeforeItIsWritten()
     {
         Data.SaveScentToUserLibrary(new SavedFormula { name = "Rose" });
         Data.SaveBookmark(Scene("Mine"));
-        Saved(Scene("Mine"));
+        Data.SaveOMDToLibrary(Scene("Mine"));
+        Assert.False(File.Exists(Path.Combine(DataPath, "UserScenes.dat")));
         Go("SettingsButton");
         Run("type ResetPin 1111");
         Run("tap ResetData");

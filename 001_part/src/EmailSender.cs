@@ -69,14 +69,15 @@ using UnityEngine.UI;
             if (inputField.text == Passcode.ToString())
             {
                 var data = string.Empty;
-                // JObject.Parse throws if the loaded text is not a JSON object. In that case both
-                // clear calls below are skipped.
-                FileManager.LoadFromFile("UserScenes.dat", out data);
-                var format = JsonConvert.SerializeObject(Newtonsoft.Json.Linq.JObject.Parse(data), Formatting.Indented);
+                // The saved file is logged only when one was loaded: on a first run it is not
+                // written yet.
+                if (FileManager.LoadFromFile("UserScenes.dat", out data))
+                {
+                    var format = JsonConvert.SerializeObject(Newtonsoft.Json.Linq.JObject.Parse(data), Formatting.Indented);
                     
-                Debug.Log("sending" + format);
-                // Saved data is cleared before the UI content. Both calls happen only after the
-                // file has loaded and parsed.
+                    Debug.Log("sending" + format);
+                }
+                // Saved data is cleared before the UI content.
                 Singleton<SavedDataManager>.Instance.ClearUserData();
                 
                 Singleton<UIManager>.Instance.ClearUserContent();
