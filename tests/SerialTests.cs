@@ -12,7 +12,7 @@ using Xunit;
 // The app against the serial stand-in on a pseudo-terminal.
 public class SerialTests : TestHost, IDisposable
 {
-    private readonly SerialIon _ion = new SerialIon(new IonDeviceModel { OdorPlaySeconds = 0.1f });
+    private readonly SerialIon _ion = new SerialIon(new IonDeviceModel { OdorPlaySeconds = 0.5f });
 
     void IDisposable.Dispose()
     {
@@ -138,11 +138,21 @@ public class SerialTests : TestHost, IDisposable
     public void AdminSerialButtonConnectsToTheListedPort()
     {
         Environment.SetEnvironmentVariable(SerialManager.ExtraPortsSetting, _ion.PortName);
-        AdminAppScene.Build();
+        GameObject root = AdminAppScene.Build();
+        Func<string, GameObject> find = name => root.GetComponentsInChildren<Transform>(true).First(t => t.name == name).gameObject;
         Player.Frames(2);
         ConsoleHost.Execute("tap Connect");
         ConsoleHost.Execute("tap SerialButton");
         Assert.True(Until(() => ConnectionManager.instance.isConnected));
         Assert.Equal(SELDEREXConnectionTransportMode.Serial, ConnectionManager.instance.ActiveTransportMode);
+
+        // The loading overlay takes the connect's channel names, as after a BLE connect, not the Frequency screen's.
+        Assert.True(Until(() => find("Screen_CESDemo").activeInHierarchy));
+        _ion.Model.Frequencies[0] = 300000;
+        ConsoleHost.Execute("tap MFG");
+        ConsoleHost.Execute("tap Frequency");
+        Assert.True(Until(() => find("Freq1").GetComponent<TMPro.TMP_InputField>().text == "300000"));
+        Assert.False(Until(() => find("Screen_CESDemo").activeInHierarchy, 3f));
+        Assert.True(find("Screen_MFG").activeInHierarchy);
     }
 }

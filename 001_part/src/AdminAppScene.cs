@@ -53,6 +53,7 @@ public static class AdminAppScene
         ble.onClick.AddListener(logo.ClearDeviceList);
         ble.onClick.AddListener(logo.StartScan);
         Button serial = AddButton(connect.transform, "SerialButton", "SERIAL");
+        serial.onClick.AddListener(logo.StartScan);
         serial.onClick.AddListener(() => connection.GlobalAutoConnect(false));
         Wire(connect, "serialButton", serial.gameObject);
 
