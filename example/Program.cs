@@ -4,9 +4,9 @@ using UnityEngine;
 
 SELDEREXTechnology.CoreBluetooth.CoreBluetoothManager.SimulatedPeripherals.Add(new IonSimulator.SimulatedIon());
 SELDEREXTechnology.CoreBluetooth.CoreBluetoothManager.SimulatedPeripherals.Add(new IonSimulator.OtherPeripheral());
-if (args.Length > 0 && args[0] == "admin") AdminAppScene.Build(); else MobileAppScene.Build();
 IonSimulator.CompanionBridgeServer bridge = IonSimulator.CompanionBridgeServer.StartFromSetting();
-if (bridge != null) SELDEREX.ConnectionManager.instance.CompanionBridgeUrl = bridge.Url;
+if (bridge != null) Environment.SetEnvironmentVariable("SELDEREX_COMPANION_BRIDGE_URL", bridge.Url);
+if (args.Length > 0 && args[0] == "admin") AdminAppScene.Build(); else MobileAppScene.Build();
 IonSimulator.SerialIon serialIon = IonSimulator.SerialIon.StartFromSetting();
 
 ConsoleHost.Run(Console.In);

@@ -1,5 +1,7 @@
 using System;
+using IonSimulator;
 using SELDEREX;
+using SELDEREXTechnology.CoreBluetooth;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -22,11 +24,14 @@ public class AppShellTests : SceneTest
         Assert.False(Shown("HomePanel"));
         Assert.Equal(ScreenState.MoreScreen, State.screenState);
 
+        CoreBluetoothManager.SimulatedPeripherals.Clear();
+        CoreBluetoothManager.SimulatedPeripherals.Add(new SimulatedIon());
         Run("tap ConnectButton");
         Assert.True(Shown("ScanningCircle"));
-        // What a device connecting reports (the device issue drives a real one).
-        ConnectionManager.instance.isConnected = true;
-        ConnectionManager.instance.OnBLEConnected.Invoke();
+        Run("wait 1");
+        Run("tap DeviceListItem(Clone)");
+        Run("wait 3");
+        CoreBluetoothManager.SimulatedPeripherals.Clear();
         Assert.False(Shown("NoConnectionBanner"));
         Run("tap DisconnectButton");
         Assert.False(ConnectionManager.instance.isConnected);

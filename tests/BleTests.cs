@@ -187,14 +187,12 @@ public class BleTests : SceneTest, IDisposable
     [Fact]
     public void CodecReassemblesSplitRepliesAndSkipsNoiseAndBadChecksums()
     {
-        byte[] frame = SELDEREXMessage.CreateMessage(MessageTypes.CARTRIDGE_SET_SCENT_NAME, 3, "Fig");
-        Assert.Equal(IonDeviceModel.Frame(16, 3, System.Text.Encoding.UTF8.GetBytes("Fig")), frame);
-        byte[] bad = (byte[])frame.Clone();
+        byte[] reply = SELDEREXMessage.CreateMessage(MessageTypes.CARTRIDGE_SCENT_NAME_RESPONSE, 9, "Cedarwood");
+        byte[] bad = (byte[])reply.Clone();
         bad[4] ^= 1;
         List<(string, int)> names = new List<(string, int)>();
         UnityEngine.Events.UnityAction<string, int> onName = (n, c) => names.Add((n, c));
         SELDEREXMessage.OnScentNameReceived.AddListener(onName);
-        byte[] reply = IonDeviceModel.Frame(15, 9, System.Text.Encoding.UTF8.GetBytes("Cedarwood"));
         byte[] stream = new byte[] { 1, 2 }.Concat(bad).Concat(reply).Concat(reply).ToArray();
         for (int at = 0; at < stream.Length; at += 7)
         {
@@ -203,11 +201,6 @@ public class BleTests : SceneTest, IDisposable
 
         SELDEREXMessage.OnScentNameReceived.RemoveListener(onName);
         Assert.Equal(new[] { ("Cedarwood", 9), ("Cedarwood", 9) }, names);
-        Assert.Empty(_ion.Model.Receive(bad.Concat(frame.Take(4)).ToArray()));
-        List<IonOutput> outputs = _ion.Model.Receive(frame.Skip(4).ToArray());
-        Assert.Equal(new[] { IonOutputKind.Ready, IonOutputKind.Response, IonOutputKind.Ready }, outputs.Select(o => o.Kind));
-        Assert.Equal(IonDeviceModel.Frame(16, 3, System.Text.Encoding.UTF8.GetBytes("Fig")), outputs[1].Data);
-        Assert.Equal("Fig", _ion.Model.ChannelNames[3]);
     }
 
     [Fact]

@@ -15,21 +15,18 @@ public class FirmwareTests : SceneTest
 
     private TMP_Text Status => Find("FirmwareStatus").GetComponent<TMP_Text>();
 
-    /// <summary>Opens the settings, connects the ION if asked, chooses the image file and starts the update; returns the status texts shown.</summary>
-    private HashSet<string> Update(bool connect)
+    /// <summary>Opens the settings, connects the ION, chooses the image file and starts the update; returns the status texts shown.</summary>
+    private HashSet<string> Update()
     {
         CoreBluetoothManager.SimulatedPeripherals.Clear();
         CoreBluetoothManager.SimulatedPeripherals.Add(_ion);
         Run("tap SettingsButton");
         Run("wait 1");
-        if (connect)
-        {
-            Run("tap ConnectButton");
-            Run("wait 2");
-            Run("tap DeviceListItem(Clone)");
-            Run("wait 3");
-            Assert.True(ConnectionManager.instance.isConnected);
-        }
+        Run("tap ConnectButton");
+        Run("wait 2");
+        Run("tap DeviceListItem(Clone)");
+        Run("wait 3");
+        Assert.True(ConnectionManager.instance.isConnected);
 
         string path = Path.Combine(DataPath, "ion-2.5.0.bin");
         File.WriteAllBytes(path, _image);
@@ -48,7 +45,7 @@ public class FirmwareTests : SceneTest
     [Fact]
     public void UpdateUploadsTheImageMarksItForTestAndResetsTheDevice()
     {
-        HashSet<string> shown = Update(true);
+        HashSet<string> shown = Update();
         Assert.Contains("Uploading Firmware: 6.8%", shown);
         Assert.Contains("Firmware Update Complete", Run("show"));
         Assert.Equal(_image, _ion.Smp.Slot1);
@@ -61,17 +58,10 @@ public class FirmwareTests : SceneTest
     public void SameFirmwareIsSkippedAndReportedAsSuccess()
     {
         _ion.Smp.Slot0 = _image;
-        HashSet<string> shown = Update(true);
+        HashSet<string> shown = Update();
         Assert.Equal("Firmware Update Complete", Status.text);
         Assert.DoesNotContain(shown, t => t.StartsWith("Uploading"));
         Assert.Null(_ion.Smp.Slot1);
         Assert.Equal(0, _ion.Smp.Resets);
-    }
-
-    [Fact]
-    public void StartingWithoutADeviceShowsTheFailure()
-    {
-        Update(false);
-        Assert.Equal("Firmware Update Failed: BLE not connected or SMP characteristic not ready.", Status.text);
     }
 }

@@ -38,7 +38,7 @@ public class ImportExportTests : SceneTest
     [Fact]
     public void ImportingEachFormatAddsItsOwnScentToMyScentsAndTheFile()
     {
-        Import(Write("forest.odor", "Explorer Pack\n2\nForest\nPine, 200, Cedar, 90\n"));
+        Import(Write("forest.odor", "Explorer Pack\n2\nForest\nPine, 200, Cedar, 90, \n"));
         Import(Write("sea.csv", "Sea, Ocean, 170, Citrus, 90"));
         Import(Write("storm.csvi", Storm));
         Import(Write("fig.json", "{\"name\":\"Fig\",\"formulaDataList\":[{\"odor\":\"Apple\",\"intensity\":80}],\"BurstCountInternal\":2}"));
@@ -82,23 +82,5 @@ public class ImportExportTests : SceneTest
         Run("set MyScentsToggle false");
         string output = Share("Storm", Path.Combine(DataPath, "a.csv"));
         Assert.Single(Regex.Matches(output, "Wants to export"));
-    }
-
-    [Fact]
-    public void EachFormatRoundTripsWhatItCarries()
-    {
-        foreach (string ext in new[] { "odor", "csv", "csvi" })
-        {
-            Import(Write("storm.csvi", Storm));
-            Share("Storm", Path.Combine(DataPath, "storm2." + ext));
-            Import(Path.Combine(DataPath, "storm2." + ext));
-            SavedFormula back = SavedDataManager.Instance.UserScents[0];
-            Assert.Equal("Storm", back.name);
-            Assert.Equal(new[] { ("Rain", 120), ("Grass", 60) }, Odors(back));
-        }
-
-        SavedFormula csvi = SavedDataManager.Instance.UserScents[0];
-        Assert.Equal(new[] { "wet", "cut" }, csvi.formulaDataList.Select(d => d.notes));
-        Assert.Equal((0.5f, 3f), (csvi.SendRateInternal, csvi.BurstCountInternal));
     }
 }

@@ -18,6 +18,21 @@ public class SceneEditorTests : SceneTest
 
     string Text(string name) => Find(name).GetComponent<TMP_Text>().text;
 
+    /// <summary>Puts the presets on the timeline with their Add buttons under Scents, then goes back to Media.</summary>
+    void AddScent(params string[] presets)
+    {
+        Run("tap Scents");
+        Run("wait 1");
+        Run("set MyScentsToggle false");
+        foreach (string preset in presets)
+        {
+            Run($"tap \"Add {preset}\"");
+        }
+
+        Run("tap Media");
+        Run("wait 1");
+    }
+
     [Fact]
     public void AddMediaQueuesAVideoCardAndAnAudioCard()
     {
@@ -40,13 +55,7 @@ public class SceneEditorTests : SceneTest
     {
         SavedDataManager.Instance.MyScenes.Add(new OMD { OMDSceneName = "Dawn", MediaFileName = "forest" });
         Run("tap Ocean");
-        Run("tap Scents");
-        Run("wait 1");
-        Run("set MyScentsToggle false");
-        Run("tap \"Add Forest Walk\"");
-        Run("tap \"Add Sea Breeze\"");
-        Run("tap Media");
-        Run("wait 1");
+        AddScent("Forest Walk", "Sea Breeze");
         Run("tap TimelineSaveButton");
         Run("tap SaveButton");
         Assert.True(Shown("SaveScenePopUp"));
@@ -57,7 +66,7 @@ public class SceneEditorTests : SceneTest
         Assert.Contains("TimelineSaveButton \"Save\" [button, disabled]", Run("show"));
 
         Run("tap Forest");
-        ScentPlaybackManager.Instance.AdjustScentWithFormula(new SavedFormula { name = "Pine" });
+        AddScent("Morning Coffee");
         Run("tap TimelineSaveButton");
         Run("type SceneNameInput Dawn");
         Run("tap SaveButton");
@@ -94,13 +103,13 @@ public class SceneEditorTests : SceneTest
         Run("wait 1");
         Run("tap \"SceneOptions Dusk\"");
         Run("tap \"EditScene Dusk\"");
-        ScentPlaybackManager.Instance.AdjustScentWithFormula(new SavedFormula { name = "Mint" });
+        AddScent("Sea Breeze");
         Run("tap TimelineSaveButton");
         Run("tap OverwriteButton");
 
         OMD scene = Assert.Single(SavedDataManager.Instance.MyScenes);
         Assert.Equal(("Dusk", CategoryType.MetaMemory, false, "Ann", SELDEREX.MediaType.Audio), (scene.OMDSceneName, scene.CategoryType, scene.IsPublished, scene.username, scene.MediaType));
-        Assert.Equal(new[] { "Pine", "Mint" }, scene.TimedOdors.Select(o => o.formula.name));
+        Assert.Equal(new[] { "Pine", "Sea Breeze" }, scene.TimedOdors.Select(o => o.formula.name));
         Assert.False(TimelineManager.Instance.isEditingScene || Shown("OverwritePopUp"));
     }
 

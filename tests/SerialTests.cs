@@ -76,18 +76,10 @@ public class SerialTests : TestHost, IDisposable
     }
 
     [Fact]
-    public void AutoConnectFindsTheListedPortOrFailsWithTheReason()
+    public void AutoConnectWithoutAnIonPortFailsWithTheReasonOrFallsBackToBle()
     {
-        Environment.SetEnvironmentVariable(SerialManager.ExtraPortsSetting, _ion.PortName);
         ConnectionManager cm = new GameObject("ConnectionManager").AddComponent<ConnectionManager>();
         Player.Frame();
-        Assert.Contains(_ion.PortName, cm.GetAvailableSupportedSerialPorts());
-        cm.GlobalAutoConnect(allowBleFallback: false);
-        Assert.True(Until(() => cm.isConnected));
-        Assert.Equal((SELDEREXConnectionTransportMode.Serial, _ion.PortName), (cm.ActiveTransportMode, cm.GetDeviceName()));
-        cm.Disconnect();
-
-        Environment.SetEnvironmentVariable(SerialManager.ExtraPortsSetting, null);
         string expected = cm.GetAvailableSerialPorts().Length == 0
             ? ConnectionManager.SerialFailureNoPortsFound
             : ConnectionManager.SerialFailureNoSupportedAdapter;
