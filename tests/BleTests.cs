@@ -30,7 +30,7 @@ public class BleTests : SceneTest, IDisposable
 
     private IEnumerable<MessageTypes> Received => _ion.Model.Received.Select(f => (MessageTypes)f[1]);
 
-    /// <summary>Settings, Connect, then the ION's row; returns once the device is ready and the requests made on connect are answered.</summary>
+    /// <summary>Settings, Connect, then the ION's row; returns once the device is ready and the requests and uploads made on connect are answered.</summary>
     private void ConnectFromList()
     {
         Run("tap SettingsButton");
@@ -38,7 +38,7 @@ public class BleTests : SceneTest, IDisposable
         Run("wait 0.5");
         Run("tap DeviceListItem(Clone)");
         Assert.True(Player.RunUntil(() => Cm.CanAcceptNextOdorCommand, 5f));
-        Run("wait 2");
+        Run("wait 4");
     }
 
     [Fact]
@@ -154,14 +154,9 @@ public class BleTests : SceneTest, IDisposable
     [Fact]
     public void FormulasUploadOneAfterAnotherAfterConnect()
     {
-        Cm.OdorAssetsToUpload = new[]
-        {
-            new OdorAsset { odorName = "Forest", formulasData = { new FormulaData("Pine", 200), new FormulaData("Moss", 40) } },
-            new OdorAsset { odorName = "Sea", formulasData = { new FormulaData("Salt", 90) } }
-        };
         ConnectFromList();
-        Run("wait 4");
-        Assert.Equal(new[] { "Forest,Pine,200,Moss,40", "Sea,Salt,90" }, _ion.Model.SavedCsv);
+        Assert.Equal(new[] { "Forest Walk,Pine,180,Cedar,120,Grass,60", "Morning Coffee,Coffee,200,Vanilla,80", "Sea Breeze,Ocean,170,Citrus,90,Mint,50" },
+            _ion.Model.SavedCsv);
     }
 
     [Fact]

@@ -18,7 +18,6 @@ public static partial class MobileAppScene
         Child(screens.transform, "Screen_CESDemo").gameObject.SetActive(false);
 
         Label(root.Find("Panels/SettingsPanel/DisconnectButton"), "ConnectedDevice", "").gameObject.AddComponent<UpdateIONName>();
-        root.GetComponentInChildren<ConnectionManager>(true).OdorAssetsToUpload = new OdorAsset[0];
 
         AppManager app = root.GetComponentInChildren<AppManager>(true);
         app.OnConnectBtnPressed.AddListener(root.GetComponentInChildren<LoadingLogo>(true).ClearDeviceList);

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using MPUIKIT;
 using SELDEREX;
@@ -95,12 +96,17 @@ public static partial class MobileAppScene
         Wire(pre, "playbackStatusUIHandler", status);
         Wire(ui, "presetScentTemplate", pre);
 
-        root.GetComponentInChildren<PresetLibraryManager>(true).GetBuiltInScents().AddRange(new[]
+        List<SavedFormula> presets = root.GetComponentInChildren<PresetLibraryManager>(true).GetBuiltInScents();
+        presets.AddRange(new[]
         {
             Preset("Forest Walk", ("Pine", 180), ("Cedar", 120), ("Grass", 60)),
             Preset("Morning Coffee", ("Coffee", 200), ("Vanilla", 80)),
             Preset("Sea Breeze", ("Ocean", 170), ("Citrus", 90), ("Mint", 50)),
         });
+        root.GetComponentInChildren<ConnectionManager>(true).OdorAssetsToUpload = presets.Select(s => new OdorAsset
+        {
+            odorName = s.name, cartridgeName = s.cartridgeName, mixCount = (uint)s.formulaDataList.Count, formulasData = s.formulaDataList
+        }).ToArray();
     }
 
     static SavedFormula Preset(string name, params (string Odor, int Intensity)[] odors)

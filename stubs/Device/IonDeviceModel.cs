@@ -240,6 +240,9 @@ namespace IonSimulator
                     break;
                 case SaveCsvFile:
                     SavedCsv.Add(Encoding.ASCII.GetString(payload));
+                    string[] csv = SavedCsv.Last().Split(',');
+                    UnityEngine.Debug.Log($"[{Name}] stores {csv[0]}: "
+                        + string.Join(", ", Enumerable.Range(0, csv.Length / 2).Select(i => csv[2 * i + 1] + " " + csv[2 * i + 2])));
                     reply = new byte[] { 0 };
                     break;
                 default:
