@@ -22,6 +22,7 @@ public static partial class MobileAppScene
             .Select(n => new OdorAsset { odorName = "Scent " + n }).ToArray();
         EditableScentManager editor = managers.AddComponent<EditableScentManager>();
         editor._savedFormula = new SavedFormula();
+        root.GetComponentInChildren<AppManager>(true).CartridgeRefreshEvent.AddListener(editor.SetSliderNames);
 
         Transform scents = root.Find("Panels/ScentsPanel");
         MainPanelTransitioner panel = Panel(root.Find("Panels"), "ScentEditorPanel", ScreenState.ScentEditorScreen, ThemeState.Light, FooterState.HideFooter);
