@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using MPUIKIT;
 using SELDEREX;
@@ -21,6 +22,7 @@ public static partial class MobileAppScene
             .Select(n => new OdorAsset { odorName = "Scent " + n }).ToArray();
         EditableScentManager editor = managers.AddComponent<EditableScentManager>();
         editor._savedFormula = new SavedFormula();
+        root.GetComponentInChildren<AppManager>(true).CartridgeRefreshEvent.AddListener(editor.SetSliderNames);
 
         Transform scents = root.Find("Panels/ScentsPanel");
         MainPanelTransitioner panel = Panel(root.Find("Panels"), "ScentEditorPanel", ScreenState.ScentEditorScreen, ThemeState.Light, FooterState.HideFooter);
@@ -95,12 +97,17 @@ public static partial class MobileAppScene
         Wire(pre, "playbackStatusUIHandler", status);
         Wire(ui, "presetScentTemplate", pre);
 
-        root.GetComponentInChildren<PresetLibraryManager>(true).GetBuiltInScents().AddRange(new[]
+        List<SavedFormula> presets = root.GetComponentInChildren<PresetLibraryManager>(true).GetBuiltInScents();
+        presets.AddRange(new[]
         {
             Preset("Forest Walk", ("Pine", 180), ("Cedar", 120), ("Grass", 60)),
             Preset("Morning Coffee", ("Coffee", 200), ("Vanilla", 80)),
             Preset("Sea Breeze", ("Ocean", 170), ("Citrus", 90), ("Mint", 50)),
         });
+        root.GetComponentInChildren<ConnectionManager>(true).OdorAssetsToUpload = presets.Select(s => new OdorAsset
+        {
+            odorName = s.name, cartridgeName = s.cartridgeName, mixCount = (uint)s.formulaDataList.Count, formulasData = s.formulaDataList
+        }).ToArray();
     }
 
     static SavedFormula Preset(string name, params (string Odor, int Intensity)[] odors)
