@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using SELDEREX.Data;
 using TMPro;
@@ -71,6 +72,37 @@ public class SceneEditorTests : SceneTest
             (scene.OMDSceneName, scene.MediaFileName, scene.MediaType, scene.CategoryType, scene.CreationDate, scene.username));
         Assert.Equal(new[] { ("Forest Walk", 0f), ("Sea Breeze", 1f) }, scene.TimedOdors.Select(o => (o.formula.name, o.startTime)));
         Assert.Equal("Dusk", Find("MyScenesContent").transform.GetChild(0).Find("SceneTitle").GetComponent<TMP_Text>().text);
+    }
+
+    [Fact]
+    public void ScenesOnAddedMediaPlayAndShareWithTheirMediaFile()
+    {
+        foreach ((string file, string scene) in new[] { ("Harbor.mp4", "Dawn"), ("Chimes.mp3", "Dusk") })
+        {
+            string path = Path.Combine(DataPath, file), omf = Path.Combine(DataPath, scene + ".omf");
+            File.WriteAllBytes(path, new byte[8]);
+            ConsoleHost.QueueAnswer(path);
+            Run("tap AddMediaButton");
+            Run("wait 0.1");
+            Run("tap " + Path.GetFileNameWithoutExtension(file));
+            ScentPlaybackManager.Instance.AdjustScentWithFormula(new SavedFormula { name = "Pine" });
+            Run("tap TimelineSaveButton");
+            Run("type SceneNameInput " + scene);
+            Run("tap SaveButton");
+            Run("tap Scenes");
+            Run("wait 1");
+            Run($"tap \"PlayScene {scene}\"");
+            Assert.Equal(scene, Text("NowPlaying"));
+            Run("tap CloseFullscreen");
+            ConsoleHost.QueueAnswer(omf);
+            Run($"tap \"ShareScene {scene}\"");
+            using (ZipArchive zip = ZipFile.OpenRead(omf))
+            {
+                Assert.Equivalent(new[] { file, scene + ".omd" }, zip.Entries.Select(e => e.FullName).ToArray());
+            }
+            Run("tap Media");
+            Run("wait 1");
+        }
     }
 
     [Fact]

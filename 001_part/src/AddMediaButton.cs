@@ -151,6 +151,7 @@ public class AddMediaButton : MonoBehaviour {
             newMedia.CurrentMediaType = MediaType.Audio;
             UIManager.Instance.AddAudioPreviewElement(newMedia);
         }
+        MediaManager.Instance.mediaLibrary.Add(newMedia);
     }
 
     void OnCancelImport() {

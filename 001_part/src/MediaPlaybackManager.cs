@@ -16,6 +16,7 @@ public class MediaPlaybackManager : Singleton<MediaPlaybackManager>
     [SerializeField] AudioSource audioSource;
 
     public MediaType CurrentMediaType { get; private set; }
+    public SELDEREXMedia SelectedMedia { get; private set; }
 
     public VideoPlayer GetVideoPlayer()
     {
@@ -32,6 +33,7 @@ public class MediaPlaybackManager : Singleton<MediaPlaybackManager>
     /// </summary>
     public void SelectMedia(SELDEREXMedia media)
     {
+        SelectedMedia = media;
         if (media.CurrentMediaType == SELDEREX.MediaType.Video)
         {
             audioSource.Stop();

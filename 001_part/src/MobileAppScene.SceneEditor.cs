@@ -90,7 +90,8 @@ public static partial class MobileAppScene
         Wire(cancelButton, "DiscardChangesPopUp", discard.gameObject);
     }
 
-    /// <summary>The media the app ships with: placeholder clips with a name and a length, and no art.</summary>
+    /// <summary>The media the app ships with: placeholder clips with a name and a length, no art, and the file path
+    /// MediaManager.OnValidate gives them in the editor.</summary>
     static IEnumerable<SELDEREXMedia> BundledMedia()
     {
         yield return Media("Forest", new VideoClip { name = "forest", length = 30, originalPath = "MediaLibraryAssets/Videos/forest.mp4" }, null);
@@ -104,6 +105,7 @@ public static partial class MobileAppScene
         media.SetMediaTitle(title);
         media.SetVideoClip(video);
         media.SetAudioClip(audio);
+        media.FilePath = video != null ? video.originalPath : "MediaLibraryAssets/Audio/" + audio.name + ".mp3";
         return media;
     }
 

@@ -42,9 +42,9 @@ public class SELDEREXMedia
     public string GetTitle() => CurrentMediaType == SELDEREX.MediaType.Video ? mediaTitle : mediaTitle;
 
     /// <summary>
-    /// Throws if the clip for the current type is not assigned; there is no fallback here.
+    /// The clip's name for the current type; media added from a file has no clip and goes by its title.
     /// </summary>
-    public string GetMediaName() => CurrentMediaType == SELDEREX.MediaType.Video ? videoClip.name : audioClip.name;
+    public string GetMediaName() => CurrentMediaType == SELDEREX.MediaType.Video ? (videoClip != null ? videoClip.name : mediaTitle) : (audioClip != null ? audioClip.name : mediaTitle);
 
     public AudioClip GetAudioClip() => audioClip;
 

@@ -26,6 +26,8 @@ public class TimelineManager : Singleton<TimelineManager>
     {
         var currentVideoPlayer = MediaPlaybackManager.Instance.GetVideoPlayer();
         var currentAudioSource = MediaPlaybackManager.Instance.GetAudioSource();
+        // Media added from a file has no clip: its title and file path name the scene's media.
+        SELDEREXMedia media = MediaPlaybackManager.Instance.SelectedMedia;
 
         // The old entry supplies the name, category, publish state and author, so an edit keeps
         // them.
@@ -51,9 +53,10 @@ public class TimelineManager : Singleton<TimelineManager>
             // Date is stored as month/day/year text, e.g. 03/07/2024, using the current culture's
             // separators.
             string date = System.DateTime.Now.ToString("MM/dd/yyyy");
+            string mediaPath = currentVideoPlayer.clip != null ? currentVideoPlayer.clip.originalPath : media.FilePath;
             var savedOMD = new OMD(sceneName,scentArray, SELDEREX.MediaType.Video, oldOMD.CategoryType, date,
-		        currentVideoPlayer.clip.name, System.IO.Path.GetExtension(currentVideoPlayer.clip.originalPath),
-		        currentVideoPlayer.clip.originalPath,oldOMD.IsPublished, oldOMD.username,oldOMD.userAvatar, true);
+		        currentVideoPlayer.clip != null ? currentVideoPlayer.clip.name : media.GetTitle(), System.IO.Path.GetExtension(mediaPath),
+		        mediaPath,oldOMD.IsPublished, oldOMD.username,oldOMD.userAvatar, true);
            
             SavedDataManager.Instance.ReplaceOMDAtIndex(savedOMD, indexToEdit);
             UIManager.Instance.UpdateEditedScene(indexToEdit);
@@ -67,10 +70,9 @@ public class TimelineManager : Singleton<TimelineManager>
         {
 	        Debug.Log($"Saving audio");
             string date = System.DateTime.Now.ToString("MM/dd/yyyy");
-			// Audio scenes store fixed extension and path text rather than values taken from the
-			// clip.
+			// An audio clip carries no path, so the extension and path come from the media's file.
 			var savedOMD = new OMD(sceneName,scentArray, SELDEREX.MediaType.Audio, oldOMD.CategoryType, date,
-                currentAudioSource.clip.name,".extension","Audio directory", oldOMD.IsPublished, oldOMD.username,oldOMD.userAvatar, true);
+                currentAudioSource.clip != null ? currentAudioSource.clip.name : media.GetTitle(), System.IO.Path.GetExtension(media.FilePath), media.FilePath, oldOMD.IsPublished, oldOMD.username,oldOMD.userAvatar, true);
 			
             SavedDataManager.Instance.ReplaceOMDAtIndex(savedOMD, indexToEdit);
             UIManager.Instance.UpdateEditedScene(indexToEdit);
@@ -85,6 +87,7 @@ public class TimelineManager : Singleton<TimelineManager>
     {
         var currentVideoPlayer=MediaPlaybackManager.Instance.GetVideoPlayer();
         var currentAudioSource = MediaPlaybackManager.Instance.GetAudioSource();
+        SELDEREXMedia media = MediaPlaybackManager.Instance.SelectedMedia;
         
         string sceneName = UIManager.Instance.GetSavedSceneName();
         CategoryType savedSceneCategory = UIManager.Instance.GetSavedSceneCategory();
@@ -118,8 +121,9 @@ public class TimelineManager : Singleton<TimelineManager>
         {
 	        Debug.Log($"Saving video");
             string date = System.DateTime.Now.ToString("MM/dd/yyyy");
+            string mediaPath = currentVideoPlayer.clip != null ? currentVideoPlayer.clip.originalPath : media.FilePath;
             var tempOMD = new OMD(sceneName,scentArray, SELDEREX.MediaType.Video, savedSceneCategory, date,
-		        currentVideoPlayer.clip.name,System.IO.Path.GetExtension(currentVideoPlayer.clip.originalPath), currentVideoPlayer.clip.originalPath,false, AppManager.Instance.GetUsername(),AppManager.Instance.GetUserIcon(), true);
+		        currentVideoPlayer.clip != null ? currentVideoPlayer.clip.name : media.GetTitle(),System.IO.Path.GetExtension(mediaPath), mediaPath,false, AppManager.Instance.GetUsername(),AppManager.Instance.GetUserIcon(), true);
             SavedDataManager.Instance.SaveOMDToLibrary(tempOMD);
             UIManager.Instance.AddNewSceneToSceneLibrary();
         }
@@ -129,7 +133,7 @@ public class TimelineManager : Singleton<TimelineManager>
 	        Debug.Log($"Saving audio");
             string date = System.DateTime.Now.ToString("MM/dd/yyyy");
 			var tempOMD = new OMD(sceneName,scentArray, SELDEREX.MediaType.Audio, savedSceneCategory, date,
-                currentAudioSource.clip.name,".extension","Audio directory", false, AppManager.Instance.GetUsername(),AppManager.Instance.GetUserIcon(), true);
+                currentAudioSource.clip != null ? currentAudioSource.clip.name : media.GetTitle(),System.IO.Path.GetExtension(media.FilePath), media.FilePath, false, AppManager.Instance.GetUsername(),AppManager.Instance.GetUserIcon(), true);
 			SavedDataManager.Instance.SaveOMDToLibrary(tempOMD);
             UIManager.Instance.AddNewSceneToSceneLibrary();
         }
