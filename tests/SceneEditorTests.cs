@@ -94,7 +94,7 @@ public class SceneEditorTests : SceneTest
             Run("tap AddMediaButton");
             Run("wait 0.1");
             Run("tap " + Path.GetFileNameWithoutExtension(file));
-            ScentPlaybackManager.Instance.AdjustScentWithFormula(new SavedFormula { name = "Pine" });
+            AddScent("Forest Walk");
             Run("tap TimelineSaveButton");
             Run("type SceneNameInput " + scene);
             Run("tap SaveButton");
