@@ -51,10 +51,15 @@ public class FirmwareTests : SceneTest
         HashSet<string> shown = Update(true);
         Assert.Contains("Uploading Firmware: 6.8%", shown);
         Assert.Contains("Firmware Update Complete", Run("show"));
-        Assert.Equal(_image, _ion.Smp.Slot1);
-        Assert.True(_ion.Smp.Slot1Pending && !_ion.Smp.Slot1Permanent);
-        Assert.Equal(1, _ion.Smp.Resets);
         Assert.False(_ion.IsConnected);
+        Run("tap ConnectButton");
+        Run("wait 2");
+        Run("tap DeviceListItem(Clone)");
+        Run("wait 3");
+        Run("tap StartFirmwareUpdate");
+        Assert.Contains("\"slot\": 0, \"active\": true, \"pending\": false, \"version\": \"2.5.0\"", Run("wait 2"));
+        Assert.False(_ion.Smp.Slot0Confirmed);
+        Assert.Equal(1, _ion.Smp.Resets);
     }
 
     [Fact]

@@ -120,7 +120,7 @@ public class OnboardingTests : SceneTest, IDisposable
         }, 20f));
         Assert.Contains("7%", shown);
         Assert.Contains("Updating...", Run("show"));
-        Assert.Equal(image, _ion.Smp.Slot1);
+        Assert.Equal(image, _ion.Smp.Slot0);
         Assert.True(Shown("FirmwareContinueButton"));
     }
 

@@ -77,6 +77,14 @@ namespace IonSimulator
             if (group == 0 && id == 5 && op == 2)
             {
                 Resets++;
+                if (Slot1Pending)
+                {
+                    // MCUboot swaps an image marked for test into slot 0 and boots it; it stays unconfirmed unless made permanent.
+                    (Slot0, Slot1) = (Slot1, Slot0);
+                    Slot0Confirmed = Slot1Permanent;
+                    Slot1Pending = Slot1Permanent = false;
+                }
+
                 StandInRunner.Current.Post(reboot);
             }
         }
