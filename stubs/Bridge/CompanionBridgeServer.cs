@@ -18,13 +18,15 @@ namespace IonSimulator
     /// Serves ws://127.0.0.1:PORT/. The Companion keeps every notification of its ION on, so a new client
     /// gets "hello" (device name and id), then the current ready, error and battery values. Requests
     /// gatt.write / gatt.read / gatt.subscribe carry an id and get gatt.write.result, gatt.read.result or
-    /// "error"; the device's output goes out as gatt.notification. Characteristics are taken in full or
+    /// "error"; the device's output goes out as gatt.notification. Writes to the SMP characteristic go to an
+    /// SmpServer, whose replies go out as its notifications. Characteristics are taken in full or
     /// short form and reported in the 8-digit short form; payloads are base64.
     /// </summary>
     public sealed class CompanionBridgeServer : IDisposable
     {
         public const string PortSetting = "SELDEREX_COMPANION_BRIDGE_PORT";
         private const string WriteChar = "6e400002";
+        private const string SmpChar = "da2e7828";
 
         private static readonly (string Uuid, IonOutputKind Kind)[] Notified =
         {
@@ -49,6 +51,7 @@ namespace IonSimulator
         }
 
         public IonDeviceModel Device { get; }
+        public SmpServer Smp { get; } = new SmpServer();
         public int Port { get; }
         public string Url => $"ws://127.0.0.1:{Port}";
 
@@ -176,9 +179,17 @@ namespace IonSimulator
             switch ((string)request["type"])
             {
                 case "gatt.write":
-                    bool writable = shortUuid == WriteChar;
+                    bool writable = shortUuid == WriteChar || shortUuid == SmpChar;
                     Send(socket, new JObject { ["type"] = "gatt.write.result", ["id"] = id, ["ok"] = writable, ["error"] = writable ? null : "Characteristic is not writable: " + characteristic });
-                    if (writable)
+                    if (shortUuid == SmpChar)
+                    {
+                        // The Companion links the ION again after its reset, so the app's session stays.
+                        Smp.Receive(Convert.FromBase64String((string)request["payload"]), reply => _sessions.ForEach(s => Send(s, new JObject
+                        {
+                            ["type"] = "gatt.notification", ["characteristic"] = SmpChar, ["payload"] = Convert.ToBase64String(reply)
+                        })), () => { });
+                    }
+                    else if (writable)
                     {
                         int played = Device.PlayedOdors.Count;
                         Device.Receive(Convert.FromBase64String((string)request["payload"])).ForEach(Broadcast);
@@ -200,7 +211,7 @@ namespace IonSimulator
                     break;
                 case "gatt.subscribe":
                     // Notifications of the ION's characteristics are already on.
-                    if (!notifies)
+                    if (!notifies && shortUuid != SmpChar)
                     {
                         Send(socket, new JObject { ["type"] = "error", ["id"] = id, ["error"] = "No notifications on " + characteristic });
                     }
