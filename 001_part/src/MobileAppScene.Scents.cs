@@ -144,6 +144,8 @@ public static partial class MobileAppScene
         element.IntensityInput = ScentInput(row, n + "Intensity", "");
         element.ChannelNoteInput = ScentInput(row, n + "Note", "");
         Wire(slider.gameObject.AddComponent<ScentPercentagePreview>(), "percentText", Label(row, n + "Percent", ""));
+        // The element's OnEnable shows the percentage before this component's Awake has run.
+        Wire(slider.GetComponent<ScentPercentagePreview>(), "_slider", slider);
         return slider;
     }
 
