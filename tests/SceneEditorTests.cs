@@ -69,7 +69,7 @@ public class SceneEditorTests : SceneTest
         OMD scene = SavedDataManager.Instance.MyScenes[0];
         Assert.Equal(("Dusk", "ocean", SELDEREX.MediaType.Video, CategoryType.MetaMemory, DateTime.Now.ToString("MM/dd/yyyy"), "Guest"),
             (scene.OMDSceneName, scene.MediaFileName, scene.MediaType, scene.CategoryType, scene.CreationDate, scene.username));
-        Assert.Equal(new[] { ("Forest Walk", 0f), ("Sea Breeze", 1f) }, scene.TimedOdors.Select(o => (o.formula.name, o.startTime)));
+        Assert.Equal(new[] { ("Forest Walk", 0f), ("Sea Breeze", 3f) }, scene.TimedOdors.Select(o => (o.formula.name, o.startTime)));
         Assert.Equal("Dusk", Find("MyScenesContent").transform.GetChild(0).Find("SceneTitle").GetComponent<TMP_Text>().text);
     }
 

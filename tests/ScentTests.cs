@@ -192,4 +192,33 @@ public class ScentTests : SceneTest, IDisposable
         Run("tap \"Add Forest Walk\"");
         Assert.Equal(new[] { "Rose", "Rose", "Forest Walk" }, ScentPlaybackManager.Instance.scentTimeline.GetScentBlocks().Select(b => b.timedOdor.formula.name));
     }
+
+    [Fact]
+    public void RowPreviewAndAddFollowTheScentsOwnRateAndBurstsAndAnImportedScentEditsLikeANewOne()
+    {
+        Connect();
+        File.WriteAllText(Path.Combine(DataPath, "f.odor"), "Pack\n1\nForest\nPine, 200\n");
+        Run("tap Scents");
+        Run("set MyScentsToggle false");
+        ConsoleHost.QueueAnswer(Path.Combine(DataPath, "f.odor"));
+        Run("tap ImportScent");
+        Run("set MyScentsToggle true");
+        Assert.DoesNotContain("Exception", Run("tap \"Edit Forest\"") + Run("wait 1"));
+        Run("tap ScentEditorBack");
+        Run("wait 1");
+        Run("tap NewScent");
+        Run("set Tube1 50");
+        Run("type BurstCount 3");
+        Run("tap PreviewScent");
+        Run("wait 4");
+        Assert.Equal(3, Played.Count);
+        Played.Clear();
+        Run("tap ScentEditorBack");
+        Run("wait 1");
+        Run("tap \"Preview Forest\"");
+        Run("wait 4");
+        Run("tap \"Add Forest\"");
+        Assert.Equal(("Pine", (byte)200), Assert.Single(Played));
+        Assert.Equal(1f, ScentPlaybackManager.Instance.scentTimeline.GetScentBlocks().Single().timedOdor.duration);
+    }
 }

@@ -25,9 +25,9 @@ public class PlaybackStatusUIHandler : MonoBehaviour
 
     public void PlayScentPreview(SavedFormula formula)
     {
-        float duration = ScentPlaybackManager.Instance.GetPreviewDuration();
+        float duration = formula.BurstCountInternal * formula.SendRateInternal;
         ScentPlaybackManager.Instance.StopSmellPlayback();
-        ScentPlaybackManager.Instance.PlayScentPreview(formula, duration);
+        ScentPlaybackManager.Instance.PlayScentPreview(formula, duration, formula.SendRateInternal);
         _previewing = true;
         playIcon.SetActive(false);
         playingIcon.SetActive(true);

@@ -63,12 +63,13 @@ public class ScentPlaybackManager : Singleton<ScentPlaybackManager>
     }
 
     /// <summary>
-    /// Puffs the formula's mix once per send interval for the given number of seconds.
+    /// Puffs the formula's mix once per send interval (the given one, else the editor's) for the given
+    /// number of seconds.
     /// </summary>
-    public void PlayScentPreview(SavedFormula formula, float duration)
+    public void PlayScentPreview(SavedFormula formula, float duration, float? interval = null)
     {
         StopSmellPlayback();
-        _playback = StartCoroutine(PlayBursts(formula, duration));
+        _playback = StartCoroutine(PlayBursts(formula, duration, interval));
     }
 
     /// <summary>
@@ -102,13 +103,13 @@ public class ScentPlaybackManager : Singleton<ScentPlaybackManager>
     /// Each send interval, plays the formula's odors on the device one after another, each at its
     /// intensity (0-255) once the device is ready, until the duration has passed.
     /// </summary>
-    IEnumerator PlayBursts(SavedFormula formula, float duration)
+    IEnumerator PlayBursts(SavedFormula formula, float duration, float? interval = null)
     {
         ConnectionManager device = ConnectionManager.instance;
         float end = Time.time + duration;
         do
         {
-            float next = Time.time + BurstUpdateInterval;
+            float next = Time.time + (interval ?? BurstUpdateInterval);
             foreach (FormulaData data in formula.formulaDataList.Where(d => d.intensity > 0))
             {
                 yield return new WaitUntil(() => device.CanAcceptNextOdorCommand || !device.isConnected);
@@ -116,7 +117,7 @@ public class ScentPlaybackManager : Singleton<ScentPlaybackManager>
             }
             yield return new WaitForSeconds(next - Time.time);
         }
-        while (BurstUpdateInterval > 0 && Time.time < end);
+        while ((interval ?? BurstUpdateInterval) > 0 && Time.time < end);
     }
 
     public void StopSmellPlayback()
@@ -129,7 +130,7 @@ public class ScentPlaybackManager : Singleton<ScentPlaybackManager>
     }
 
     /// <summary>
-    /// Appends the formula to the scene editor's timeline for one preview's length.
+    /// Appends the formula to the scene editor's timeline for its own bursts times its send rate.
     /// </summary>
     public void AdjustScentWithFormula(SavedFormula formula)
     {
@@ -138,6 +139,6 @@ public class ScentPlaybackManager : Singleton<ScentPlaybackManager>
         {
             start = Mathf.Max(start, block.timedOdor.startTime + block.timedOdor.duration);
         }
-        scentTimeline.AddScentBlock(new TimedOdor { formula = formula, startTime = start, duration = GetPreviewDuration() });
+        scentTimeline.AddScentBlock(new TimedOdor { formula = formula, startTime = start, duration = formula.BurstCountInternal * formula.SendRateInternal });
     }
 }

@@ -12,7 +12,7 @@ namespace SELDEREX.Data
         public string name;
         public string cartridgeName;
         public List<FormulaData> formulaDataList = new List<FormulaData>();
-        public float SendRateInternal;
-        public float BurstCountInternal;
+        public float SendRateInternal = 1f;
+        public float BurstCountInternal = 1f;
     }
 }
