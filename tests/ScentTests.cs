@@ -221,4 +221,22 @@ public class ScentTests : SceneTest, IDisposable
         Assert.Equal(("Pine", (byte)200), Assert.Single(Played));
         Assert.Equal(1f, ScentPlaybackManager.Instance.scentTimeline.GetScentBlocks().Single().timedOdor.duration);
     }
+
+    [Fact]
+    public void SaveDuringTheEditorPreviewKeepsItPlayingAndATypedValueMovesNoLockedSlider()
+    {
+        Connect();
+        Run("tap Scents");
+        Run("tap NewScent");
+        Run("type ScentName Tri");
+        Run("set Tube1 50");
+        Run("set Tube2 50");
+        Run("set Tube3 50");
+        Run("type Tube4Intensity 40");
+        Run("type BurstCount 2");
+        Run("tap PreviewScent");
+        Assert.DoesNotContain("Exception", Run("tap SaveScent") + Run("wait 3"));
+        Assert.Equal(6, Played.Count);
+        Assert.Equal(3, SavedFile()[0].formulaDataList.Count(f => f.intensity > 0));
+    }
 }

@@ -110,7 +110,7 @@ public class ScentPlaybackManager : Singleton<ScentPlaybackManager>
         do
         {
             float next = Time.time + (interval ?? BurstUpdateInterval);
-            foreach (FormulaData data in formula.formulaDataList.Where(d => d.intensity > 0))
+            foreach (FormulaData data in formula.formulaDataList.Where(d => d.intensity > 0).ToList())
             {
                 yield return new WaitUntil(() => device.CanAcceptNextOdorCommand || !device.isConnected);
                 device.PlayOdorByte(new OdorAsset { odorName = data.odor }, (byte)Mathf.Min(data.intensity, 255));

@@ -79,8 +79,9 @@ public class ScentSliderElement : MonoBehaviour
             if (inputValue > 100f) { inputValue = 100f; }
             if (inputValue < 0f) { inputValue = 0f; }
 
-            // floor it, so the slider snaps from an integer; the field shows where it landed
-            _slider.value = Mathf.FloorToInt(inputValue);
+            // floor it, so the slider snaps from an integer; only a slider the user could move
+            // moves, and the field shows where it is
+            if (_slider.IsInteractable()) { _slider.value = Mathf.FloorToInt(inputValue); }
             IntensityInput.text = _slider.value.ToString();
         }
         else
