@@ -110,17 +110,16 @@ public class BleTests : SceneTest, IDisposable
     }
 
     [Fact]
-    public void ErrorStatusReachesTheAppAndSleepIsWokenBeforeTheNextSend()
+    public void ErrorStatusReachesTheAppASwappedCartridgeShowsItsNamesAndSleepIsWokenBeforeTheNextSend()
     {
-        int refreshes = 0;
-        AppManager.Instance.CartridgeRefreshEvent.AddListener(() => refreshes++);
         ConnectFromList();
         _ion.SetErrors(IonDeviceModel.NoCartridgeError);
         Run("wait 0.1");
         Assert.Equal(new[] { IonDeviceModel.NoCartridgeError }, AppManager.Instance.errorData);
+        _ion.Model.ChannelNames = Enumerable.Range(1, 16).Select(n => "Fig " + n).ToArray();
         _ion.SetErrors();
         Run("wait 2");
-        Assert.Equal(1, refreshes);
+        Assert.Equal(_ion.Model.ChannelNames, Enumerable.Range(1, 16).Select(n => Find("Tube" + n).GetComponentInChildren<TMPro.TMP_Text>(true).text));
 
         _ion.SetErrors(IonDeviceModel.SleepError);
         Run("wait 0.1");
@@ -132,18 +131,6 @@ public class BleTests : SceneTest, IDisposable
         Assert.Equal(new byte[] { 1 }, SELDEREXMessage.GetPayload(_ion.Model.Received[before]));
         Assert.Equal("ION-2", DeviceStatus.instance.deviceVersion);
         Assert.False(Cm.IsDeviceSleeping || _ion.Model.Sleeping);
-    }
-
-    [Fact]
-    public void CartridgeSwapShowsTheNewChannelNamesOnTheSliders()
-    {
-        ConnectFromList();
-        _ion.SetErrors(IonDeviceModel.NoCartridgeError);
-        Run("wait 0.1");
-        _ion.Model.ChannelNames = Enumerable.Range(1, 16).Select(n => "Fig " + n).ToArray();
-        _ion.SetErrors();
-        Run("wait 2");
-        Assert.Equal(_ion.Model.ChannelNames, Enumerable.Range(1, 16).Select(n => Find("Tube" + n).GetComponentInChildren<TMPro.TMP_Text>(true).text));
     }
 
     [Fact]

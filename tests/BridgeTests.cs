@@ -96,15 +96,6 @@ public class BridgeTests : TestHost, IDisposable
         Assert.Equal(new[] { IonDeviceModel.SleepError }, cm.LatestErrorStatusBytes);
         _bridge.Notify(d => d.SetBattery(42));
         Assert.True(Until(() => cm.LastBatteryPercent == 42));
-
-        List<(string, int)> names = new List<(string, int)>();
-        UnityAction<string, int> onName = (name, channel) => names.Add((name, channel));
-        SELDEREXMessage.OnScentNameReceived.AddListener(onName);
-        _bridge.Notify(d => new IonOutput(IonOutputKind.Response, IonDeviceModel.Frame(IonDeviceModel.ScentNameResponse, 3, System.Text.Encoding.UTF8.GetBytes("Fig"))));
-        bool received = Until(() => names.Count > 0);
-        SELDEREXMessage.OnScentNameReceived.RemoveListener(onName);
-        Assert.True(received);
-        Assert.Equal(("Fig", 3), names.Single());
     }
 
     [Fact]

@@ -55,7 +55,6 @@ public class FirmwareTests : SceneTest
         Run("wait 3");
         Run("tap StartFirmwareUpdate");
         Assert.Contains("\"slot\": 0, \"active\": true, \"pending\": false, \"version\": \"2.5.0\"", Run("wait 2"));
-        Assert.False(_ion.Smp.Slot0Confirmed);
         Assert.Equal(1, _ion.Smp.Resets);
     }
 

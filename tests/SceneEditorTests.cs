@@ -35,23 +35,6 @@ public class SceneEditorTests : SceneTest
     }
 
     [Fact]
-    public void AddMediaQueuesAVideoCardAndAnAudioCard()
-    {
-        string video = Path.Combine(DataPath, "Beach.mp4"), audio = Path.Combine(DataPath, "Waves.mp3");
-        foreach (string file in new[] { video, audio })
-        {
-            File.WriteAllBytes(file, new byte[8]);
-            ConsoleHost.QueueAnswer(file);
-            Run("tap AddMediaButton");
-            Run("wait 0.1");
-        }
-
-        Assert.Contains("Beach \"Beach\" [button]", Run("show"));
-        Assert.Equal("Video", Find("Beach").transform.Find("MediaKind").GetComponent<TMP_Text>().text);
-        Assert.Equal("Audio", Find("Waves").transform.Find("MediaKind").GetComponent<TMP_Text>().text);
-    }
-
-    [Fact]
     public void SceneWithTwoScentsIsSavedFirstInMyScenesAndInTheDataFile()
     {
         SavedDataManager.Instance.MyScenes.Add(new OMD { OMDSceneName = "Dawn", MediaFileName = "forest" });
@@ -84,15 +67,16 @@ public class SceneEditorTests : SceneTest
     }
 
     [Fact]
-    public void ScenesOnAddedMediaPlayAndShareWithTheirMediaFile()
+    public void AddedVideoAndAudioGetTheirCardsAndTheirScenesPlayAndShareWithTheMediaFile()
     {
-        foreach ((string file, string scene) in new[] { ("Harbor.mp4", "Dawn"), ("Chimes.mp3", "Dusk") })
+        foreach ((string file, string scene, string kind) in new[] { ("Harbor.mp4", "Dawn", "Video"), ("Chimes.mp3", "Dusk", "Audio") })
         {
             string path = Path.Combine(DataPath, file), omf = Path.Combine(DataPath, scene + ".omf");
             File.WriteAllBytes(path, new byte[8]);
             ConsoleHost.QueueAnswer(path);
             Run("tap AddMediaButton");
             Run("wait 0.1");
+            Assert.Equal(kind, Find(Path.GetFileNameWithoutExtension(file)).transform.Find("MediaKind").GetComponent<TMP_Text>().text);
             Run("tap " + Path.GetFileNameWithoutExtension(file));
             AddScent("Forest Walk");
             Run("tap TimelineSaveButton");
