@@ -146,6 +146,27 @@ public class ScentTests : SceneTest, IDisposable
         Assert.Equal(_ion.Model.ChannelNames, Enumerable.Range(1, 16).Select(n => Tube(n).transform.Find("Tube Name Text").GetComponent<TMP_Text>().text));
         Assert.Equal(_ion.Model.ChannelNames, ScentPlaybackManager.Instance.coreOdorAssets.Select(a => a.odorName));
         Assert.All(Enumerable.Range(1, 16), n => Assert.Equal(Color.white, Tube(n).GetComponentInChildren<MPUIKIT.MPImageBasic>(true).color));
+
+        // An edit of a scent whose odors are not in channel order moves the rows; a reconnect labels them by channel still.
+        File.WriteAllText(Path.Combine(DataPath, "mix.csv"), "Mix, Pine, 200, Lavender, 100");
+        Run("tap Scents");
+        Run("set MyScentsToggle false");
+        ConsoleHost.QueueAnswer(Path.Combine(DataPath, "mix.csv"));
+        Run("tap ImportScent");
+        Run("set MyScentsToggle true");
+        Run("tap \"Edit Mix\"");
+        Run("tap SaveScent");
+        Run("tap ScentEditorBack");
+        Run("wait 1");
+        Run("tap Home");
+        Run("wait 1");
+        Run("tap SettingsButton");
+        Run("tap DisconnectButton");
+        Run("tap ConnectButton");
+        Run("wait 0.5");
+        Run("tap DeviceListItem(Clone)");
+        Run("wait 2");
+        Assert.Equal(_ion.Model.ChannelNames, Enumerable.Range(1, 16).Select(n => Tube(n).transform.Find("Tube Name Text").GetComponent<TMP_Text>().text));
     }
 
     [Fact]

@@ -53,7 +53,8 @@ public class EditableScentManager : Singleton<EditableScentManager>
         // down and leaves null at the end.
         int i = 0;  //index for slidersnametext
         int n = 0; //index for slidersColor
-        foreach (var slider in scentSliders)
+        // Channel order, which is each slider's OrderIndex: an edit may have reordered scentSliders.
+        foreach (var slider in scentSliders.OrderBy(s => s.GetComponent<ScentSliderElement>().OrderIndex))
         {
             // Each slider is reset to 0 whenever the device connects.
             slider.GetComponent<Slider>().value = 0;
@@ -113,13 +114,7 @@ public class EditableScentManager : Singleton<EditableScentManager>
     // sets strings upon connect recieving data from ble, also sets strings and color on update
     void OnScentNameReceived(string scentName, int channelIndex)
     {
-        // channelIndex must already be inside both arrays and the channelData list, or these two
-        // lines throw.
-        scentSlidersNameText[channelIndex].text = scentName;
-        scentSlidersColor[channelIndex].color = DeviceStatus.instance.channelData[channelIndex].color;
-        
-        // This count check comes after channelData has already been indexed, so the add branch
-        // only runs if the line above did not throw.
+        // A channel not yet in the channelData list is added first, so the color below can be read.
         if (DeviceStatus.instance.channelData.Count <= channelIndex )
         {
             TubeData tubeData = new TubeData  {name = scentName};
@@ -133,6 +128,10 @@ public class EditableScentManager : Singleton<EditableScentManager>
             // struct.
             DeviceStatus.instance.channelData[channelIndex] = tubeData;
         }
+
+        // channelIndex must already be inside both arrays, or these two lines throw.
+        scentSlidersNameText[channelIndex].text = scentName;
+        scentSlidersColor[channelIndex].color = DeviceStatus.instance.channelData[channelIndex].color;
     }
     
     /// <summary>

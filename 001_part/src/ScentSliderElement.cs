@@ -96,9 +96,6 @@ public class ScentSliderElement : MonoBehaviour
         IntensityInput.text = value.ToString();
     }
 
-    /// <summary>
-    /// The input listener is never removed in OnDisable, so each re-enable adds it again.
-    /// </summary>
     void OnEnable()
     {
         CheckInitialValue();
@@ -113,6 +110,10 @@ public class ScentSliderElement : MonoBehaviour
     void OnDisable()
     {
         _slider.onValueChanged.RemoveListener(SnapAndHandleValueChanged);
+        if (IntensityInput != null)
+        {
+            IntensityInput.onValueChanged.RemoveListener(UpdateSliderOnInputChanged);
+        }
     }
 
     /// <summary>
@@ -121,7 +122,8 @@ public class ScentSliderElement : MonoBehaviour
     /// </summary>
     void SnapAndHandleValueChanged(float rawValue)
     {
-        float snappedValue = Mathf.Round(rawValue / 10f) * 10f;
+        // Halves round up: 25 gives 30, as 35 gives 40.
+        float snappedValue = Mathf.FloorToInt(rawValue / 10f + 0.5f) * 10f;
 
         _slider.SetValueWithoutNotify(snappedValue);
         CheckValueThreshold(snappedValue);
