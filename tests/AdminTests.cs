@@ -147,10 +147,12 @@ public class AdminTests : TestHost, IDisposable
         Assert.Equal("108000", Field("Freq16"));
         int before = _ion.Received.Count;
         Run("type Freq1 300000");
+        Run("type Freq3 300000.5");
         Run("tap SubmitFrequency");
         Run("wait 2");
         Assert.Equal(new[] { IonDeviceModel.SetFrequency }, SentSince(before));
-        Assert.Equal("256000", Field("Freq2"));
+        Assert.Equal(("256000", "256000"), (Field("Freq2"), Field("Freq3")));
+        Assert.False(Shown("DeviceSearch"));
         Run("tap Frequency");
         Run("wait 3");
         Assert.Equal(("300000", "108000"), (Field("Freq1"), Field("Freq2")));

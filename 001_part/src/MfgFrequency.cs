@@ -135,11 +135,8 @@ public class MfgFrequency : MonoBehaviour
             // Empty fields are skipped and leave that channel unchanged.
             if (num.valueTF.text != "" )
             {
-                // int.Parse throws on input that is not a number, which stops the coroutine before
-                // the completion message.
-                int test = int.Parse(num.valueTF.text);
-
-                if (test < minFrequency || test > maxFrequency)
+                // Text that is not a whole number is treated like a value out of range.
+                if (!int.TryParse(num.valueTF.text, out int test) || test < minFrequency || test > maxFrequency)
                 {
                     num.valueTF.text = defaultFrequency.ToString();
                 }
