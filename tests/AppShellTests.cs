@@ -102,11 +102,15 @@ public class AppShellTests : SceneTest
     }
 
     [Fact]
-    public void EventManagerCallsListenersOfTheTriggeredEvent()
+    public void EventManagerCallsListenersOfTheTriggeredEventUntilTheyStop()
     {
         int got = 0;
-        EventManager.StartListening(default, p => got = p.INTEvent);
+        Action<EventParameter> listener = p => got = p.INTEvent;
+        EventManager.StartListening(default, listener);
         EventManager.TriggerEvent(default, new EventParameter { INTEvent = 7 });
+        Assert.Equal(7, got);
+        EventManager.StopListening(default, listener);
+        EventManager.TriggerEvent(default, new EventParameter { INTEvent = 9 });
         Assert.Equal(7, got);
     }
 

@@ -62,9 +62,8 @@ public class EventManager : Singleton<EventManager>
         if (Instance.eventDictionary.TryGetValue(eventType, out thisEvent))
 
         {
-            // With a key whose listeners were all removed, thisEvent is null here and Invoke
-            // throws.
-            thisEvent.Invoke(eventParameter);
+            // A key whose listeners were all removed holds null, so there is no one to call.
+            thisEvent?.Invoke(eventParameter);
             
             return;
         }
