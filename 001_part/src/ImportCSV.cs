@@ -109,7 +109,8 @@ public class ImportCSV : MonoBehaviour
         data.odorName = lines[2]; // Odor Name
         data.formulasData = new List<FormulaData>();
 
-        string[] formulas = lines[3].Split(new[] { "," }, System.StringSplitOptions.RemoveEmptyEntries);
+        // A formula with no entries is exported without a fourth line.
+        string[] formulas = (lines.Length > 3 ? lines[3] : string.Empty).Split(new[] { "," }, System.StringSplitOptions.RemoveEmptyEntries);
         string odor = string.Empty;
         int intensity = 0;
         foreach (string lineContent in formulas) {
@@ -151,11 +152,11 @@ public class ImportCSV : MonoBehaviour
         List<string> odors = new List<string>();
         List<string> intensities = new List<string>();
 
-        // An odd count of items after the name makes CSVLines[i + 1] run past the end and throw,
-        // so the count check below can never fail.
+        // An odd count of items after the name leaves the last odor without an intensity, so the
+        // count check below fails.
         for (int i = 0; i < CSVLines.Count; i += 2) {
             odors.Add(CSVLines[i].Trim(' '));
-            intensities.Add(CSVLines[i + 1].Trim(' '));
+            if (i + 1 < CSVLines.Count) intensities.Add(CSVLines[i + 1].Trim(' '));
         }
         if (odors.Count != intensities.Count) {
             return false;
@@ -186,10 +187,10 @@ public class ImportCSV : MonoBehaviour
 
         for (int i = 0; i < firstLine.Count; i += 3) {
             odors.Add(firstLine[i].Trim(' '));
-            intensities.Add(firstLine[i + 1].Trim(' '));
-            notes.Add(firstLine[i + 2].Trim(' '));
+            if (i + 1 < firstLine.Count) intensities.Add(firstLine[i + 1].Trim(' '));
+            if (i + 2 < firstLine.Count) notes.Add(firstLine[i + 2].Trim(' '));
         }
-        if (odors.Count != intensities.Count) {
+        if (odors.Count != intensities.Count || odors.Count != notes.Count) {
             return false;
         }
 
