@@ -142,6 +142,13 @@ using UnityEngine.UI;
                         }
                         
                         var       path        = Application.persistentDataPath + "/Temp/" + SceneOmd.OMDSceneName;        
+                        // The name comes from user or shared content: one that would not be a
+                        // folder right inside Temp is not exported.
+                        if (Path.GetDirectoryName(Path.GetFullPath(path)) != Path.GetFullPath(Application.persistentDataPath + "/Temp"))
+                        {
+                                Debug.Log("Scene name is not a valid folder name: " + SceneOmd.OMDSceneName);
+                                return;
+                        }
                         var       zip         = results[0];
 
 
