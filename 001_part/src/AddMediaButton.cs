@@ -130,6 +130,8 @@ public class AddMediaButton : MonoBehaviour {
             currentTexture.Apply();
 
             RenderTexture.active = activeRenderTexture;
+            // The pixels are in currentTexture now, so the copy's memory is freed.
+            currentRenderTexture.Release();
             Rect previewRect = new Rect(0, 0, currentTexture.width, currentTexture.height);
             Vector2 pivotPoint = new Vector2(0.5f, 0.5f);
             Sprite thumbnailSprite = Sprite.Create(currentTexture, previewRect, pivotPoint);

@@ -194,8 +194,9 @@ public class AppManager : Singleton<AppManager>
         DeviceStatus.instance.GetFirmwareVersion();
         DeviceStatus.instance.GetDeviceSerial();
 
-		// This runs on every connect and disconnect, so each call adds UpdateErrors to the handler
-		// again and one error update then calls it several times.
+		// This runs on every connect and disconnect, so UpdateErrors is removed before it is added
+		// and stays subscribed once.
+		SELDEREX.ConnectionManager.instance.OnErrorUpdateResponse -= UpdateErrors;
 		SELDEREX.ConnectionManager.instance.OnErrorUpdateResponse += UpdateErrors;
 
 		noConnectionUI.SetActive(show);

@@ -106,5 +106,7 @@ using UnityEngine.UI;
             _button.interactable = true;
             inputField.gameObject.SetActive(true);
             inputField.interactable = true;
+            wrongPin.SetActive(false);
+            noContent.SetActive(false);
         }
     }

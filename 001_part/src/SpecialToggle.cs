@@ -14,8 +14,11 @@ public class SpecialToggle: MonoBehaviour
     }
     private void OnEnable()
     {
-        // The listener is never removed on disable, so each re-enable adds another copy of it.
         _toggle.onValueChanged.AddListener(SwapPanel);
+    }
+    private void OnDisable()
+    {
+        _toggle.onValueChanged.RemoveListener(SwapPanel);
     }
     /// <summary>
     /// Exactly one panel is active after each change. Nothing runs until the value first changes.
