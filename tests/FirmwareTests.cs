@@ -68,4 +68,13 @@ public class FirmwareTests : SceneTest
         Assert.Null(_ion.Smp.Slot1);
         Assert.Equal(0, _ion.Smp.Resets);
     }
+
+    [Fact]
+    public void UploadGoesOnFromTheOffsetTheDeviceReportsUntilTheImageEnd()
+    {
+        _ion.Smp.ChunkLimit = 100;
+        Update();
+        Assert.Equal("Firmware Update Complete", Status.text);
+        Assert.Equal(_image, _ion.Smp.Slot0);
+    }
 }

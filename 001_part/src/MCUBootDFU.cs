@@ -196,9 +196,9 @@ public class MCUBootDFU : MonoBehaviour
             byte[] sliceData = new byte[bytesToSend];
             Array.Copy(firmwareData, offset, sliceData, 0, bytesToSend);
 
-            // Decided before the response arrives. A device offset that jumps ahead does not set
-            // it, and a device offset lower than expected still ends the loop once this chunk was
-            // meant to reach the end.
+            // Decided before the response arrives, for the progress log only. The loop ends below
+            // once the device-reported offset reaches the end, so a device that took less of this
+            // chunk gets the rest in the next one.
             bool finalChunk = (offset + bytesToSend) >= totalSize;
 
             // Build ImageUploadRequest
@@ -285,7 +285,7 @@ public class MCUBootDFU : MonoBehaviour
 
             NotifyDfuProgress(uploadProgress, $"Uploading Firmware: {uploadProgress * 100f:F1}%");
 
-            if (finalChunk)
+            if (offset >= totalSize)
                 done = true;
         }
 

@@ -21,6 +21,8 @@ namespace IonSimulator
         public byte[] Slot1;
         public bool Slot0Confirmed = true, Slot1Pending, Slot1Permanent;
         public int Resets;
+        /// <summary>Of an upload chunk's data only the first ChunkLimit bytes are taken.</summary>
+        public int ChunkLimit = int.MaxValue;
         private byte[] _upload;
         private int _uploadOff;
 
@@ -158,6 +160,7 @@ namespace IonSimulator
                 return new Dictionary<string, object> { ["rc"] = 0, ["off"] = _uploadOff };
             }
 
+            data = data.Take(ChunkLimit).ToArray();
             if (off + data.Length > _upload.Length)
             {
                 return Error(EInval);
