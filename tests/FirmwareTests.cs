@@ -16,7 +16,7 @@ public class FirmwareTests : SceneTest
     private TMP_Text Status => Find("FirmwareStatus").GetComponent<TMP_Text>();
 
     /// <summary>Opens the settings, connects the ION, chooses the image file and starts the update; returns the status texts shown.</summary>
-    private HashSet<string> Update()
+    private HashSet<string> Update(float seconds = 20f)
     {
         CoreBluetoothManager.SimulatedPeripherals.Clear();
         CoreBluetoothManager.SimulatedPeripherals.Add(_ion);
@@ -38,7 +38,7 @@ public class FirmwareTests : SceneTest
         {
             shown.Add(Status.text);
             return Status.text.StartsWith("Firmware Update");
-        }, 20f);
+        }, seconds);
         return shown;
     }
 
@@ -76,5 +76,13 @@ public class FirmwareTests : SceneTest
         Update();
         Assert.Equal("Firmware Update Complete", Status.text);
         Assert.Equal(_image, _ion.Smp.Slot0);
+    }
+
+    [Fact]
+    public void SilentDeviceFailsTheUpdateWithinAMinute()
+    {
+        _ion.Smp.Silent = true;
+        Update(60f);
+        Assert.StartsWith("Firmware Update Failed", Status.text);
     }
 }

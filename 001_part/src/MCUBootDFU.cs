@@ -255,8 +255,8 @@ public class MCUBootDFU : MonoBehaviour
 
             if (respRc != 0)
             {
-                // Any non-zero rc is retried with a smaller chunk first. The failure is reported
-                // only once the size cannot shrink further.
+                // A non-zero rc is retried with a smaller chunk while the size is above the
+                // fallback. The failure is reported once the size cannot shrink further.
                 if (TryReduceUploadChunkSize(ref uploadChunkSize, errorStr))
                 {
                     // Retry the same offset with a smaller chunk.
@@ -464,13 +464,13 @@ public class MCUBootDFU : MonoBehaviour
     }
 
     /// <summary>
-    /// Returns true and lowers the size when a smaller size is possible. Above fallbackChunkSize it
-    /// drops straight to the fallback, and at or below it each call lowers the size by one. For
-    /// example, 240 goes to 180, then 180 to 179, then 179 to 178. It returns false only at 1.
+    /// Returns true and lowers the size when it is above fallbackChunkSize, dropping straight to
+    /// the fallback. At or below the fallback it returns false, so a silent or rejecting device is
+    /// retried at most once. For example, 240 goes to 180, then 180 gives false.
     /// </summary>
     private bool TryReduceUploadChunkSize(ref int uploadChunkSize, string reason)
     {
-        int reducedSize = Mathf.Clamp(fallbackChunkSize, 1, Mathf.Max(1, uploadChunkSize - 1));
+        int reducedSize = Mathf.Max(1, fallbackChunkSize);
         if (uploadChunkSize <= reducedSize)
         {
             return false;

@@ -21,7 +21,8 @@ namespace IonSimulator
         public byte[] Slot1;
         public bool Slot0Confirmed = true, Slot1Pending, Slot1Permanent;
         public int Resets;
-        /// <summary>Of an upload chunk's data only the first ChunkLimit bytes are taken.</summary>
+        /// <summary>Silent answers no request (a hung server); of an upload chunk's data only the first ChunkLimit bytes are taken.</summary>
+        public bool Silent;
         public int ChunkLimit = int.MaxValue;
         private byte[] _upload;
         private int _uploadOff;
@@ -49,7 +50,7 @@ namespace IonSimulator
         /// <summary>One SMP request written by the central; the response goes to notify, and a reset reboots (drops the link) a frame later.</summary>
         public void Receive(byte[] packet, Action<byte[]> notify, Action reboot)
         {
-            if (packet.Length < 8)
+            if (packet.Length < 8 || Silent)
             {
                 return;
             }
