@@ -1073,6 +1073,7 @@ public class MCUBootDFU : MonoBehaviour
     // the SHA256 hash for slot 0 (the currently running firmware).
     public IEnumerator GetCurrentFirmwareHash()
     {
+        _currentFirmwareHash = null;
         // ReadImageList() needs to be executed so that _lastCompleteResponse is filled with data from the device
         yield return StartCoroutine(ReadImageList());
 
