@@ -11,7 +11,7 @@ using Xunit;
 public class FirmwareTests : SceneTest
 {
     private readonly SimulatedIon _ion = new SimulatedIon();
-    private readonly byte[] _image = SmpServer.MakeImage(2, 5, 0, Enumerable.Range(0, 1000).Select(i => (byte)i).ToArray());
+    private byte[] _image = SmpServer.MakeImage(2, 5, 0, Enumerable.Range(0, 1000).Select(i => (byte)i).ToArray());
 
     private TMP_Text Status => Find("FirmwareStatus").GetComponent<TMP_Text>();
 
@@ -84,5 +84,13 @@ public class FirmwareTests : SceneTest
         _ion.Smp.Silent = true;
         Update(60f);
         Assert.StartsWith("Firmware Update Failed", Status.text);
+    }
+
+    [Fact]
+    public void FileThatIsNoImageFailsTheUpdate()
+    {
+        _image = System.Text.Encoding.ASCII.GetBytes("not a firmware image");
+        Update();
+        Assert.Equal("Firmware Update Failed: Invalid image size from header.", Status.text);
     }
 }

@@ -128,7 +128,15 @@ public class MCUBootDFU : MonoBehaviour
         }
 
         // 1) Compute the new firmware hash
-        _fullImageSha256 = ComputeMCUBootImageHash(firmwareData);
+        try
+        {
+            _fullImageSha256 = ComputeMCUBootImageHash(firmwareData);
+        }
+        catch (Exception ex)
+        {
+            NotifyDfuFailed(ex.Message);
+            yield break;
+        }
 
         // 2) Read the hash of the firmware currently running on the device.
         yield return StartCoroutine(GetCurrentFirmwareHash());
