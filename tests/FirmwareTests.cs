@@ -11,12 +11,12 @@ using Xunit;
 public class FirmwareTests : SceneTest
 {
     private readonly SimulatedIon _ion = new SimulatedIon();
-    private readonly byte[] _image = SmpServer.MakeImage(2, 5, 0, Enumerable.Range(0, 1000).Select(i => (byte)i).ToArray());
+    private byte[] _image = SmpServer.MakeImage(2, 5, 0, Enumerable.Range(0, 1000).Select(i => (byte)i).ToArray());
 
     private TMP_Text Status => Find("FirmwareStatus").GetComponent<TMP_Text>();
 
     /// <summary>Opens the settings, connects the ION, chooses the image file and starts the update; returns the status texts shown.</summary>
-    private HashSet<string> Update()
+    private HashSet<string> Update(float seconds = 20f)
     {
         CoreBluetoothManager.SimulatedPeripherals.Clear();
         CoreBluetoothManager.SimulatedPeripherals.Add(_ion);
@@ -38,7 +38,7 @@ public class FirmwareTests : SceneTest
         {
             shown.Add(Status.text);
             return Status.text.StartsWith("Firmware Update");
-        }, 20f);
+        }, seconds);
         return shown;
     }
 
@@ -67,5 +67,30 @@ public class FirmwareTests : SceneTest
         Assert.DoesNotContain(shown, t => t.StartsWith("Uploading"));
         Assert.Null(_ion.Smp.Slot1);
         Assert.Equal(0, _ion.Smp.Resets);
+    }
+
+    [Fact]
+    public void UploadGoesOnFromTheOffsetTheDeviceReportsUntilTheImageEnd()
+    {
+        _ion.Smp.ChunkLimit = 100;
+        Update();
+        Assert.Equal("Firmware Update Complete", Status.text);
+        Assert.Equal(_image, _ion.Smp.Slot0);
+    }
+
+    [Fact]
+    public void SilentDeviceFailsTheUpdateWithinAMinute()
+    {
+        _ion.Smp.Silent = true;
+        Update(60f);
+        Assert.StartsWith("Firmware Update Failed", Status.text);
+    }
+
+    [Fact]
+    public void FileThatIsNoImageFailsTheUpdate()
+    {
+        _image = System.Text.Encoding.ASCII.GetBytes("not a firmware image");
+        Update();
+        Assert.Equal("Firmware Update Failed: Invalid image size from header.", Status.text);
     }
 }

@@ -128,7 +128,15 @@ public class MCUBootDFU : MonoBehaviour
         }
 
         // 1) Compute the new firmware hash
-        _fullImageSha256 = ComputeMCUBootImageHash(firmwareData);
+        try
+        {
+            _fullImageSha256 = ComputeMCUBootImageHash(firmwareData);
+        }
+        catch (Exception ex)
+        {
+            NotifyDfuFailed(ex.Message);
+            yield break;
+        }
 
         // 2) Read the hash of the firmware currently running on the device.
         yield return StartCoroutine(GetCurrentFirmwareHash());
@@ -196,9 +204,9 @@ public class MCUBootDFU : MonoBehaviour
             byte[] sliceData = new byte[bytesToSend];
             Array.Copy(firmwareData, offset, sliceData, 0, bytesToSend);
 
-            // Decided before the response arrives. A device offset that jumps ahead does not set
-            // it, and a device offset lower than expected still ends the loop once this chunk was
-            // meant to reach the end.
+            // Decided before the response arrives, for the progress log only. The loop ends below
+            // once the device-reported offset reaches the end, so a device that took less of this
+            // chunk gets the rest in the next one.
             bool finalChunk = (offset + bytesToSend) >= totalSize;
 
             // Build ImageUploadRequest
@@ -255,8 +263,8 @@ public class MCUBootDFU : MonoBehaviour
 
             if (respRc != 0)
             {
-                // Any non-zero rc is retried with a smaller chunk first. The failure is reported
-                // only once the size cannot shrink further.
+                // A non-zero rc is retried with a smaller chunk while the size is above the
+                // fallback. The failure is reported once the size cannot shrink further.
                 if (TryReduceUploadChunkSize(ref uploadChunkSize, errorStr))
                 {
                     // Retry the same offset with a smaller chunk.
@@ -285,7 +293,7 @@ public class MCUBootDFU : MonoBehaviour
 
             NotifyDfuProgress(uploadProgress, $"Uploading Firmware: {uploadProgress * 100f:F1}%");
 
-            if (finalChunk)
+            if (offset >= totalSize)
                 done = true;
         }
 
@@ -464,13 +472,13 @@ public class MCUBootDFU : MonoBehaviour
     }
 
     /// <summary>
-    /// Returns true and lowers the size when a smaller size is possible. Above fallbackChunkSize it
-    /// drops straight to the fallback, and at or below it each call lowers the size by one. For
-    /// example, 240 goes to 180, then 180 to 179, then 179 to 178. It returns false only at 1.
+    /// Returns true and lowers the size when it is above fallbackChunkSize, dropping straight to
+    /// the fallback. At or below the fallback it returns false, so a silent or rejecting device is
+    /// retried at most once. For example, 240 goes to 180, then 180 gives false.
     /// </summary>
     private bool TryReduceUploadChunkSize(ref int uploadChunkSize, string reason)
     {
-        int reducedSize = Mathf.Clamp(fallbackChunkSize, 1, Mathf.Max(1, uploadChunkSize - 1));
+        int reducedSize = Mathf.Max(1, fallbackChunkSize);
         if (uploadChunkSize <= reducedSize)
         {
             return false;
@@ -1073,6 +1081,7 @@ public class MCUBootDFU : MonoBehaviour
     // the SHA256 hash for slot 0 (the currently running firmware).
     public IEnumerator GetCurrentFirmwareHash()
     {
+        _currentFirmwareHash = null;
         // ReadImageList() needs to be executed so that _lastCompleteResponse is filled with data from the device
         yield return StartCoroutine(ReadImageList());
 
