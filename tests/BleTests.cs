@@ -97,6 +97,18 @@ public class BleTests : SceneTest, IDisposable
     }
 
     [Fact]
+    public void DisconnectWhileTheConnectIsPendingKeepsTheIonDisconnected()
+    {
+        Run("tap SettingsButton");
+        Run("tap ConnectButton");
+        Run("wait 0.5");
+        Cm.ConnectToDevice(Cm.GetDiscoveredDevices().Single().nativeDeviceRef);
+        Cm.Disconnect();
+        Run("wait 1");
+        Assert.False(Cm.isConnected || _ion.IsConnected);
+    }
+
+    [Fact]
     public void BatteryNotificationsSetThePercentAndRaiseBothEvents()
     {
         List<int> seen = new List<int>();

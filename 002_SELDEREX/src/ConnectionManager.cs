@@ -394,6 +394,13 @@ namespace SELDEREX
                     break;
             }
 
+            // A native connect that is still pending is cancelled, so its late callback is not
+            // adopted after this disconnect.
+            if (connectedION == null && _applePendingConnectionPeripheral != null)
+            {
+                CancelPendingBleConnectionAttempt();
+            }
+
             // Runs for every transport, so a serial session is released even if deviceState has
             // already moved to BLE.
             _serialManager?.Disconnect();
