@@ -109,6 +109,18 @@ public class BleTests : SceneTest, IDisposable
     }
 
     [Fact]
+    public void ADuplicateManagerLeavesTheLiveSessionAlone()
+    {
+        ConnectFromList();
+        int before = _ion.Model.Received.Count;
+        DeviceStatus.instance.GetCartridgeSerial();
+        DeviceStatus.instance.GetCartridgeFillDate();
+        new GameObject("ConnectionManager").AddComponent<ConnectionManager>();
+        Run("wait 0.5");
+        Assert.Equal(new[] { MessageTypes.CARTRIDGE_SERIAL_REQUEST, MessageTypes.CARTRIDGE_FILL_DATE_REQUEST }, Received.Skip(before));
+    }
+
+    [Fact]
     public void BatteryNotificationsSetThePercentAndRaiseBothEvents()
     {
         List<int> seen = new List<int>();

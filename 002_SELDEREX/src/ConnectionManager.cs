@@ -1228,6 +1228,12 @@ namespace SELDEREX
         /// </summary>
         private void OnDisable()
         {
+            // A duplicate destroyed in Awake owns no session, so it must not tear down the live one.
+            if (instance != null && instance != this)
+            {
+                return;
+            }
+
             _isLifecycleShuttingDown = true;
             _serialAutoConnectAttemptId++;
             _serialLastUpdateRealtime = -1f;
