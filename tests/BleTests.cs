@@ -183,6 +183,20 @@ public class BleTests : SceneTest, IDisposable
     }
 
     [Fact]
+    public void ALinkLostDuringTheUploadLeavesTheNextSessionsUploadFree()
+    {
+        Run("tap SettingsButton");
+        Run("tap ConnectButton");
+        Run("wait 0.5");
+        Run("tap DeviceListItem(Clone)");
+        Assert.True(Player.RunUntil(() => _ion.Model.SavedCsv.Count == 1, 5f));
+        _ion.Disconnect();
+        Run("wait 1");
+        ConnectFromList();
+        Assert.Equal(4, _ion.Model.SavedCsv.Count);
+    }
+
+    [Fact]
     public void AutoConnectsBySavedIdByUniqueNameAndOnDiscovery()
     {
         Assert.True(Cm.BeginBleAutoConnectToDevice(_ion.Identifier, ""));

@@ -450,6 +450,8 @@ namespace SELDEREX
             LatestErrorStatusBytes = Array.Empty<byte>();
             ErrorStatusVersion = 0;
             ClearBatteryPercentCache();
+            // An upload left unanswered by this session must not block the next one.
+            bcanUploadCSV = true;
 
             if (_connectAttemptTimeoutCoroutine != null)
             {
@@ -3767,6 +3769,12 @@ namespace SELDEREX
                 {
                     // Wait a frame until the device accepts the next upload.
                     yield return null;
+                }
+
+                // A dropped link ends the upload; Disconnected has released the busy flag.
+                if (!isConnected)
+                {
+                    yield break;
                 }
 
                 string formattedString = "";
