@@ -1129,7 +1129,7 @@ namespace SELDEREX
             _serialManager.ConnectionManagerRef = this;
             EnsureCompanionBridgeClient();
 
-            SELDEREXMessage.OnCSVCanUpload.AddListener(() => { bcanUploadCSV = true; });
+            SELDEREXMessage.OnCSVCanUpload.AddListener(OnCSVCanUpload);
   
 
             if (DontDestroyOnLoad)
@@ -1358,6 +1358,7 @@ namespace SELDEREX
             CompanionBridgeClient = null;
             OnErrorUpdateResponse -= OnErrorBytesReceived;
             MessageQueueManager.OnHandleResponse.RemoveListener(OnAnyMessageHandled);
+            SELDEREXMessage.OnCSVCanUpload.RemoveListener(OnCSVCanUpload);
         }
 
         public bool IsBLESupported()
@@ -3748,6 +3749,11 @@ namespace SELDEREX
         }
 
         bool bcanUploadCSV = true;
+
+        private void OnCSVCanUpload()
+        {
+            bcanUploadCSV = true;
+        }
 
         public void CSVMultiUploadStart(List<OdorAsset> assets)
         {
