@@ -97,6 +97,30 @@ public class BleTests : SceneTest, IDisposable
     }
 
     [Fact]
+    public void DisconnectWhileTheConnectIsPendingKeepsTheIonDisconnected()
+    {
+        Run("tap SettingsButton");
+        Run("tap ConnectButton");
+        Run("wait 0.5");
+        Cm.ConnectToDevice(Cm.GetDiscoveredDevices().Single().nativeDeviceRef);
+        Cm.Disconnect();
+        Run("wait 1");
+        Assert.False(Cm.isConnected || _ion.IsConnected);
+    }
+
+    [Fact]
+    public void ADuplicateManagerLeavesTheLiveSessionAlone()
+    {
+        ConnectFromList();
+        int before = _ion.Model.Received.Count;
+        DeviceStatus.instance.GetCartridgeSerial();
+        DeviceStatus.instance.GetCartridgeFillDate();
+        new GameObject("ConnectionManager").AddComponent<ConnectionManager>();
+        Run("wait 0.5");
+        Assert.Equal(new[] { MessageTypes.CARTRIDGE_SERIAL_REQUEST, MessageTypes.CARTRIDGE_FILL_DATE_REQUEST }, Received.Skip(before));
+    }
+
+    [Fact]
     public void BatteryNotificationsSetThePercentAndRaiseBothEvents()
     {
         List<int> seen = new List<int>();
@@ -156,6 +180,20 @@ public class BleTests : SceneTest, IDisposable
         ConnectFromList();
         Assert.Equal(new[] { "Forest Walk,Pine,180,Cedar,120,Grass,60", "Morning Coffee,Coffee,200,Vanilla,80", "Sea Breeze,Ocean,170,Citrus,90,Mint,50" },
             _ion.Model.SavedCsv);
+    }
+
+    [Fact]
+    public void ALinkLostDuringTheUploadLeavesTheNextSessionsUploadFree()
+    {
+        Run("tap SettingsButton");
+        Run("tap ConnectButton");
+        Run("wait 0.5");
+        Run("tap DeviceListItem(Clone)");
+        Assert.True(Player.RunUntil(() => _ion.Model.SavedCsv.Count == 1, 5f));
+        _ion.Disconnect();
+        Run("wait 1");
+        ConnectFromList();
+        Assert.Equal(4, _ion.Model.SavedCsv.Count);
     }
 
     [Fact]

@@ -394,6 +394,13 @@ namespace SELDEREX
                     break;
             }
 
+            // A native connect that is still pending is cancelled, so its late callback is not
+            // adopted after this disconnect.
+            if (connectedION == null && _applePendingConnectionPeripheral != null)
+            {
+                CancelPendingBleConnectionAttempt();
+            }
+
             // Runs for every transport, so a serial session is released even if deviceState has
             // already moved to BLE.
             _serialManager?.Disconnect();
@@ -443,6 +450,8 @@ namespace SELDEREX
             LatestErrorStatusBytes = Array.Empty<byte>();
             ErrorStatusVersion = 0;
             ClearBatteryPercentCache();
+            // An upload left unanswered by this session must not block the next one.
+            bcanUploadCSV = true;
 
             if (_connectAttemptTimeoutCoroutine != null)
             {
@@ -1120,7 +1129,7 @@ namespace SELDEREX
             _serialManager.ConnectionManagerRef = this;
             EnsureCompanionBridgeClient();
 
-            SELDEREXMessage.OnCSVCanUpload.AddListener(() => { bcanUploadCSV = true; });
+            SELDEREXMessage.OnCSVCanUpload.AddListener(OnCSVCanUpload);
   
 
             if (DontDestroyOnLoad)
@@ -1221,6 +1230,12 @@ namespace SELDEREX
         /// </summary>
         private void OnDisable()
         {
+            // A duplicate destroyed in Awake owns no session, so it must not tear down the live one.
+            if (instance != null && instance != this)
+            {
+                return;
+            }
+
             _isLifecycleShuttingDown = true;
             _serialAutoConnectAttemptId++;
             _serialLastUpdateRealtime = -1f;
@@ -1343,6 +1358,7 @@ namespace SELDEREX
             CompanionBridgeClient = null;
             OnErrorUpdateResponse -= OnErrorBytesReceived;
             MessageQueueManager.OnHandleResponse.RemoveListener(OnAnyMessageHandled);
+            SELDEREXMessage.OnCSVCanUpload.RemoveListener(OnCSVCanUpload);
         }
 
         public bool IsBLESupported()
@@ -3734,6 +3750,11 @@ namespace SELDEREX
 
         bool bcanUploadCSV = true;
 
+        private void OnCSVCanUpload()
+        {
+            bcanUploadCSV = true;
+        }
+
         public void CSVMultiUploadStart(List<OdorAsset> assets)
         {
             if (bcanUploadCSV)
@@ -3754,6 +3775,12 @@ namespace SELDEREX
                 {
                     // Wait a frame until the device accepts the next upload.
                     yield return null;
+                }
+
+                // A dropped link ends the upload; Disconnected has released the busy flag.
+                if (!isConnected)
+                {
+                    yield break;
                 }
 
                 string formattedString = "";
