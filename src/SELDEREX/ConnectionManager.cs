@@ -3208,7 +3208,7 @@ namespace SELDEREX
             SELDEREXLog.Info(SELDEREXLogCategory.Connection, "InitConnected", this);
             // True only when this call moves from disconnected to connected, so a repeated call
             // does not open a new session.
-            bool wasConnected = !isConnected;
+            bool wasDisconnected = !isConnected;
             LastDisconnectWasDeviceSleep = false;
             bIsDeviceSleeping = false;
             ResetNotificationSubscriptions();
@@ -3220,7 +3220,7 @@ namespace SELDEREX
             ClearBatteryPercentCache();
             ResetSerialLivenessTracking();
 
-            if (wasConnected)
+            if (wasDisconnected)
             {
                 ConnectionSessionId++;
                 // The ID skips 0 when it wraps, so 0 always means "no session yet".
