@@ -1445,10 +1445,8 @@ namespace SELDEREX
 
             if (deviceState == DeviceState.BLE_STATE)
             {
-                bool bIsBleSupported = IsBLESupported();
-                SELDEREXLog.Info(SELDEREXLogCategory.BLE, "BLE Supported: " + bIsBleSupported.ToString(), this);
-                bool bIsBleEnabled = IsBLEEnabled();
-                SELDEREXLog.Info(SELDEREXLogCategory.BLE, "BLE Enabled: " + bIsBleEnabled.ToString(), this);
+                SELDEREXLog.Info(SELDEREXLogCategory.BLE, "BLE Supported: " + IsBLESupported().ToString(), this);
+                SELDEREXLog.Info(SELDEREXLogCategory.BLE, "BLE Enabled: " + IsBLEEnabled().ToString(), this);
             }
         }
         /// <summary>
