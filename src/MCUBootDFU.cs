@@ -236,10 +236,10 @@ public class MCUBootDFU : MonoBehaviour
             slowestResponseWaitSeconds = Mathf.Max(slowestResponseWaitSeconds, _currentCommandWaitSeconds);
 
             // Now we have a complete response in _lastCompleteResponse
-            var partialResp = _lastCompleteResponse;
+            var smpResponse = _lastCompleteResponse;
             // A timeout leaves _lastCompleteResponse null, and any reply shorter than the 8-byte
             // header is treated the same way.
-            if (partialResp == null || partialResp.Length < 8)
+            if (smpResponse == null || smpResponse.Length < 8)
             {
                 // Offset is unchanged, so the same bytes are sent again in a smaller chunk. The
                 // loop keeps retrying for as long as the size can still shrink.
@@ -256,7 +256,7 @@ public class MCUBootDFU : MonoBehaviour
             }
 
             // Parse CBOR response (rc, off)
-            var parsed = CBORReader.ParseImageUploadResponse(partialResp);
+            var parsed = CBORReader.ParseImageUploadResponse(smpResponse);
             int respRc = parsed.returnCode;
             int respOff = parsed.receivedBytes;
             string errorStr = parsed.errorMsg;
@@ -733,10 +733,10 @@ public class MCUBootDFU : MonoBehaviour
             bool pending = im.ContainsKey("pending") && im["pending"].IsTrue;
             // True when the device reports "confirmed" as false, and false when the key is absent
             // or true.
-            bool confirmed = im.ContainsKey("confirmed") && im["confirmed"].IsFalse;
+            bool unconfirmed = im.ContainsKey("confirmed") && im["confirmed"].IsFalse;
 
             // If it is unconfirmed or pending => we want to revert
-            if (pending || confirmed)
+            if (pending || unconfirmed)
             {
                 // We found an unconfirmed image in slot=1
                 Debug.Log("[RevertPendingSlot1IfNeeded] Found unconfirmed image in slot=1. Reverting...");
