@@ -353,7 +353,7 @@ public partial class MainMobileFlowController : MonoBehaviour
     private void HandleFirmwareFailed(string error)
     {
         StopFirmwareUpdateEvents();
-        ReplaceFirmwareCard(card => BuildOnboardingErrorCard(card, "Something went wrong", error, 160f));
+        ReplaceFirmwareCard(parent => BuildOnboardingErrorCard(parent, "Something went wrong", error, 160f));
         AddFirmwareContinueButton();
     }
 
