@@ -26,7 +26,7 @@ public partial class MainMobileFlowController : MonoBehaviour
     private const float AssemblyGuideFinalHeaderHeight = 108f;
     private const float AssemblyGuideMediaWidth = 343f;
     private const float AssemblyGuideMediaHeight = 240f;
-    private const float CalibrationIntensityCardHeight = 400f;
+    private const float AssemblyGuideFlickSpeedPixelsPerSecond = 400f;
     private const float CalibrationIntensityImageHeight = 100f;
     private const float CalibrationPositioningVideoVisibleHeightThreshold = 0.2f;
     private const float CalibrationTopNavigationHeight = 72f;

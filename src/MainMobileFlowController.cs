@@ -29,7 +29,7 @@ public partial class MainMobileFlowController : MonoBehaviour
             true,
             AssemblyGuideSwipeThresholdPixels,
             0.08f,
-            CalibrationIntensityCardHeight,
+            AssemblyGuideFlickSpeedPixelsPerSecond,
             1f,
             0.65f,
             OnboardingWelcomeParagraphHeight,
