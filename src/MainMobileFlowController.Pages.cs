@@ -30,7 +30,7 @@ public partial class MainMobileFlowController : MonoBehaviour
     private const float CalibrationIntensityImageHeight = 100f;
     private const float CalibrationPositioningVideoVisibleHeightThreshold = 0.2f;
     private const float CalibrationTopNavigationHeight = 72f;
-    private const float MobileHomeReadinessTimeoutSeconds = 45f;
+    private const float SwipeTipTailRotationDegrees = 45f;
     private const float MobileTopNavigationNotificationIconSize = 24f;
     private const float MobileTopNavigationNotificationButtonSize = 44f;
     private const float OnboardingWelcomeParagraphHeight = 48f;

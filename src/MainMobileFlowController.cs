@@ -88,7 +88,7 @@ public partial class MainMobileFlowController : MonoBehaviour
         Image tailImage = tailRect.gameObject.AddComponent<Image>();
         tailImage.color = Color.white;
         tailImage.raycastTarget = false;
-        tailRect.localRotation = Quaternion.Euler(0f, 0f, MobileHomeReadinessTimeoutSeconds);
+        tailRect.localRotation = Quaternion.Euler(0f, 0f, SwipeTipTailRotationDegrees);
     }
 
     private void RefreshAssemblyGuideSlide()
