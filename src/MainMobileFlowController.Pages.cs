@@ -28,7 +28,7 @@ public partial class MainMobileFlowController : MonoBehaviour
     private const float AssemblyGuideMediaHeight = 240f;
     private const float AssemblyGuideFlickSpeedPixelsPerSecond = 400f;
     private const float CalibrationIntensityImageHeight = 100f;
-    private const float CalibrationPositioningVideoVisibleHeightThreshold = 0.2f;
+    private const float SwipeTipShadowRed = 0.2f;
     private const float CalibrationTopNavigationHeight = 72f;
     private const float SwipeTipTailRotationDegrees = 45f;
     private const float MobileTopNavigationNotificationIconSize = 24f;

@@ -59,7 +59,7 @@ public partial class MainMobileFlowController : MonoBehaviour
         AddRoundedRectImage(tipRect.gameObject, Color.white, 8f, false);
         Shadow tipShadow = tipRect.gameObject.AddComponent<Shadow>();
         tipShadow.effectColor = new Color(
-            CalibrationPositioningVideoVisibleHeightThreshold,
+            SwipeTipShadowRed,
             0.34f,
             0.45f,
             0.18f);
