@@ -26,11 +26,11 @@ public partial class MainMobileFlowController : MonoBehaviour
     private const float AssemblyGuideFinalHeaderHeight = 108f;
     private const float AssemblyGuideMediaWidth = 343f;
     private const float AssemblyGuideMediaHeight = 240f;
-    private const float CalibrationIntensityCardHeight = 400f;
+    private const float AssemblyGuideFlickSpeedPixelsPerSecond = 400f;
     private const float CalibrationIntensityImageHeight = 100f;
-    private const float CalibrationPositioningVideoVisibleHeightThreshold = 0.2f;
+    private const float SwipeTipShadowRed = 0.2f;
     private const float CalibrationTopNavigationHeight = 72f;
-    private const float MobileHomeReadinessTimeoutSeconds = 45f;
+    private const float SwipeTipTailRotationDegrees = 45f;
     private const float MobileTopNavigationNotificationIconSize = 24f;
     private const float MobileTopNavigationNotificationButtonSize = 44f;
     private const float OnboardingWelcomeParagraphHeight = 48f;
@@ -353,7 +353,7 @@ public partial class MainMobileFlowController : MonoBehaviour
     private void HandleFirmwareFailed(string error)
     {
         StopFirmwareUpdateEvents();
-        ReplaceFirmwareCard(card => BuildOnboardingErrorCard(card, "Something went wrong", error, 160f));
+        ReplaceFirmwareCard(parent => BuildOnboardingErrorCard(parent, "Something went wrong", error, 160f));
         AddFirmwareContinueButton();
     }
 

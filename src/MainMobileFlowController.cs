@@ -29,7 +29,7 @@ public partial class MainMobileFlowController : MonoBehaviour
             true,
             AssemblyGuideSwipeThresholdPixels,
             0.08f,
-            CalibrationIntensityCardHeight,
+            AssemblyGuideFlickSpeedPixelsPerSecond,
             1f,
             0.65f,
             OnboardingWelcomeParagraphHeight,
@@ -59,7 +59,7 @@ public partial class MainMobileFlowController : MonoBehaviour
         AddRoundedRectImage(tipRect.gameObject, Color.white, 8f, false);
         Shadow tipShadow = tipRect.gameObject.AddComponent<Shadow>();
         tipShadow.effectColor = new Color(
-            CalibrationPositioningVideoVisibleHeightThreshold,
+            SwipeTipShadowRed,
             0.34f,
             0.45f,
             0.18f);
@@ -88,7 +88,7 @@ public partial class MainMobileFlowController : MonoBehaviour
         Image tailImage = tailRect.gameObject.AddComponent<Image>();
         tailImage.color = Color.white;
         tailImage.raycastTarget = false;
-        tailRect.localRotation = Quaternion.Euler(0f, 0f, MobileHomeReadinessTimeoutSeconds);
+        tailRect.localRotation = Quaternion.Euler(0f, 0f, SwipeTipTailRotationDegrees);
     }
 
     private void RefreshAssemblyGuideSlide()
