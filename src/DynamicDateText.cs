@@ -19,8 +19,6 @@ public class DynamicDateText : MonoBehaviour
         var date = DateTime.Now;
         
         // Uses weekday, short month name and day, in the current culture's language.
-        string dateFormat =date.ToString("dddd, MMM d");
-        
-        _text.text = dateFormat;
+        _text.text = date.ToString("dddd, MMM d");
     }
 }
