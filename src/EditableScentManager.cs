@@ -321,11 +321,11 @@ public class EditableScentManager : Singleton<EditableScentManager>
             // This only logs. A missing manager still causes a null error below.
             if (!ScentPlaybackManager.Instance)
                 Debug.Log("Attempted to save formulas with no reference to a ScentPlaybackManager in scene");
-            var previewButton = scentSliders[i].transform.parent.GetComponentInChildren<TubePreviewButton>();
+            var tubePreviewButton = scentSliders[i].transform.parent.GetComponentInChildren<TubePreviewButton>();
             // The odor comes from the row's TubePreviewButton channel, not from the slider's
             // index.
             FormulaData newFormulaData = new FormulaData(ScentPlaybackManager.Instance.coreOdorAssets
-                    [previewButton.channelIndex].odorName, intensity);
+                    [tubePreviewButton.channelIndex].odorName, intensity);
             newFormulaData.notes = note;
             _savedFormula.formulaDataList.Add(newFormulaData);
         }
