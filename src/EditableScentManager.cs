@@ -340,8 +340,7 @@ public class EditableScentManager : Singleton<EditableScentManager>
         for (int i = 0; i < _savedFormula.formulaDataList.Count; i++)
         {
             float toPercentFromBase = (_savedFormula.formulaDataList[i].intensity / 255f) * 100;
-            int sliderIndex = (int)i;
-            scentSliders[sliderIndex].value = toPercentFromBase;
+            scentSliders[i].value = toPercentFromBase;
         }
     }
 
