@@ -65,8 +65,8 @@ public class ImportCSV : MonoBehaviour
 
         OdorAsset parsedAsset = new OdorAsset();
         if (extension == "odor") {
-            string[] parse = File.ReadAllLines(path);
-            ParseFileContent(parse, parsedAsset);
+            string[] lines = File.ReadAllLines(path);
+            ParseFileContent(lines, parsedAsset);
             LoadOdorAsset(parsedAsset);
         }
         else if (extension == "csv") {
@@ -258,21 +258,21 @@ public class ImportCSV : MonoBehaviour
         }
     }
     public OdorAsset JSONtoOdorAsset(string JSONData) {
-        SavedFormula formulaData = JsonConvert.DeserializeObject<SavedFormula>(JSONData);
+        SavedFormula formula = JsonConvert.DeserializeObject<SavedFormula>(JSONData);
         OdorAsset returnAsset = new OdorAsset 
         { 
             cartridgeName = DeviceStatus.instance != null ? DeviceStatus.instance.scentPackName.Length > 0 ?
                             DeviceStatus.instance.scentPackName : "Default" : "Default",
-            mixCount = (uint)formulaData.formulaDataList.Count,
-            odorName = formulaData.name,
-            formulasData = formulaData.formulaDataList
+            mixCount = (uint)formula.formulaDataList.Count,
+            odorName = formula.name,
+            formulasData = formula.formulaDataList
         };
         return returnAsset;
     }
     public string JSONtoCSV(string JSONData) {
-        SavedFormula formulaData = JsonConvert.DeserializeObject<SavedFormula>(JSONData);
-        string result = formulaData.name;
-        foreach (FormulaData data in formulaData.formulaDataList) {
+        SavedFormula formula = JsonConvert.DeserializeObject<SavedFormula>(JSONData);
+        string result = formula.name;
+        foreach (FormulaData data in formula.formulaDataList) {
             // Produces "name, odor, intensity, ..." so LoadCSV can read it back.
             string styled = string.Format(", {0}, {1}", data.odor, data.intensity.ToString());
             result += styled;
@@ -280,14 +280,14 @@ public class ImportCSV : MonoBehaviour
         return result;
     }
     public string JSONtoCSVi(string JSONData) {
-        SavedFormula formulaData = JsonConvert.DeserializeObject<SavedFormula>(JSONData);
-        string result = formulaData.name;
-        foreach (FormulaData data in formulaData.formulaDataList) {
+        SavedFormula formula = JsonConvert.DeserializeObject<SavedFormula>(JSONData);
+        string result = formula.name;
+        foreach (FormulaData data in formula.formulaDataList) {
             string styled = string.Format(", {0}, {1}, {2}", data.odor, data.intensity.ToString(), data.notes);
             result += styled;
         }
-        result += "\n" + formulaData.SendRateInternal.ToString();
-        result += "\n" + formulaData.BurstCountInternal.ToString();
+        result += "\n" + formula.SendRateInternal.ToString();
+        result += "\n" + formula.BurstCountInternal.ToString();
         return result;
     }
 }
