@@ -259,7 +259,7 @@ public class ImportCSV : MonoBehaviour
     }
     public OdorAsset JSONtoOdorAsset(string JSONData) {
         SavedFormula formula = JsonConvert.DeserializeObject<SavedFormula>(JSONData);
-        OdorAsset returnAsset = new OdorAsset 
+        return new OdorAsset 
         { 
             cartridgeName = DeviceStatus.instance != null ? DeviceStatus.instance.scentPackName.Length > 0 ?
                             DeviceStatus.instance.scentPackName : "Default" : "Default",
@@ -267,15 +267,13 @@ public class ImportCSV : MonoBehaviour
             odorName = formula.name,
             formulasData = formula.formulaDataList
         };
-        return returnAsset;
     }
     public string JSONtoCSV(string JSONData) {
         SavedFormula formula = JsonConvert.DeserializeObject<SavedFormula>(JSONData);
         string result = formula.name;
         foreach (FormulaData data in formula.formulaDataList) {
             // Produces "name, odor, intensity, ..." so LoadCSV can read it back.
-            string styled = string.Format(", {0}, {1}", data.odor, data.intensity.ToString());
-            result += styled;
+            result += string.Format(", {0}, {1}", data.odor, data.intensity.ToString());
         }
         return result;
     }
@@ -283,8 +281,7 @@ public class ImportCSV : MonoBehaviour
         SavedFormula formula = JsonConvert.DeserializeObject<SavedFormula>(JSONData);
         string result = formula.name;
         foreach (FormulaData data in formula.formulaDataList) {
-            string styled = string.Format(", {0}, {1}, {2}", data.odor, data.intensity.ToString(), data.notes);
-            result += styled;
+            result += string.Format(", {0}, {1}, {2}", data.odor, data.intensity.ToString(), data.notes);
         }
         result += "\n" + formula.SendRateInternal.ToString();
         result += "\n" + formula.BurstCountInternal.ToString();
