@@ -90,7 +90,7 @@ public class AddMediaButton : MonoBehaviour {
         // Declared null first so the delegate can unsubscribe itself; it must detach after one
         // frame so later frames do not build the media again.
         VideoPlayer.FrameReadyEventHandler onFrameReady = null;
-        onFrameReady = delegate (VideoPlayer source, long frameReadyEventArgs) {
+        onFrameReady = delegate (VideoPlayer source, long frameIndex) {
             Debug.Log("Frame Ready");
             source.frameReady -= onFrameReady;
             // Runs only once a frame has been decoded, so the target texture already holds a real
