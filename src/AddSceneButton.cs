@@ -54,24 +54,24 @@ public class AddSceneButton : MonoBehaviour
             return;
         }
         Debug.Log("Import Success");
-        string decompress = Application.persistentDataPath + "/ImportedContent/";
+        string importFolder = Application.persistentDataPath + "/ImportedContent/";
         // The final argument true is passed on to DecompressArchive; the target folder is named
         // after the archive without its extension.
-        Zip.DecompressArchive(path, decompress + GetFileName(path), true);
+        Zip.DecompressArchive(path, importFolder + GetFileName(path), true);
         //Check if File exists
-        if (Directory.Exists(decompress + GetFileName(path))) {
+        if (Directory.Exists(importFolder + GetFileName(path))) {
             Debug.Log("Imported File Exists");
 
             //Pull data from the OMD and store its content in memory
             OMD omdData = new OMD();
             // The archive must hold an .omd file named the same as the archive, at the top of the
             // unzipped folder; otherwise nothing is saved.
-            if (!OlfactoryMediaDataHandler.LoadOMDFile(decompress + GetFileName(path) + "/" + GetFileName(path) + ".omd", ref omdData)) {
+            if (!OlfactoryMediaDataHandler.LoadOMDFile(importFolder + GetFileName(path) + "/" + GetFileName(path) + ".omd", ref omdData)) {
                 Debug.Log("Failed to Load OMD File Data on add scene button execution");
                 return;
             }
             // Points the scene at the unzipped folder so its media is found there.
-            omdData.MediaDirectory = decompress + GetFileName(path);
+            omdData.MediaDirectory = importFolder + GetFileName(path);
             Debug.Log("Media Saved at " + Application.persistentDataPath + "/ImportedContent");
             SavedDataManager.Instance.SaveOMDToLibrary(omdData);
             UIManager.Instance.AddNewSceneToSceneLibrary();
