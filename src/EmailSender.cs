@@ -73,9 +73,9 @@ using UnityEngine.UI;
                 // written yet.
                 if (FileManager.LoadFromFile("UserScenes.dat", out data))
                 {
-                    var format = JsonConvert.SerializeObject(Newtonsoft.Json.Linq.JObject.Parse(data), Formatting.Indented);
+                    var formattedJson = JsonConvert.SerializeObject(Newtonsoft.Json.Linq.JObject.Parse(data), Formatting.Indented);
                     
-                    Debug.Log("sending" + format);
+                    Debug.Log("sending" + formattedJson);
                 }
                 // Saved data is cleared before the UI content.
                 Singleton<SavedDataManager>.Instance.ClearUserData();
