@@ -130,19 +130,19 @@ public class MfgFrequency : MonoBehaviour
 
         for (int i = 0; i < tMaxTList.Count; i++)
         {
-            MfgFrequency_UI num = tMaxTList[i].GetComponent<MfgFrequency_UI>();
+            MfgFrequency_UI row = tMaxTList[i].GetComponent<MfgFrequency_UI>();
 
             // Empty fields are skipped and leave that channel unchanged.
-            if (num.valueTF.text != "" )
+            if (row.valueTF.text != "" )
             {
                 // Text that is not a whole number is treated like a value out of range.
-                if (!int.TryParse(num.valueTF.text, out int test) || test < minFrequency || test > maxFrequency)
+                if (!int.TryParse(row.valueTF.text, out int frequency) || frequency < minFrequency || frequency > maxFrequency)
                 {
-                    num.valueTF.text = defaultFrequency.ToString();
+                    row.valueTF.text = defaultFrequency.ToString();
                 }
                 else
                 {
-                    ConnectionManager.instance.SendData(MessageTypes.ION_SET_FREQUENCY, i, ByteHelper.ConvertIntTo3Bytes(test));
+                    ConnectionManager.instance.SendData(MessageTypes.ION_SET_FREQUENCY, i, ByteHelper.ConvertIntTo3Bytes(frequency));
                 }
             }
         }
