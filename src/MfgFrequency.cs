@@ -51,13 +51,13 @@ public class MfgFrequency : MonoBehaviour
         LoadingLogo.instance.UpdateText("Get Frequency Data");
 
         // Requests are spaced 40 ms apart, so the two loops take about 1.3 s in total.
-        for (int i = 0; i < 16; i++) 
+        for (int i = 0; i < ConnectionManager.ScentChannelCount; i++) 
         {
             DeviceStatus.instance.GetChannelData(i);
             yield return new WaitForSeconds(0.04f);
         }
 
-        for (int i = 0; i < 16; i++)
+        for (int i = 0; i < ConnectionManager.ScentChannelCount; i++)
         {
             DeviceStatus.instance.GetFreq(i);
             yield return new WaitForSeconds(0.04f);

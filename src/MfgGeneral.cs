@@ -146,7 +146,7 @@ public class MfgGeneral : MonoBehaviour
         LoadingLogo.instance.UpdateText("Set Sent Pack Name: Default");
 
         yield return new WaitForSeconds(messageDelay);
-        for (int i = 0; i < 16; i++)
+        for (int i = 0; i < ConnectionManager.ScentChannelCount; i++)
         {
             // Scent names are numbered from 1: channel 0 gets "Scent 1".
             ConnectionManager.instance.SendData(MessageTypes.CARTRIDGE_SET_SCENT_NAME, i, "Scent " + (i + 1));
