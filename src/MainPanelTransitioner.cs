@@ -10,7 +10,7 @@ public class MainPanelTransitioner : MonoBehaviour
     /// <summary>
     /// Duration of each slide in seconds.
     /// </summary>
-    float speed = .25f;
+    float duration = .25f;
     public bool isBacking;
 
     private void Awake()
@@ -33,7 +33,7 @@ public class MainPanelTransitioner : MonoBehaviour
     {
         // Transition state goes back to Idle only when the tween completes; screen, theme and
         // footer update right away.
-        _rectTransform.DOLocalMoveX(0, speed).SetEase(Ease.OutQuart).OnComplete(UpdateState);
+        _rectTransform.DOLocalMoveX(0, duration).SetEase(Ease.OutQuart).OnComplete(UpdateState);
 
         Singleton<AppManager>.Instance.appStateMachine.SetScreenState(_monoMainPanel.screenState);
         Singleton<AppManager>.Instance.appStateMachine.currentHomePanel = this;
@@ -47,7 +47,7 @@ public class MainPanelTransitioner : MonoBehaviour
     /// </summary>
     public void AnimateForward()
     {
-        _rectTransform.DOLocalMoveX(-_rectTransform.rect.width, speed).SetEase(Ease.OutQuart).OnComplete(Deactivate);
+        _rectTransform.DOLocalMoveX(-_rectTransform.rect.width, duration).SetEase(Ease.OutQuart).OnComplete(Deactivate);
         
         Singleton<AppManager>.Instance.appStateMachine.SetPreviousState(_monoMainPanel.screenState);
         Singleton<AppManager>.Instance.appStateMachine.SetTransitionState(TransitionState.MovingForward);
@@ -60,7 +60,7 @@ public class MainPanelTransitioner : MonoBehaviour
     /// </summary>
     public void AnimateBackward()
     {
-        _rectTransform.DOLocalMoveX(_rectTransform.rect.width, speed).SetEase(Ease.OutQuart).OnComplete(Deactivate);
+        _rectTransform.DOLocalMoveX(_rectTransform.rect.width, duration).SetEase(Ease.OutQuart).OnComplete(Deactivate);
         
         Singleton<AppManager>.Instance.appStateMachine.SetPreviousState(_monoMainPanel.screenState);
         Singleton<AppManager>.Instance.appStateMachine.SetTransitionState(TransitionState.MovingBackward);
