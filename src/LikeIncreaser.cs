@@ -18,7 +18,7 @@ public class LikeIncreaser : MonoBehaviour
     private RectTransform _imageRect;
     private Button _button;
 
-    private int      _startingLikeCount;
+    private int      _likeCount;
     private bool _hasBeenLiked;
 
     void Awake()
@@ -26,8 +26,8 @@ public class LikeIncreaser : MonoBehaviour
         _button = GetComponent<Button>();
         _unlikedSprite = image.sprite;
         // Random.Range with int arguments excludes the maximum, so the start value is 0 to 299.
-        _startingLikeCount = Random.Range(0, 300);
-        _text.text = _startingLikeCount.ToString();
+        _likeCount = Random.Range(0, 300);
+        _text.text = _likeCount.ToString();
         _imageRect = image.gameObject.GetComponent<RectTransform>();
     }
 
@@ -52,8 +52,8 @@ public class LikeIncreaser : MonoBehaviour
             image.sprite = likedSprite;
             image.color = likedColor;
             _hasBeenLiked = true;
-            _startingLikeCount++;
-            _text.text = _startingLikeCount.ToString();
+            _likeCount++;
+            _text.text = _likeCount.ToString();
             _imageRect.DOPunchScale(new Vector3(0.3f, 0.3f, 0.3f), .12f, 0, 0f);
         }
         else if(_hasBeenLiked)
@@ -62,8 +62,8 @@ public class LikeIncreaser : MonoBehaviour
             // On unlike the colour resets to white rather than to the image's original colour.
             image.color = Color.white;
             _hasBeenLiked = false;
-            _startingLikeCount--;
-            _text.text = _startingLikeCount.ToString();
+            _likeCount--;
+            _text.text = _likeCount.ToString();
             _imageRect.DOPunchScale(new Vector3(0.3f, 0.3f, 0.3f), .12f, 0, 0f);
         }
     }
