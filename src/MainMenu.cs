@@ -48,12 +48,12 @@ public class MainMenu : MonoBehaviour
         }
     }
 
-    public void OnClick(string str)
+    public void OnClick(string buttonName)
     {
         
         // The connect button toggles: it disconnects when linked and opens the connect screen
         // otherwise.
-        if(str == "Connect")
+        if(buttonName == "Connect")
         {
             if (SELDEREX.ConnectionManager.instance.isConnected)
             {
@@ -67,13 +67,13 @@ public class MainMenu : MonoBehaviour
             return;
         }
 
-        if (str == "Device_Status")
+        if (buttonName == "Device_Status")
         {
             ScreenManager.instance.LoadScreen("Screen_Device_Status", "");
             return;
         }
 
-        if (str == "Privacy_Policy")
+        if (buttonName == "Privacy_Policy")
         {
             Application.OpenURL("https://docs.vendor.example/software-license/#privacy-policy-ion-admin-app");
             return;
@@ -81,7 +81,7 @@ public class MainMenu : MonoBehaviour
 
         // Any other button name opens the screen named "Screen_" plus that name, so button names
         // must match screen names.
-        ScreenManager.instance.LoadScreen("Screen_" + str, "");
+        ScreenManager.instance.LoadScreen("Screen_" + buttonName, "");
 
     }
 
