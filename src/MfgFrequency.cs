@@ -51,13 +51,13 @@ public class MfgFrequency : MonoBehaviour
         LoadingLogo.instance.UpdateText("Get Frequency Data");
 
         // Requests are spaced 40 ms apart, so the two loops take about 1.3 s in total.
-        for (int i = 0; i < 16; i++) 
+        for (int i = 0; i < ConnectionManager.ScentChannelCount; i++) 
         {
             DeviceStatus.instance.GetChannelData(i);
             yield return new WaitForSeconds(0.04f);
         }
 
-        for (int i = 0; i < 16; i++)
+        for (int i = 0; i < ConnectionManager.ScentChannelCount; i++)
         {
             DeviceStatus.instance.GetFreq(i);
             yield return new WaitForSeconds(0.04f);
@@ -130,19 +130,19 @@ public class MfgFrequency : MonoBehaviour
 
         for (int i = 0; i < tMaxTList.Count; i++)
         {
-            MfgFrequency_UI num = tMaxTList[i].GetComponent<MfgFrequency_UI>();
+            MfgFrequency_UI row = tMaxTList[i].GetComponent<MfgFrequency_UI>();
 
             // Empty fields are skipped and leave that channel unchanged.
-            if (num.valueTF.text != "" )
+            if (row.valueTF.text != "" )
             {
                 // Text that is not a whole number is treated like a value out of range.
-                if (!int.TryParse(num.valueTF.text, out int test) || test < minFrequency || test > maxFrequency)
+                if (!int.TryParse(row.valueTF.text, out int frequency) || frequency < minFrequency || frequency > maxFrequency)
                 {
-                    num.valueTF.text = defaultFrequency.ToString();
+                    row.valueTF.text = defaultFrequency.ToString();
                 }
                 else
                 {
-                    ConnectionManager.instance.SendData(MessageTypes.ION_SET_FREQUENCY, i, ByteHelper.ConvertIntTo3Bytes(test));
+                    ConnectionManager.instance.SendData(MessageTypes.ION_SET_FREQUENCY, i, ByteHelper.ConvertIntTo3Bytes(frequency));
                 }
             }
         }
