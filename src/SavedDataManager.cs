@@ -58,15 +58,13 @@ public class SavedDataManager : Singleton<SavedDataManager>, ISaveable
 
     public OMD GetOMDByName(string sceneName)
     {
-        var query = MyScenes.FirstOrDefault(x => x.OMDSceneName == sceneName);
-        return query;
+        return MyScenes.FirstOrDefault(x => x.OMDSceneName == sceneName);
 
     }
 
     public int GetOMDIndexByName(string sceneName)
     {
-        var query = MyScenes.FindIndex(x => x.OMDSceneName == sceneName);
-        return query;
+        return MyScenes.FindIndex(x => x.OMDSceneName == sceneName);
     }
 
     public int GetScentIndexByName(string formulaName)
