@@ -180,25 +180,25 @@ public class SavedDataManager : Singleton<SavedDataManager>, ISaveable
 
     public void ExportOmdByName(string sceneName)
     {
-        // With no matching name, query is null and the next line throws.
-        var query = MyScenes.FirstOrDefault(i => i.OMDSceneName == sceneName);
-        string filename = query.OMDSceneName + ".omd";
-        string translation = JsonUtility.ToJson(query);
+        // With no matching name, scene is null and the next line throws.
+        var scene = MyScenes.FirstOrDefault(i => i.OMDSceneName == sceneName);
+        string filename = scene.OMDSceneName + ".omd";
+        string json = JsonUtility.ToJson(scene);
 
         //save to file manager
-        FileManager.ExportOMDFile(filename, translation);
-        Debug.Log(translation);
+        FileManager.ExportOMDFile(filename, json);
+        Debug.Log(json);
     }
     
-    public void ExportScentByName(string sceneName)
+    public void ExportScentByName(string scentName)
     {
-        var query = UserScents.FirstOrDefault(i => i.name == sceneName);
-        string filename = query.name + ".scent";
-        string translation = JsonUtility.ToJson(query);
+        var scent = UserScents.FirstOrDefault(i => i.name == scentName);
+        string filename = scent.name + ".scent";
+        string json = JsonUtility.ToJson(scent);
 
         //save to file manager
-        FileManager.ExportScentFile(filename, translation);
-        Debug.Log(translation);
+        FileManager.ExportScentFile(filename, json);
+        Debug.Log(json);
     }
 
     #endregion
