@@ -325,10 +325,10 @@ using UnityEngine.UI;
                                       RemoveBookmark();
                                       // If no bookmark matches, the index is -1, and that value is
                                       // still passed on to both removal calls.
-                                      var scene = bookmarks.FindIndex(x => x.OMDSceneName == SceneOmd.OMDSceneName);
-                                      Debug.Log($"trying to remove {SceneOmd.OMDSceneName} at {scene}");
-                                      Singleton<SavedDataManager>.Instance.RemoveBookmarkFromList(scene);
-                                      Singleton<UIManager>.Instance.RemoveBookmarkAtIndex(scene);
+                                      var bookmarkIndex = bookmarks.FindIndex(x => x.OMDSceneName == SceneOmd.OMDSceneName);
+                                      Debug.Log($"trying to remove {SceneOmd.OMDSceneName} at {bookmarkIndex}");
+                                      Singleton<SavedDataManager>.Instance.RemoveBookmarkFromList(bookmarkIndex);
+                                      Singleton<UIManager>.Instance.RemoveBookmarkAtIndex(bookmarkIndex);
                         }
                 }
                 
