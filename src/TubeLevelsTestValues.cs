@@ -12,7 +12,6 @@ public class TubeLevelsTestValues : MonoBehaviour
     {
         _slider = GetComponent<Slider>();
 
-        float value = Random.Range(75f, 100f);
-        _slider.value = value;
+        _slider.value = Random.Range(75f, 100f);
     }
 }
