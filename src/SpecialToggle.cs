@@ -23,9 +23,9 @@ public class SpecialToggle: MonoBehaviour
     /// <summary>
     /// Exactly one panel is active after each change. Nothing runs until the value first changes.
     /// </summary>
-    void SwapPanel(bool condition)
+    void SwapPanel(bool isOn)
     {
-        if (condition)
+        if (isOn)
         {
             truePanel.gameObject.SetActive(true);
             falsePanel.gameObject.SetActive(false);

@@ -39,12 +39,12 @@ public class TimelineCancelButton : MonoBehaviour
     /// Turning discard on disables the NavigationButton so a click cannot leave the page past the
     /// popup.
     /// </summary>
-    public void SetPossibleDiscard(bool condition)
+    public void SetPossibleDiscard(bool possibleDiscard)
     {
-        _possibleDiscard = condition;
+        _possibleDiscard = possibleDiscard;
 
         //disable connection to the app state machine UI Page
-        navigationButton.enabled = !condition;
+        navigationButton.enabled = !possibleDiscard;
     }
     
 }

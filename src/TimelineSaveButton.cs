@@ -20,9 +20,9 @@ public class TimelineSaveButton : MonoBehaviour
         SetSaveReady(false);
     }
 
-    public void SetSaveReady(bool condition)
+    public void SetSaveReady(bool ready)
     {
-        if (condition)
+        if (ready)
         {
             _button.interactable = true;
             saveText.color = readyToSaveColor;

@@ -37,9 +37,9 @@ public class UserScentLibraryPreview : MonoBehaviour
     /// <summary>
     /// Edit mode swaps preview for delete; nothing changes when previewButton is not assigned.
     /// </summary>
-    public void SetEditActive(bool condition)
+    public void SetEditActive(bool editActive)
     {
-        if (condition && previewButton != null)
+        if (editActive && previewButton != null)
         {
             // in edit mode
             previewButton.gameObject.SetActive(false);
