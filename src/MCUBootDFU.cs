@@ -223,7 +223,7 @@ public class MCUBootDFU : MonoBehaviour
             // SMP packet: groupId=1 (image management), commandId=1 => Image Upload
             byte[] smpPacket = BuildSMPPacket(payload,
                                               op: 2, seq: 0, groupId: 1,
-                                              flags: 0, commandId: 1, version: 1);
+                                              flags: 0, commandId: ID_UPLOAD, version: 1);
                                               
             if(chunkCount == 0 && verboseDfuLogging) Debug.Log("[MCUBootDFU] Sending first Packet: " + BitConverter.ToString(smpPacket));
             if(chunkCount == 1 && verboseDfuLogging){
@@ -772,7 +772,7 @@ public class MCUBootDFU : MonoBehaviour
         // Sent as image group command 0 with a map of confirm:false and the hash.
         byte[] confirmPacket = BuildSMPPacket(revertCbor,
                                               op: 2, seq: 0, groupId: 1,
-                                              flags: 0, commandId: 0, version: 1);
+                                              flags: 0, commandId: ID_STATE, version: 1);
 
         yield return SendSMPCommandAndAwait(confirmPacket);
 
@@ -987,7 +987,7 @@ public class MCUBootDFU : MonoBehaviour
         byte[] finalPacket = BuildSMPPacket(
             emptyCborPayload,
             op: 0,           // Read
-            commandId: 0,    // ID_STATE
+            commandId: ID_STATE,
             groupId: 1,      // MGMT_GROUP_ID_IMAGE
             flags: 0,
             seq: 0,          // '0' 
