@@ -67,7 +67,7 @@ public class MfgFrequency : MonoBehaviour
         yield return new WaitForSeconds(0.12f);
 
         // Queued message with lead byte 100 that signals the frequency load is done.
-        MessageQueueManager.Add(new byte[] { 100, (byte)MFG_Status.LOADING_COMPLETE_FREQUENCY });
+        MessageQueueManager.Add(new byte[] { MessageQueueManager.LocalStatusMarker, (byte)MFG_Status.LOADING_COMPLETE_FREQUENCY });
 
     }
 
@@ -147,7 +147,7 @@ public class MfgFrequency : MonoBehaviour
             }
         }
 
-        MessageQueueManager.Add(new byte[] { 100, (byte)MFG_Status.SEND_COMPLETE_UPDATE_FREQS });
+        MessageQueueManager.Add(new byte[] { MessageQueueManager.LocalStatusMarker, (byte)MFG_Status.SEND_COMPLETE_UPDATE_FREQS });
     }
 
 }

@@ -129,7 +129,7 @@ public class MfgGeneral : MonoBehaviour
         yield return new WaitForSeconds(0.12f);
 
         // Lead byte 100 marks a status message rather than a device response.
-        MessageQueueManager.Add(new byte[] { 100, (byte)MFG_Status.LOADING_COMPLETE });
+        MessageQueueManager.Add(new byte[] { MessageQueueManager.LocalStatusMarker, (byte)MFG_Status.LOADING_COMPLETE });
 
     }
 
@@ -172,7 +172,7 @@ public class MfgGeneral : MonoBehaviour
         }
 
         // Queues the same completion status as the initial load.
-        MessageQueueManager.Add(new byte[] { 100, (byte)MFG_Status.LOADING_COMPLETE });
+        MessageQueueManager.Add(new byte[] { MessageQueueManager.LocalStatusMarker, (byte)MFG_Status.LOADING_COMPLETE });
 
     }
 
@@ -219,7 +219,7 @@ public class MfgGeneral : MonoBehaviour
 
         // The shown name is rebuilt from the edited fields, not read back from the device.
         deviceNameTF.text = "ION2-" + deviceVersionTF.text + "-" + ionSerialTF.text;
-        MessageQueueManager.Add(new byte[] { 100, (byte)MFG_Status.SEND_COMPLETE_SET_GENERAL });
+        MessageQueueManager.Add(new byte[] { MessageQueueManager.LocalStatusMarker, (byte)MFG_Status.SEND_COMPLETE_SET_GENERAL });
 
     }
 

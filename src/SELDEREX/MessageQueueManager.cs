@@ -15,7 +15,7 @@ namespace SELDEREX
         public static UnityEvent<byte[]> OnHandleResponse = new UnityEvent<byte[]>();
         public static bool bIsDoingOTA = false;
 
-        private const byte LocalStatusMarker = 100;
+        public const byte LocalStatusMarker = 100;
         private const float ResponseTimeoutSeconds = 1f;
 
         private static readonly Queue<byte[]> _pending = new Queue<byte[]>();
