@@ -180,7 +180,7 @@ public class SavedDataManager : Singleton<SavedDataManager>, ISaveable
 
     public void ExportOmdByName(string sceneName)
     {
-        // With no matching name, scene is null and the next line throws.
+        // With no matching name, scene is an empty OMD, so the file written is named ".omd".
         var scene = MyScenes.FirstOrDefault(i => i.OMDSceneName == sceneName);
         string filename = scene.OMDSceneName + ".omd";
         string json = JsonUtility.ToJson(scene);
